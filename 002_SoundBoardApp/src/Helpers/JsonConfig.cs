@@ -1,0 +1,14 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace SoundBoard.App.Helpers;
+
+/// <summary>The format of the program's own JSON files (settings, playlists): C# property names, enums as text.</summary>
+public static class JsonConfig
+{
+    public static JsonSerializerOptions JsonOptions { get; } = new()
+    {
+        WriteIndented = true,
+        Converters = { new JsonStringEnumConverter() }
+    };
+}

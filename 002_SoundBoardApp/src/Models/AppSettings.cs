@@ -1,0 +1,23 @@
+namespace SoundBoard.App.Models;
+
+/// <summary>The program's settings, saved as JSON by the settings service. One instance is shared.</summary>
+public class AppSettings
+{
+    /// <summary>The program's sign-in, sync and sharing server.</summary>
+    public string AuthApiBaseUrl { get; set; } = "http://127.0.0.1:5080/";
+    public string? AuthUserId { get; set; }
+    public string? AuthUserEmail { get; set; }
+    /// <summary>"auto" follows the system; else en, it, es or pt-PT.</summary>
+    public string Language { get; set; } = "auto";
+    public bool? DmxButtonsUseUsb { get; set; }
+    public bool? DmxButtonsUseWifi { get; set; }
+    public string? DmxUsbDeviceId { get; set; }
+    public string? DmxUsbDeviceName { get; set; }
+    public List<Guid> EnabledDmxButtonIds { get; set; } = [];
+    public Guid? FreeDmxButtonId { get; set; }
+    public bool NowPlayingPanelOpen { get; set; } = true;
+    public double WindowWidth { get; set; } = 1200;
+    public double WindowHeight { get; set; } = 800;
+    public double WindowLeft { get; set; } = double.NaN;
+    public double WindowTop { get; set; } = double.NaN;
+}

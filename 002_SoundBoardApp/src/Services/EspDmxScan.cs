@@ -1,0 +1,4 @@
+namespace SoundBoard.App.Services;
+
+public sealed record EspDmxScan(IReadOnlyList<EspDmxDevice> Devices, bool UsbFailed,
+    bool NetworkFailed);

@@ -27,7 +27,7 @@ public class MediaButton : ObservableObject
     public bool PlayTargetPlaylist { get; set; }
     public bool ShowTargetPlaylistOnPlay { get; set; }
     public Guid? DmxTimelineId { get; set; }
-    public string? Notes { get; set; }
+    public string Notes { get; set; } = "";
     public List<string> Tags { get => _tags; set => SetProperty(ref _tags, value ?? []); }
     public string Color { get; set; } = string.Empty;
     public string? KeyboardShortcut { get; set; }

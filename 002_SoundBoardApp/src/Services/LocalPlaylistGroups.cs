@@ -65,7 +65,7 @@ public static class LocalPlaylistGroups
     private static PlaylistGroupSettings Load()
     {
         try { return _store.Read(); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
         {
             // A failed read falls back to defaults but records the error, which then blocks Save.
             LoadError = ex.Message;

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Management;
+using EnumerationOptions = System.Management.EnumerationOptions;
 using System.Text.RegularExpressions;
 
 namespace SoundBoard.App.Services;

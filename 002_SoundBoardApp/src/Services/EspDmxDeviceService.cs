@@ -26,7 +26,7 @@ public interface IEspDmxDeviceService
     public Task<JsonElement> TimelineCommandAsync(
         EspDmxDevice device,
         string command,
-        Dictionary<string, object> fields,
+        Dictionary<string, object?>? fields,
         CancellationToken token,
         EspDmxTransport transport = EspDmxTransport.Automatic)
     {

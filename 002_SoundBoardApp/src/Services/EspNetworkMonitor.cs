@@ -44,8 +44,8 @@ public sealed class EspNetworkMonitor:IDisposable{
  /// While monitoring is on, callers get a copy of the cached list, or an empty one if it is over 10
  /// seconds old; before the first scan completes this throws rather than returning an empty list.
  /// </summary>
- public Task<EspDmxScan> GetOrScanAsync(IEspDmxDeviceService service,CancellationToken token){token.ThrowIfCancellationRequested();lock(gate){if(lifetime is not null){if(!initialized)throw new InvalidOperationException(DesktopText.Get("DMX_NetworkListStarting"));EspDmxScan result;if(now()-observed<=10_000){result=latest with{};result.Devices=[.. latest.Devices];}else result=new([],false,latest.NetworkFailed);return Task.FromResult(result);}}return service.ScanAsync(token);}
- public (bool Enabled,bool Initializing,EspDmxScan Scan) Snapshot(){lock(gate){var enabled=lifetime is not null;var initializing=!initialized;EspDmxScan result;if(lifetime is not null&&now()-observed<=10_000){result=latest with{};result.Devices=[.. latest.Devices];}else result=new([],false,latest.NetworkFailed);return (enabled,initializing,result);}}
+ public Task<EspDmxScan> GetOrScanAsync(IEspDmxDeviceService service,CancellationToken token){token.ThrowIfCancellationRequested();lock(gate){if(lifetime is not null){if(!initialized)throw new InvalidOperationException(DesktopText.Get("DMX_NetworkListStarting"));EspDmxScan result;if(now()-observed<=10_000){result=latest with{Devices=[.. latest.Devices]};}else result=new([],false,latest.NetworkFailed);return Task.FromResult(result);}}return service.ScanAsync(token);}
+ public (bool Enabled,bool Initializing,EspDmxScan Scan) Snapshot(){lock(gate){var enabled=lifetime is not null;var initializing=!initialized;EspDmxScan result;if(lifetime is not null&&now()-observed<=10_000){result=latest with{Devices=[.. latest.Devices]};}else result=new([],false,latest.NetworkFailed);return (enabled,initializing,result);}}
  public void Dispose()=>SetEnabled(false);
 }
 }

@@ -41,7 +41,5 @@ public sealed record ActiveAudioTrackInfo(string FilePath, double PositionSecond
 public enum BingoPrintStyle
 {
     Classic,
-    Clean,
-    Text,
     Graphic
 }

@@ -16,7 +16,7 @@ namespace SoundBoard.App.Services;
 public static class MusicBingoService
 {
     public const int Columns = 5;
-    public const int Rows = 3;
+    public const int Rows = 4;
     public const int TitlesPerCard = Columns * Rows;
     public static readonly Size PageSize = new(793.7007874015749, 1122.5196850393702); // A4 points
 
@@ -41,13 +41,11 @@ public static class MusicBingoService
         if (titles.Count != titles.Select(t => Regex.Replace(t, @"\s+", " ")).Distinct(StringComparer.OrdinalIgnoreCase).Count())
             throw new InvalidOperationException(DesktopText.Get("UI_Some_buttons_have_the_same_d941df44"));
 
-        // The localized message mentions a different minimum; the check itself needs exactly
-        // TitlesPerCard (15) titles.
         if (titles.Count < TitlesPerCard)
             throw new InvalidOperationException(DesktopText.Get("UI_At_least_20_buttons_with_20a620ef"));
 
-        // Counts the distinct cards as C(titles, 15), built up one factor at a time so every step
-        // divides exactly. With 17 titles the steps give 3, 6, 10, ... and end at C(17,15) = 136.
+        // Counts the distinct cards as C(titles, 20), built up one factor at a time so every step
+        // divides exactly. With 22 titles the steps give 3, 6, 10, ... and end at C(22,20) = 231.
         // BigInteger keeps large playlists from overflowing.
         BigInteger maxCards = 1;
         for (int i = 1; i <= TitlesPerCard; i++)
@@ -287,7 +285,7 @@ public static class MusicBingoService
         {
             var page = new FixedPage { Width = size.Width, Height = size.Height, Background = Brushes.White };
             page.Children.Add(new System.Windows.Controls.Image { Source = image, Width = size.Width, Height = size.Height });
-            var content = new PageContent(); content.AddChild(page); document.Pages.Add(content);
+            var content = new PageContent { Child = page }; document.Pages.Add(content);
         }
         return document;
     }

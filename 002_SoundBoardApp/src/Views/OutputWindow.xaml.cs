@@ -77,7 +77,8 @@ public partial class OutputWindow : Window
 
     private void StopInternal()
     {
-        _mediaPlayer.Stop();
+        // Null when LibVLC failed to start; the window must still close.
+        _mediaPlayer?.Stop();
         _currentMedia?.Dispose();
         _currentMedia = null;
 

@@ -54,7 +54,8 @@ public class AudioService : IAudioService
 
     public void Play(string filePath, double startTime, double endTime, double fadeInDuration, double fadeOutDuration, bool allowOverlap)
     {
-        if (_current is not null && allowOverlap) _others.Add(_current);
+        // A track fading out, to a stop or a pause, finishes its fade beside the new one.
+        if (_current is not null && (allowOverlap || _current.AfterFade is not null)) _others.Add(_current);
         else if (_current is not null) Close(_current);
         _current = null;
         var execution = MediaExecution.Starting.Value;
@@ -75,7 +76,7 @@ public class AudioService : IAudioService
         // Raised on the UI thread when the decoder runs dry or fails; a track closed here is done already.
         output.PlaybackStopped += (_, e) =>
         {
-            if (e.Exception is not null) PlaybackDiagnostics.Report(DesktopText.Get("UI_Playback_error_d6fed302"), e.Exception);
+            if (e.Exception is not null) PlaybackDiagnostics.Report(e.Exception.Message, e.Exception);
             if (!track.Closed) Finish(track);
         };
         output.Init(volume);

@@ -66,7 +66,8 @@ public class VideoService : IVideoService
     {
         if (!allowOverlap)
         {
-            foreach (var old in _clips.ToList())
+            // A clip fading out, to a stop or a pause, finishes its fade beside the new one.
+            foreach (var old in _clips.Where(c => c.Ramp?.To != 0).ToList())
             {
                 if (_videoToVideoCrossfade && fadeInDuration > 0) Fade(old, 0, fadeInDuration, () => Close(old));
                 else Close(old);

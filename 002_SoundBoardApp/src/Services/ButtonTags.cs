@@ -153,7 +153,7 @@ public static class ButtonTags
     {
         if (string.IsNullOrWhiteSpace(query) ||
             button.Label?.Contains(query, StringComparison.OrdinalIgnoreCase) == true ||
-            button.Notes.Contains(query, StringComparison.OrdinalIgnoreCase) ||
+            button.Notes?.Contains(query, StringComparison.OrdinalIgnoreCase) == true ||
             button.Tags.Any(tag => tag.Contains(query, StringComparison.OrdinalIgnoreCase)))
             return selected.All(tag => button.Tags.Contains(tag, StringComparer.OrdinalIgnoreCase));
         return false;

@@ -128,8 +128,6 @@ public partial class MainWindowViewModel : BaseViewModel
             if (button.MediaType == MediaType.Image)
             {
                 (_mediaService as MediaService)?.StopImage(button);
-                // Returning here still runs the finally block, so images are unregistered too.
-                return;
             }
             else if (isCurrent)
             {
@@ -223,7 +221,7 @@ public partial class MainWindowViewModel : BaseViewModel
                 ToastService.Show(DesktopText.FormatTemplate(Strings.Toast_PlaylistDeleted, playlistName), ToastType.Success);
                 TriggerPlaylistsAutoSave();
 
-                if (ReferenceEquals(SelectedPlaylist, playlist))
+                if (SelectedPlaylist == null || ReferenceEquals(SelectedPlaylist, playlist))
                 {
                     // Example: deleting index 3 of 4 leaves a Count of 3, so Min(3, 2) selects
                     // index 2, the new last playlist.

@@ -12,6 +12,15 @@ public partial class BulkButtonTimingsDialog : Window
 {
     public BulkButtonTimings? Timings { get; private set; }
 
+    public BulkButtonTimingsDialog(IReadOnlyList<MediaButton> buttons)
+    {
+        InitializeComponent();
+        ImageStart.Text = FormatSharedSeconds(b => b.ImageStartSeconds, buttons);
+        ImageDuration.Text = FormatSharedSeconds(b => b.ImageDurationSeconds, buttons);
+        TextStart.Text = FormatSharedSeconds(b => b.TextStartSeconds, buttons);
+        TextDuration.Text = FormatSharedSeconds(b => b.TextDurationSeconds, buttons);
+    }
+
     private void Header_MouseDown(object sender, MouseButtonEventArgs e)
     {
         // The window has no system title bar, so this header is the only drag handle.

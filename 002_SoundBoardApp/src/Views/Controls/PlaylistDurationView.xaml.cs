@@ -4,8 +4,10 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using Microsoft.Extensions.DependencyInjection;
 using SoundBoard.App.Models;
 using SoundBoard.App.Services;
+using SoundBoard.App.Services.Interfaces;
 
 namespace SoundBoard.App.Views.Controls;
 
@@ -49,8 +51,8 @@ public partial class PlaylistDurationView : UserControl
             if (!used.Add(id) && _timelines.TryGetValue(id, out var cached)) return cached.Timeline;
             try
             {
-                var path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "SoundBoard", "dmx", "timelines", id.ToString("N") + ".json");
+                var path = System.IO.Path.Combine(App.Services.GetRequiredService<IMediaLibraryService>().GetLibraryRoot(),
+                    "dmx", "timelines", id.ToString("N") + ".json");
                 // For a missing file this returns a fixed placeholder time rather than throwing,
                 // so a missing timeline is cached as null until the file appears.
                 var stamp = System.IO.File.GetLastWriteTimeUtc(path);

@@ -75,6 +75,15 @@ public partial class PlaylistOptionsView : System.Windows.Controls.UserControl
         AutoAdvanceOption.Focus();
     }
 
+    private void Popup_Closed(object? sender, EventArgs e)
+    {
+        // The options are plain playlist settings, saved with the playlists once the popup closes.
+        if (DataContext is MainWindowViewModel viewModel)
+        {
+            viewModel.SavePlaylistOptions();
+        }
+    }
+
     private void BrowseIdle_Click(object sender, RoutedEventArgs e) => SetIdle(false);
 
     private void ClearIdle_Click(object sender, RoutedEventArgs e) => SetIdle(true);

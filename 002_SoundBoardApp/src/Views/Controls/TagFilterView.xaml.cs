@@ -13,6 +13,8 @@ public partial class TagFilterView : UserControl
 
     private void TagsPopup_Opened(object sender, EventArgs e)
     {
+        // The catalogue follows the buttons' tags, so it is read again each time the popup opens.
+        TagInput.GetBindingExpression(TagPicker.TagsSourceProperty)?.UpdateTarget();
         // Deferred so the popup content is laid out and focusable first.
         TagInput.Dispatcher.BeginInvoke(new Action(() =>
         {

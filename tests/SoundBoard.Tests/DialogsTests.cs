@@ -1,5 +1,7 @@
 using SoundBoard.App.Models;
 using SoundBoard.App.Services;
+using SoundBoard.App.Services.Interfaces;
+using SoundBoard.App.ViewModels;
 
 namespace SoundBoard.Tests;
 
@@ -95,4 +97,64 @@ public class PlaylistDurationTests
     [InlineData(0, 0, 0, true, "UI_0_min_96d15cf8UI_loop_0f1259ff")]
     public void DisplayMarksUnknownAndLoopingContent(double seconds, int unknown, int loops, bool playlistLoop, string display) =>
         Assert.Equal(display, new PlaylistDurationSummary(seconds, 1, loops, unknown, playlistLoop).Display);
+}
+
+public sealed class DialogsViewModelTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("soundboard-dialogs-").FullName;
+    private readonly Fake<IMediaService> _media = Fake<IMediaService>.Create();
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    private MainWindowViewModel CreateViewModel(params Playlist[] playlists) => new(playlists.ToList(), new AppSettings(),
+        new PlaylistsService(_folder), _media.Service, Fake<IAudioService>.Create().Service, new MediaLibraryService(_folder),
+        new KeyboardShortcutService(), Fake<IToastService>.Create().Service);
+
+    [Fact]
+    public void PlayedMarksLastOnlyWhereThePlaylistKeepsThemAndResetClearsThem()
+    {
+        var kept = new Playlist { SavePlayedButtonsOnDisk = true, Buttons = [new MediaButton { HasBeenPlayed = true }] };
+        var dropped = new Playlist { Buttons = [new MediaButton { HasBeenPlayed = true }] };
+
+        var vm = CreateViewModel(kept, dropped);
+        Assert.Equal((true, false), (kept.Buttons[0].HasBeenPlayed, dropped.Buttons[0].HasBeenPlayed));
+
+        vm.ResetPlaylistHistory(kept);
+        Assert.False(new PlaylistsService(_folder).Load()[0].Buttons[0].HasBeenPlayed);
+    }
+
+    [Fact]
+    public void MoveTakesTheSelectedButtonToTheChosenPlaylist()
+    {
+        var button = new MediaButton { Label = "Song", FilePath = "a.mp3" };
+        var source = new Playlist { Name = "A", Buttons = [button], ButtonIds = [button.Id] };
+        var vm = CreateViewModel(source, new Playlist { Name = "B" });
+        vm.SelectedButton = button;
+
+        vm.MoveSelectedButtonCommand.Execute(vm.Playlists[1]);
+
+        var saved = new PlaylistsService(_folder).Load();
+        Assert.Equal((0, 0), (saved[0].Buttons.Count, saved[0].ButtonIds.Count));
+        Assert.Equal(button.Id, Assert.Single(saved[1].Buttons).Id);
+        Assert.Equal([button.Id], saved[1].ButtonIds);
+        Assert.Empty(vm.FilteredButtons);
+    }
+
+    [Theory]
+    [InlineData(true, 58.0, 1)]
+    [InlineData(true, 50.0, 0)]
+    [InlineData(false, 58.0, 0)]
+    public void LoopingVideoStartsAgainWithACrossfadeOnceItReachesTheFade(bool mix, double position, int restarts)
+    {
+        var path = Path.Combine(_folder, "clip.mp4");
+        File.WriteAllText(path, "clip");
+        var video = new MediaButton { FilePath = path, MediaType = MediaType.Video, IsLoopEnabled = true };
+        CreateViewModel(new Playlist { IsMixOnTransitionEnabled = mix, CrossfadeDuration = 3, Buttons = [video] });
+        _media.Returns["get_CurrentMedia"] = video;
+        _media.Returns["GetDuration"] = TimeSpan.FromSeconds(60);
+
+        _media.Raise("PositionChanged", position);
+
+        Assert.Equal(restarts, _media.Calls("PlayAsync").Count());
+    }
 }

@@ -66,6 +66,7 @@ public partial class MainWindowViewModel
         _isNowPlayingDrawerOpen = appSettings.NowPlayingPanelOpen;
 
         Playlists = new ObservableCollection<Playlist>(playlists);
+        ForgetUnsavedPlayedButtons();
         if (Playlists.Count == 0)
         {
             // First start: one empty playlist, so there is always one to select.

@@ -22,6 +22,13 @@ public partial class MainWindowViewModel
 
     public void SavePlaylistOptions() => TriggerPlaylistsAutoSave();
 
+    /// <summary>Played marks outlast a restart only in playlists set to keep them on disk.</summary>
+    private void ForgetUnsavedPlayedButtons()
+    {
+        foreach (var button in Playlists.Where(playlist => !playlist.SavePlayedButtonsOnDisk).SelectMany(playlist => playlist.Buttons))
+            button.HasBeenPlayed = false;
+    }
+
     public void ResetPlaylistHistory(Playlist playlist)
     {
         foreach (var button in playlist.Buttons) button.HasBeenPlayed = false;

@@ -1,5 +1,8 @@
+using Microsoft.AspNetCore.Builder;
+using SoundBoard.App.Services;
 using SoundBoard.App.Services.Auth;
 using SoundBoard.Auth;
+using SoundBoard.Stubs.AuthServer;
 
 namespace SoundBoard.Tests;
 
@@ -24,5 +27,24 @@ public class AccountTests
         Assert.Equal(store.MachineId, new AuthSessionStore(folder).MachineId);
         store.Clear();
         Assert.Null(store.Load());
+    }
+
+    [Fact]
+    public async Task TheServerRefusalReachesTheSignInText()
+    {
+        await using var server = await StartServerAsync();
+        using var client = new AuthApiClient(new AuthClientOptions { ApiBaseUrl = server.Urls.First() });
+
+        var result = await client.LoginAsync("ann@example.com", "secret", "machine-1");
+
+        Assert.False(result.IsSuccess);
+        Assert.Equal(RefusingAuthServer.RefusalMessage, DesktopErrors.Translate(result.ErrorMessage!));
+    }
+
+    private static async Task<WebApplication> StartServerAsync()
+    {
+        var server = RefusingAuthServer.Create("http://127.0.0.1:0");
+        await server.StartAsync();
+        return server;
     }
 }

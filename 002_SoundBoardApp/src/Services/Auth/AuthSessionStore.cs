@@ -13,7 +13,7 @@ public sealed class AuthSessionStore : IAuthSessionStore
     private string? _machineId;
 
     public AuthSessionStore(string? dataFolder = null)
-        => _folder = dataFolder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SoundBoard");
+        => _folder = dataFolder ?? SettingsService.DefaultDataFolder;
 
     private string SessionPath => Path.Combine(_folder, CloudEnvironment.SessionFileName);
 

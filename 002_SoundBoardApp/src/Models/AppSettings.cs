@@ -20,4 +20,7 @@ public class AppSettings
     public double WindowHeight { get; set; } = 800;
     public double WindowLeft { get; set; } = double.NaN;
     public double WindowTop { get; set; } = double.NaN;
+    public bool LocalApiEnabled { get; set; }
+    public string LocalApiIpAddress { get; set; } = "127.0.0.1";
+    public string LocalApiPort { get; set; } = "47831";
 }

@@ -24,7 +24,7 @@ public sealed class LocalApiServer
         address = IPAddress.None;
         if (string.IsNullOrWhiteSpace(value)) return false;
         var parts = value.Trim().Split('.');
-        if (parts.Length != 4 || parts.Any(part => part.Length == 0 || part.Any(c => c is < '0' or > '9') || !byte.TryParse(part, out _)))
+        if (parts.Length != 4 || parts.Any(part => part.Length == 0 || part.Length > 1 && part[0] == '0' || part.Any(c => c is < '0' or > '9') || !byte.TryParse(part, out _)))
             return false;
         if (!IPAddress.TryParse(value.Trim(), out var parsed) || parsed.AddressFamily != AddressFamily.InterNetwork) return false;
         var bytes = parsed.GetAddressBytes();

@@ -54,7 +54,7 @@ public sealed class EspDeviceGroups
                 body["revision"] = revision;
                 body["archive_generation"] = generation;
             }
-            JsonElement response = await service.TimelineCommandAsync(device, "player_groups_get", body, token, transport);
+            JsonElement response = await service.TimelineCommandAsync(device, "player_groups_get", body, token, transport ?? EspDmxTransport.Automatic);
             int pageRevision = response.GetProperty("revision").GetInt32();
             int pageGeneration = response.GetProperty("archive_generation").GetInt32();
             // Any change of either value between pages means the pages mix two states and the
@@ -100,5 +100,33 @@ public sealed class EspDeviceGroups
         } while (offset != 0);
 
         return new EspGroupSelection(revision, allGroups, includeFree, enabled, available);
+    }
+
+    /// <summary>
+    /// Replaces the selection read at selection.Revision (player_groups_begin, the enabled ids in chunks of 16,
+    /// player_groups_commit) and returns the new revision; any failure aborts the transfer.
+    /// </summary>
+    public async Task<int> WriteAsync(EspGroupSelection selection, CancellationToken token)
+    {
+        var route = transport ?? EspDmxTransport.Automatic;
+        var transfer = Guid.NewGuid().ToString("N");
+        var ids = selection.Enabled.Select(id => id.ToString("N")).ToArray();
+        try
+        {
+            await service.TimelineCommandAsync(device, "player_groups_begin", new() { ["transfer_id"] = transfer, ["base_revision"] = selection.Revision,
+                ["all_groups"] = selection.AllGroups, ["include_free"] = selection.IncludeFree, ["count"] = ids.Length }, token, route);
+            for (var offset = 0; offset < ids.Length; offset += 16)
+                await service.TimelineCommandAsync(device, "player_groups_chunk", new() { ["transfer_id"] = transfer, ["offset"] = offset,
+                    ["groups"] = ids.Skip(offset).Take(16).ToArray() }, token, route);
+            var commit = await service.TimelineCommandAsync(device, "player_groups_commit", new() { ["transfer_id"] = transfer }, token, route);
+            return commit.GetProperty("revision").GetInt32();
+        }
+        catch
+        {
+            using var cleanup = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+            try { await service.TimelineCommandAsync(device, "player_groups_abort", new() { ["transfer_id"] = transfer }, cleanup.Token, route); }
+            catch { }
+            throw;
+        }
     }
 }

@@ -12,6 +12,8 @@ namespace SoundBoard.App.Services;
 public sealed class EspDmxDeviceService : IEspDmxDeviceService
 {
     public const int DiscoveryPort = 6455;
+    /// <summary>Set (AppSettings.EspDiscoveryAddress), discovery asks this address instead of every interface's broadcast.</summary>
+    public static string DiscoveryAddress { get; set; } = "";
     private static readonly SemaphoreSlim UsbLock = new(1, 1);
     private readonly IDmxUsbDiscovery _usb;
     public EspDmxDeviceService() : this(new DmxUsbDiscovery()) { }
@@ -66,6 +68,7 @@ public sealed class EspDmxDeviceService : IEspDmxDeviceService
         {
             TimelineArchiveSupported = Flag(r, "timeline_archive_supported"),
             GroupSelectionSupported = Flag(r, "group_selection_supported"),
+            BatteryLogSupported = Flag(r, "battery_log_supported"),
             NetworkReachable = usb.Length == 0 && ip.Length > 0,
             WifiState = Known("wifi_state", ["not_configured", "starting", "connecting", "waiting_ip", "connected", "retry_wait", "error"]),
             WifiLastProblem = Known("wifi_last_problem", ["none", "disconnected", "network_not_found", "authentication_failed", "connection_timeout", "dhcp_timeout", "ip_lost", "driver_error", "manual_reconnect"]),
@@ -155,6 +158,7 @@ public sealed class EspDmxDeviceService : IEspDmxDeviceService
     }
     private static async Task<List<EspDmxDevice>> DiscoverAsync(CancellationToken token)
     {
+        if (IPAddress.TryParse(DiscoveryAddress, out var target)) return await DiscoverOnInterfaceAsync(IPAddress.Any, target, token);
         var addresses = NetworkInterface.GetAllNetworkInterfaces()
             .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
             .SelectMany(n => n.GetIPProperties().UnicastAddresses)
@@ -425,7 +429,7 @@ public sealed class EspDmxDeviceService : IEspDmxDeviceService
     }
     public async Task<JsonElement> TimelineCommandAsync(EspDmxDevice device, string command, Dictionary<string, object?>? fields, CancellationToken token, EspDmxTransport transport = EspDmxTransport.Automatic)
     {
-        if (!device.TimelineArchiveSupported || command is not ("player_groups_get" or "player_groups_begin" or "player_groups_chunk" or "player_groups_abort" or "player_stop_session" or "player_groups_commit" or "timeline_list" or "player_status" or "player_select" or "timeline_begin" or "timeline_chunk" or "timeline_abort" or "player_prepare" or "timeline_commit" or "timeline_delete" or "player_start" or "player_clock" or "player_clear" or "player_pause" or "player_sync" or "player_play" or "player_stop" or "player_seek")) throw new NotSupportedException();
+        if (!device.TimelineArchiveSupported || command is not ("player_groups_get" or "player_groups_begin" or "player_groups_chunk" or "player_groups_abort" or "player_stop_session" or "player_groups_commit" or "timeline_list" or "player_status" or "player_select" or "timeline_begin" or "timeline_chunk" or "timeline_abort" or "player_prepare" or "timeline_commit" or "timeline_delete" or "player_start" or "player_clock" or "player_clear" or "player_pause" or "player_sync" or "player_play" or "player_stop" or "player_seek" or "battery_log_status" or "battery_log_start" or "battery_log_stop" or "battery_log_read")) throw new NotSupportedException();
         var selected = ResolveTransport(device, transport);
         // The caller's dictionary is copied, and the reserved keys below overwrite any values the
         // caller put under the same names.

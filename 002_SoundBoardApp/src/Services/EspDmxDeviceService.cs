@@ -6,7 +6,7 @@ using System.Text.Json;
 
 namespace SoundBoard.App.Services;
 
-public sealed record EspDmxConfiguration(int Number, string Name, string Ssid, string Password);
+public sealed record EspDmxConfiguration(int Number, string Name, string? Ssid, string? Password);
 
 public interface IEspDmxDeviceService
 {

@@ -9,6 +9,8 @@ namespace SoundBoard.App.Services;
 public sealed class EspFirmwareUpdates
 {
     public const string CatalogUrl = "https://www.renraro.studio/downloads/firmware/catalog.json";
+    /// <summary>The catalogue asked, AppSettings.EspFirmwareCatalogUrl.</summary>
+    public static string Catalog { get; set; } = CatalogUrl;
     public const string Layout = "n16r8-fat-320000-ce0000-v1";
     public const string Gpio3 = "esp32s3-n16r8-aywhp-gpio3";
     public const string Gpio4 = "esp32s3-n16r8-sp3485-gpio4";
@@ -21,7 +23,7 @@ public sealed class EspFirmwareUpdates
     private static readonly string[] Names = ["application.bin", "bootloader.bin", "partition-table.bin"];
     public EspFirmwareUpdates(HttpClient? client = null) { http = client ?? SharedHttp; }
     private static Version? VersionOf(string text)
-        => Version.TryParse(text.Replace("renraro-dmx-probe-", ""), out var value) ? value : null;
+        => Version.TryParse(text.Replace("mediaboard-dmx-probe-", ""), out var value) ? value : null;
     public static string? HardwareFor(EspDmxDevice? device)
     {
         if (device is null) return null;
@@ -85,7 +87,7 @@ public sealed class EspFirmwareUpdates
     }
     public async Task<EspFirmwareCatalog> CheckAsync(CancellationToken token = default)
     {
-        var catalog = JsonSerializer.Deserialize<EspFirmwareCatalog>(await ReadAsync(new(CatalogUrl), 65536, token),
+        var catalog = JsonSerializer.Deserialize<EspFirmwareCatalog>(await ReadAsync(new(Catalog), 65536, token),
             new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? throw new InvalidDataException();
         Validate(catalog);
         return catalog;
@@ -120,7 +122,7 @@ public sealed class EspFirmwareUpdates
             {
                 // Relative to the catalog URL this resolves under the catalog's directory, e.g.
                 // .../firmware/<hardware>/<version>/application.bin.
-                var uri = new Uri(new Uri(CatalogUrl), $"{release.Hardware}/{release.Version}/{f.Name}");
+                var uri = new Uri(new Uri(Catalog), $"{release.Hardware}/{release.Version}/{f.Name}");
                 var bytes = await ReadAsync(uri, f.Size, token);
                 // Reading stops at the declared size, so a short body is caught by the length
                 // check and a changed one by the hash.

@@ -7,6 +7,8 @@ public class AppSettings
     public string AuthApiBaseUrl { get; set; } = "http://127.0.0.1:5080/";
     public string? AuthUserId { get; set; }
     public string? AuthUserEmail { get; set; }
+    /// <summary>The name this computer shows in cloud revisions; empty = the machine name.</summary>
+    public string? WorkstationName { get; set; }
     /// <summary>"auto" follows the system; else en, it, es or pt-PT.</summary>
     public string Language { get; set; } = "auto";
     public bool? DmxButtonsUseUsb { get; set; }

@@ -5,6 +5,7 @@ namespace SoundBoard.App.Models;
 /// <summary>
 /// A playlist received through sharing: whose it is, on which account scope it was received, what
 /// the recipient may edit and which DMX timelines came with it. Inactive once the share is gone.
+/// PlaylistId holds the id of the share (invite) the playlist came through.
 /// </summary>
 public sealed record PlaylistSharingState(Guid PlaylistId, Guid OwnerId, string OwnerEmail, string Scope, bool CanEditPlaylist, bool CanEditTimelines, List<Guid> TimelineIds, bool IsActive)
 {
@@ -22,7 +23,7 @@ public sealed record PlaylistSharingState(Guid PlaylistId, Guid OwnerId, string 
     public static bool RefreshPermissions(Playlist playlist, Guid currentUserId, string scope, IReadOnlyList<PlaylistShareResponse> shares)
     {
         if (playlist.Sharing is not { } current || current.Scope != scope || current.OwnerId == currentUserId) return false;
-        var accepted = shares.Where(s => s.OwnerId == current.OwnerId && s.PlaylistId == current.PlaylistId && s.RecipientUserId == currentUserId && s.Status == "accepted").ToList();
+        var accepted = shares.Where(s => s.OwnerId == current.OwnerId && s.Id == current.PlaylistId && s.RecipientUserId == currentUserId && s.Status == "accepted").ToList();
         var refreshed = current with
         {
             IsActive = accepted.Count > 0,

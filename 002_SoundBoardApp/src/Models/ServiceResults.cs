@@ -5,9 +5,6 @@ namespace SoundBoard.App.Models;
 /// <summary>Progress of a .sboard export, import or cloud transfer: a message and a percentage (0-100).</summary>
 public sealed record SboardProgress(string Message, double Percent);
 
-/// <summary>Progress of a cloud sync step.</summary>
-public sealed record SyncProgress(string Message, double? Percent);
-
 /// <summary>What a .sboard import brought in.</summary>
 public class SboardImportResult
 {

@@ -73,7 +73,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
             if (restoredShared.Select(s => (s.Kind, s.Id)).Distinct().Count() != restoredShared.Count)
                 throw new InvalidDataException("Shared DMX identity collision.");
             var restoredProjection = restoredShared.Select(s => new CloudSyncEntity(
-                new CloudSyncEntityKey(s.Kind == "timeline" ? CloudSyncEntityKind.DmxTimeline : CloudSyncEntityKind.DmxProfile, s.Id),
+                new CloudSyncEntityKey(s.Kind == "timeline" ? CloudSyncEntityKind.Timeline : CloudSyncEntityKind.FixtureProfile, s.Id),
                 s.Baseline)).ToList();
             var byKey = CloudSyncLibraryProjection.Project(incoming.Playlists, incoming.Dmx).ToDictionary(e => e.Key);
             foreach (var item in restoredProjection)
@@ -245,7 +245,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
                         if (remote.CanEdit && ourValue is not null && Same(theirs, state.Baseline)) selected = ourValue.Value;
                         else
                         {
-                            var key = new CloudSyncEntityKey(remote.Kind == "timeline" ? CloudSyncEntityKind.DmxTimeline : CloudSyncEntityKind.DmxProfile, remote.Id);
+                            var key = new CloudSyncEntityKey(remote.Kind == "timeline" ? CloudSyncEntityKind.Timeline : CloudSyncEntityKind.FixtureProfile, remote.Id);
                             var conflict = new CloudSyncConflict(key, new CloudSyncEntity(key, state.Baseline),
                                 ourValue is null ? null : new CloudSyncEntity(key, ourValue.Value), new CloudSyncEntity(key, theirs))
                             { CanKeepBoth = false, RemoteOnly = !remote.CanEdit || ourValue is null };

@@ -8,10 +8,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using SoundBoard.App.Models;
-using SoundBoard.App.Security;
 using SoundBoard.App.Services.Interfaces;
-using SoundBoard.App.Storage;
-using SoundBoard.App.Utilities;
 
 namespace SoundBoard.App.Services;
 
@@ -20,19 +17,6 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
     private sealed partial record CloudLibrarySnapshot
     {
     }
-
-    /// <summary>
-    /// Links one hashed file to the button and property that use it.
-    /// </summary>
-    private sealed record CloudLibraryFileRef(
-        string FileId,
-        string Sha256,
-        string OriginalFileName,
-        string ContentType,
-        long SizeBytes,
-        string MediaRole,
-        Guid ButtonId,
-        string PropertyName);
 
     /// <summary>
     /// The last two parameters have defaults, so System.Text.Json leaves them null and false when a
@@ -64,14 +48,4 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
         string ContentType,
         long SizeBytes,
         int ChunkSizeBytes);
-
-    private sealed partial record SyncFileUploadSessionResponse(
-        string UploadId,
-        string Sha256,
-        long UploadedBytes,
-        long SizeBytes,
-        int ChunkSizeBytes,
-        string Status,
-        bool AlreadyExists,
-        SyncFileResponse? File);
 }

@@ -1,8 +1,5 @@
-using Google.Apis.Auth.OAuth2.Responses;
-using SoundBoard.App.Infrastructure;
 using SoundBoard.App.Models;
 using SoundBoard.App.Services.Interfaces;
-using SoundBoard.App.Services.Models;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

@@ -17,6 +17,8 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
     }
     public async Task ChangeDmxShareAsync(PlaylistShareResponse share, string action, bool edit = false, CancellationToken ct = default)
     {
+        if (action is not ("permissions" or "accept" or "leave" or "revoke"))
+            throw new ArgumentException("Invalid sharing action.");
         // An inherited share has no invite of its own to address by id. Only a permissions change
         // is possible, done by re-posting an invite on the owning resource for the same recipient.
         if (share.IsInherited)
@@ -86,6 +88,38 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
         using var response = await _httpClient.SendAsync(request, ct);
         await EnsureSuccessAsync(response, ct);
     }
+    public async Task<bool> SharingRecipientExistsAsync(string email, CancellationToken ct = default)
+    {
+        using var request = CreateAuthorizedRequest(HttpMethod.Post, "sharing/recipient/check"); request.Content = JsonContent.Create(new SharingRecipientCheckRequest(email));
+        using var response = await _httpClient.SendAsync(request, ct); await EnsureSuccessAsync(response, ct);
+        return await response.Content.ReadFromJsonAsync<bool>(ct);
+    }
+
+    /// <summary>
+    /// Returns whether any stored edit permission changed for the current user and scope.
+    /// </summary>
+    public bool RefreshDmxPermissions(IReadOnlyList<CloudPlaylistSummary> catalogue) => SharedDmxStateStore.RefreshPermissions(_mediaLibraryService.GetLibraryRoot(), Guid.Parse(_appSettings.AuthUserId), GetSyncScope(), catalogue);
+    public bool RefreshPlaylistPermissions(IEnumerable<Playlist> playlists, IReadOnlyList<PlaylistShareResponse> shares)
+    {
+        string currentScope = GetSyncScope();
+        var currentUser = Guid.Parse(_appSettings.AuthUserId);
+        bool changed = false;
+        foreach (var playlist in playlists) changed |= PlaylistSharingState.RefreshPermissions(playlist, currentUser, currentScope, shares);
+        return changed;
+    }
+
+    public async Task<List<CloudPlaylistSummary>> ListDmxSharesAsync(CancellationToken ct = default)
+    {
+        using var request = CreateAuthorizedRequest(HttpMethod.Get, "sharing/dmx/catalogue");
+        using var response = await _httpClient.SendAsync(request, ct); await EnsureSuccessAsync(response, ct);
+        return await response.Content.ReadFromJsonAsync<List<CloudPlaylistSummary>>(ct) ?? [];
+    }
+    public async Task<List<PlaylistShareResponse>> ListDmxInvitationsAsync(CancellationToken ct = default)
+    {
+        using var request = CreateAuthorizedRequest(HttpMethod.Get, "sharing/dmx/invites");
+        using var response = await _httpClient.SendAsync(request, ct); await EnsureSuccessAsync(response, ct);
+        return await response.Content.ReadFromJsonAsync<List<PlaylistShareResponse>>(ct) ?? [];
+    }
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
     /// <summary>
     /// Returns the serialized JSON text itself, not a digest. PlaylistGroups and CreatedAtUtc are
@@ -110,7 +144,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
         string Sha256,
         long SizeBytes);
 
-    private sealed record CloudLibrarySnapshot(
+    private sealed partial record CloudLibrarySnapshot(
         string FormatVersion,
         DateTime CreatedAtUtc,
         List<Playlist> Playlists,

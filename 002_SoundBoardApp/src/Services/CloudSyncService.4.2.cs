@@ -7,7 +7,6 @@ using System.Text.Json;
 using SoundBoard.App.Models;
 using SoundBoard.App.Services.Interfaces;
 using SoundBoard.Auth;
-using AppAuthService = SoundBoard.App.Services.Interfaces.IAuthService;
 
 namespace SoundBoard.App.Services
 {
@@ -55,7 +54,7 @@ namespace SoundBoard.App.Services
         /// Removed holds (TimelineId, FixtureId) pairs so a fixture dropped from one timeline is
         /// not dropped from others.
         /// </summary>
-        private sealed record SharedDmxResult(
+        private sealed partial record SharedDmxResult(
             DmxLibrarySnapshot Library,
             List<SharedDmxState> State,
             HashSet<(string TimelineId, Guid FixtureId)> Removed);

@@ -20,15 +20,15 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
 
         return conflict with
         {
-            LocalContext = await DescribeConflictSideAsync(conflict.Local, local, true, localPlaylists, ct),
-            RemoteContext = await DescribeConflictSideAsync(conflict.Remote, remote, false, localPlaylists, ct),
+            LocalContext = await BuildConflictContextAsync(conflict.Local, local, true, localPlaylists, ct),
+            RemoteContext = await BuildConflictContextAsync(conflict.Remote, remote, false, localPlaylists, ct),
         };
     }
 
     /// <summary>
     /// Asks the caller to resolve each incoming shared copy found in source, backs up the library
     /// before changing anything, then converts the chosen playlists and rebuilds the DMX snapshot.
-    /// Any answer other than KeepLocal or KeepRemote aborts the whole adoption by throwing
+    /// Any answer other than Local or Remote aborts the whole adoption by throwing
     /// OperationCanceledException.
     /// </summary>
     private async Task<CopyAdoptionResult> AdoptSharedCopiesAsync(
@@ -66,7 +66,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
                 Adoption = new SharedCopyAdoption(playlist.Name, share.OwnerEmail, sameOwner),
             };
             var choice = await resolve(conflict);
-            if (choice is not (CloudSyncChoice.KeepLocal or CloudSyncChoice.KeepRemote))
+            if (choice is not (CloudSyncChoice.Local or CloudSyncChoice.Remote))
                 throw new OperationCanceledException();
 
             choices.Add((playlist, choice));
@@ -87,7 +87,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
         Directory.CreateDirectory(backupDirectory);
         // The timestamp plus a fresh Guid keeps two backups made in the same second from
         // overwriting each other.
-        await new SboardService(_mediaLibraryService, _appSettings).ExportAsync(
+        await _sboardService.ExportAsync(
             Path.Combine(backupDirectory,
                 $"before-shared-adoption-{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.sboard"),
             source, progress);

@@ -20,7 +20,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
     /// new cloud revision and only then applies the merged library locally. Any failure before the
     /// save leaves both local data and the cloud untouched.
     /// </summary>
-    public async Task<CloudBackupResult> SyncAsync(IReadOnlyList<Playlist> playlists, Func<CloudSyncConflict, Task<CloudSyncChoice>> resolve, Func<Task> ensureUnchanged, Func<CloudSyncLibrary, Task> apply, Action<string, double?> progress, CancellationToken cancellationToken)
+    public async Task<CloudBackupResult> SyncAsync(IReadOnlyList<Playlist> playlists, Func<CloudSyncConflict, Task<CloudSyncChoice>> resolve, Func<Task> ensureUnchanged, Func<CloudSyncLibrary, Task> apply, IProgress<SboardProgress>? progress, CancellationToken cancellationToken)
     {
         await _manualSyncGate.WaitAsync(cancellationToken);
         // Set once the cloud revision exists. From then on every failure is wrapped so the caller
@@ -59,13 +59,12 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
                 throw new InvalidOperationException(DesktopText.Get("UI_The_account_or_library_changed_997434bf"));
             }
             SharedDmxStateStore.RestoreOwnerAccess(_mediaLibraryService.GetLibraryRoot(), Guid.Parse(_appSettings.AuthUserId));
-            var adoption = await ResolveImportedCopiesAsync(localOriginalPlaylists, resolve, ensureUnchanged, progress, cancellationToken);
+            var adoption = await AdoptSharedCopiesAsync(localOriginalPlaylists, resolve, ensureUnchanged, progress, cancellationToken);
             var sharedDmx = await SynchronizeDmxSharesAsync(syncStateRoot, resolve, ensureUnchanged, cancellationToken, adoption.Dmx);
-            var shared = await SynchronizeSharedAsync(localOriginalPlaylists, syncStateRoot, resolve, ensureUnchanged, progress, cancellationToken, adoption.Dmx);
+            var shared = await SyncSharedPlaylistsAsync(localOriginalPlaylists, adoption.Dmx, syncStateRoot, progress, resolve, ensureUnchanged, cancellationToken);
             // Each imported copy adopted as a share must come back as a shared playlist with the
-            // expected share id and a write lease whose owner token and lease id are both
-            // non-empty. Otherwise the sync stops rather than merge a copy that is not yet linked.
-            if (adoption.ExpectedShares.Any(pair => shared.Playlists.All(p => p.Id != pair.Key || p.Sharing?.PlaylistId != pair.Value || p.Sharing.WriteLease is not { } lease || lease.OwnerToken == Guid.Empty || lease.LeaseId == Guid.Empty)))
+            // expected share id. Otherwise the sync stops rather than merge a copy that is not yet linked.
+            if (adoption.ExpectedShares.Any(pair => shared.Playlists.All(p => p.Id != pair.Key || p.Sharing?.PlaylistId != pair.Value)))
             {
                 throw new OperationCanceledException();
             }
@@ -127,24 +126,24 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
             }
 
             var prepared = await PrepareLibraryAsync(localOriginalPlaylists, progress, cancellationToken, adoption.Dmx);
-            var projectionSource = prepared.Library;
+            var projectionSource = prepared.Snapshot;
             var local = CloudSyncLibraryProjection.Project(projectionSource.Playlists, projectionSource.DmxLibrary);
             var remote = remoteSnapshot is null ? [] : CloudSyncLibraryProjection.Project(remoteSnapshot.Playlists, remoteSnapshot.DmxLibrary);
             var ancestor = baseline is null ? null : CloudSyncLibraryProjection.Project(baseline.Snapshot.Playlists, baseline.Snapshot.DmxLibrary);
             // Shared DMX entities come from SynchronizeDmxSharesAsync. Removing them from the
             // remote and ancestor sides keeps the personal merge from deleting or duplicating
             // them; they are added back below.
-            remote.RemoveAll(e => SharedDmxResult.IsShared(e.Key));
-            ancestor?.RemoveAll(e => SharedDmxResult.IsShared(e.Key));
+            remote.RemoveAll(e => sharedDmx.IsShared(e.Key));
+            ancestor?.RemoveAll(e => sharedDmx.IsShared(e.Key));
             var localLibraryEmpty = projectionSource.Playlists.All(p => p.Buttons.Count == 0);
-            var merged = CloudSyncMerge.MergePersonal(ancestor, local, remote, localLibraryEmpty, deletions.Select(d => d.Key).ToHashSet());
+            var merged = CloudSyncMerge.MergePersonal(ancestor, local, remote, localLibraryEmpty, deletions.Select(d => d.Key).Concat(adoption.Retired).ToHashSet());
             // Guards against a merge result that would wipe the whole local library.
             CloudSyncMerge.EnsureNoWholeLibraryRemoval(local, merged);
             var entities = merged.Entities.ToDictionary(e => e.Key);
             foreach (var conflict in merged.Conflicts)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var choice = await resolve(await AddConflictContextAsync(conflict, localPlaylists, projectionSource, remoteSnapshot, cancellationToken));
+                var choice = await resolve(await AddButtonContextAsync(conflict, projectionSource, remoteSnapshot, localPlaylists, cancellationToken));
                 if (choice == CloudSyncChoice.Cancel)
                 {
                     throw new OperationCanceledException(DesktopText.Get("UI_Sync_cancelled_The_cloud_snapshot_a287ff19"));
@@ -244,12 +243,14 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
                     uploadFileRefs.Add(fileRef with { ButtonId = button.Id, PropertyName = propertyName });
                 }
             }
-            foreach (var entry in rebuilt.Dmx.Timelines)
+            // Timeline videos and playlist idle images are stamped with their owner's id.
+            foreach (var (ownerId, mediaPath, propertyName) in rebuilt.Dmx.Timelines.Select(e => (e.Id, e.Timeline.ReferenceVideoPath, "ReferenceVideoPath"))
+                .Concat(rebuilt.Playlists.Select(p => (p.Id, p.IdleImagePath, "IdleImagePath"))))
             {
-                if (TryReadCloudFileId(entry.Timeline.ReferenceVideoPath, out var mediaId))
+                if (TryReadCloudFileId(mediaPath, out var mediaId))
                 {
                     var fileRef = fileRefs.FirstOrDefault(f => f.FileId == mediaId) ?? throw new InvalidDataException(DesktopText.Get("UI_Missing_cloud_file_reference_b36775ad"));
-                    uploadFileRefs.Add(fileRef with { ButtonId = entry.Id, PropertyName = "ReferenceVideoPath" });
+                    uploadFileRefs.Add(fileRef with { ButtonId = ownerId, PropertyName = propertyName });
                 }
             }
             var committedSnapshot = new CloudLibrarySnapshot(SnapshotFormatVersion, DateTime.UtcNow, rebuilt.Playlists, uploadFileRefs, rebuilt.Dmx);
@@ -328,7 +329,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
             deletionJournal.Acknowledge(deletions);
             File.Delete(Path.Combine(syncStateRoot, "pending.json"));
             Report(progress, DesktopText.Get("UI_Cloud_sync_complete_fed077a6"), 100);
-            return new CloudBackupResult(saved.Revision, uploadFileRefs.Count, prepared.ReclaimedBytes);
+            return new CloudBackupResult(saved.Revision, uploadFileRefs.Count, prepared.BytesPrepared);
         }
         catch (Exception ex) when (committedRevision)
         {

@@ -15,7 +15,7 @@ namespace SoundBoard.App.Services;
 
 public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
 {
-    private async Task<SharedSyncResult> SyncSharedPlaylistsAsync(List<Playlist> source, DmxLibrarySnapshot? stagedLibrary, string stateFolder, IProgress<SyncProgress>? progress, Func<CloudSyncConflict, Task<CloudSyncChoice>> resolve, Func<Task> ensureUnchanged, CancellationToken ct)
+    private async Task<SharedSyncResult> SyncSharedPlaylistsAsync(List<Playlist> source, DmxLibrarySnapshot? stagedLibrary, string stateFolder, IProgress<SboardProgress>? progress, Func<CloudSyncConflict, Task<CloudSyncChoice>> resolve, Func<Task> ensureUnchanged, CancellationToken ct)
     {
         var scope = GetSyncScope();
         var userId = Guid.Parse(_appSettings.AuthUserId);
@@ -24,7 +24,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
         if (sharedSource.Any(p => p.Sharing!.Scope != scope)) throw new InvalidOperationException("Shared playlists belong to another account, server or library. Switch back before synchronizing.");
         var shares = await ListSharesAsync(ct);
         // Shares the user owns are skipped. Shares with timeline edit rights are handled first.
-        var active = shares.Where(s => s.OwnerId != userId).OrderByDescending(s => s.Permissions.CanEditTimelines).ToList();
+        var active = shares.Where(s => s.OwnerId != userId && s.Status == "accepted").OrderByDescending(s => s.Permissions.CanEditTimelines).ToList();
         var staged = stagedLibrary ?? new DmxLibraryService(_mediaLibraryService.GetLibraryRoot()).Capture();
         // Timeline ids tied to sharing, whether listed on a shared playlist or recorded in the
         // shared DMX state store, count as shared; every other staged timeline is treated as
@@ -35,11 +35,11 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
         var timelineOwners = new Dictionary<Guid, Guid>();
         // Shared playlists with no matching active share are kept read-only and inactive rather
         // than dropped, and their timelines stay assigned to the previous owner.
-        foreach (var playlist in sharedSource.Where(p => active.All(s => s.PlaylistId != p.Sharing!.PlaylistId || s.OwnerId != p.Sharing.OwnerId)))
+        foreach (var playlist in sharedSource.Where(p => active.All(s => s.Id != p.Sharing!.PlaylistId || s.OwnerId != p.Sharing.OwnerId)))
         {
             playlist.Sharing = playlist.Sharing! with { IsActive = false, CanEditPlaylist = false, CanEditTimelines = false };
             // The playlist is kept only when the server no longer lists its share at all.
-            if (!shares.Any(s => s.OwnerId == playlist.Sharing.OwnerId && s.PlaylistId == playlist.Sharing.PlaylistId && s.OwnerId != userId))
+            if (!shares.Any(s => s.OwnerId == playlist.Sharing.OwnerId && s.Id == playlist.Sharing.PlaylistId && s.OwnerId != userId))
                 result.Playlists.Add(playlist);
             foreach (var timeline in staged.Timelines.Where(t => playlist.Sharing.TimelineIds.Contains(t.Id)))
             {
@@ -59,7 +59,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
             await EnsureSuccessAsync(response, ct);
             var content = await response.Content.ReadFromJsonAsync<SharedPlaylistContent>(ct) ?? throw new InvalidDataException("Empty shared playlist response.");
             var remote = SharedSnapshot(content);
-            var local = sharedSource.SingleOrDefault(p => p.Sharing!.PlaylistId == share.PlaylistId && p.Sharing.OwnerId == share.OwnerId);
+            var local = sharedSource.SingleOrDefault(p => p.Sharing!.PlaylistId == share.Id && p.Sharing.OwnerId == share.OwnerId);
             // Any other playlist with the same id as the share would be overwritten by the result,
             // so this is treated as a data error.
             if (source.Any(p => p.Id == share.PlaylistId && !ReferenceEquals(p, local))) throw new InvalidDataException(DesktopText.Format("Sharing_PlaylistIdentityCollision", share.PlaylistName));
@@ -102,7 +102,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
                 var theirs = CloudSyncLibraryProjection.Project(synced.Playlists, synced.DmxLibrary); var merge = CloudSyncMerge.Merge(baseEntities, localEntities, theirs); var entities = merge.Entities.ToDictionary(e => e.Key);
                 foreach (var conflict in merge.Conflicts)
                 {
-                    var chosen = await resolve(conflict with { CanKeepBoth = false, LocalContext = new(local.Name, conflict.Key.Kind == CloudSyncEntityKind.Button ? local.Buttons.FirstOrDefault(b => CloudEntityIds.Button(local, b) == conflict.Key.ContentId)?.CoverImagePath : null), RemoteContext = new(remote.Playlists.Single().Name, null) });
+                    var chosen = await resolve(conflict with { CanKeepBoth = false, LocalContext = new(local.Name, conflict.Key.Kind == CloudSyncEntityKind.Button ? local.Buttons.FirstOrDefault(b => b.Id == conflict.Key.Id)?.CoverImagePath : null), RemoteContext = new(remote.Playlists.Single().Name, null) });
                     // Choices other than Local or Remote, including keep-both which is turned off
                     // above, cancel the entire sync.
                     if (chosen is not (CloudSyncChoice.Local or CloudSyncChoice.Remote)) throw new OperationCanceledException();
@@ -113,7 +113,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
                 // The upload happens only when the merged set differs from the remote set in keys
                 // or revisions. The account scope is checked again just before the PUT, and the
                 // server's response becomes both the new content and the stored baseline.
-                synced = remote with { Playlists = rebuilt.Playlists, DmxLibrary = rebuilt.Dmx }; if (entities.Count != theirs.Count || entities.Values.Any(e => !theirs.Any(r => r.Key == e.Key && r.Revision == e.Revision))) { await ensureUnchanged(); if (scope != GetSyncScope()) throw new InvalidOperationException("Account changed during shared sync."); using var save = CreateAuthorizedRequest(HttpMethod.Put, $"sharing/invites/{share.Id}/content"); save.Content = JsonContent.Create(new SharedPlaylistSaveRequest(content.SnapshotId, JsonSerializer.SerializeToElement(synced.Playlists.Single()), JsonSerializer.SerializeToElement(synced.DmxLibrary.Timelines))); using var saveResponse = await _httpClient.SendAsync(save, ct); await EnsureSuccessAsync(saveResponse, ct); var saved = await saveResponse.Content.ReadFromJsonAsync<SharedPlaylistContent>(ct) ?? throw new InvalidDataException("Empty shared save response."); content = saved; synced = SharedSnapshot(saved); }
+                synced = remote with { Playlists = rebuilt.Playlists, DmxLibrary = rebuilt.Dmx }; if (entities.Count != theirs.Count || entities.Values.Any(e => !theirs.Any(r => r.Key == e.Key && Same(r.Payload, e.Payload)))) { await ensureUnchanged(); if (scope != GetSyncScope()) throw new InvalidOperationException("Account changed during shared sync."); using var save = CreateAuthorizedRequest(HttpMethod.Put, $"sharing/invites/{share.Id}/content"); save.Content = JsonContent.Create(new SharedPlaylistSaveRequest(content.SnapshotId, JsonSerializer.SerializeToElement(synced.Playlists.Single()), JsonSerializer.SerializeToElement(synced.DmxLibrary.Timelines))); using var saveResponse = await _httpClient.SendAsync(save, ct); await EnsureSuccessAsync(saveResponse, ct); var saved = await saveResponse.Content.ReadFromJsonAsync<SharedPlaylistContent>(ct) ?? throw new InvalidDataException("Empty shared save response."); content = saved; synced = SharedSnapshot(saved); }
             }
             DmxLibraryService.Validate(synced.DmxLibrary);
             var references = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);

@@ -102,7 +102,7 @@ public sealed class AuthLimitViewModel : BaseViewModel
 
     private string FormatValue(long value) => _formatAsBytes ? FormatFileSize(value) : value.ToString();
 
-    private static string FormatFileSize(long bytes)
+    internal static string FormatFileSize(long bytes)
     {
         string[] suffixes = ["B", "KB", "MB", "GB", "TB"];
         double size = Math.Max(0, bytes);

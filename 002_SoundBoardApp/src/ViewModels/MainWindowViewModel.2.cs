@@ -125,7 +125,7 @@ namespace SoundBoard.App.ViewModels
             // afterwards, so a backup is never pushed under a user who switched accounts
             // mid-dialog.
             try { if (window.SyncRequested && Guid.TryParse(AppSettings.AuthUserId, out var syncedUserId) && syncedUserId == userId && CloudBackupCommand is IAsyncRelayCommand command && command.CanExecute(null)) await command.ExecuteAsync(null); }
-            finally { RefreshInvitationsAsync(); }
+            finally { await RefreshInvitationsAsync(); }
         }
         /// <summary>
         /// A button is sendable only if it is an existing local file that is not a placeholder, not

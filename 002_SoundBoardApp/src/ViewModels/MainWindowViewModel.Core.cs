@@ -94,6 +94,7 @@ public partial class MainWindowViewModel
         _keyboardShortcutService.OnButtonTriggered += OnButtonTriggeredByShortcut;
         RegisterPlaylistShortcuts();
         SelectedPlaylist = Playlists[0];
+        InitializeCloud();
     }
 
     public AppSettings AppSettings { get; }
@@ -277,9 +278,6 @@ public partial class MainWindowViewModel
             ToastService.Show(ex.Message, ToastType.Error, 5);
         }
     }
-
-    /// <summary>Cloud deletions are recorded by the cloud area; nothing to record without it.</summary>
-    private bool RecordCloudDeletions(IReadOnlyCollection<CloudSyncEntityKey> keys) => true;
 
     // ===== Search and tag filter =====
 

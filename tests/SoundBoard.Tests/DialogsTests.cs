@@ -1,9 +1,89 @@
+using System.IO.Compression;
 using SoundBoard.App.Models;
 using SoundBoard.App.Services;
 using SoundBoard.App.Services.Interfaces;
 using SoundBoard.App.ViewModels;
 
 namespace SoundBoard.Tests;
+
+public sealed class SboardTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("sboard-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    private string Source(string name, string content)
+    {
+        var path = Path.Combine(_folder, "source", name);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, content);
+        return path;
+    }
+
+    private async Task<string> ExportAsync()
+    {
+        var library = new MediaLibraryService(Path.Combine(_folder, "a"));
+        var playlist = new Playlist { Name = "Live", IdleImagePath = library.AddFile(Source("idle.png", "idle")) };
+        playlist.Buttons.Add(new MediaButton { FilePath = library.AddFile(Source("song.mp3", "one")), CoverImagePath = library.AddFile(Source("cover.png", "cover")) });
+        var package = Path.Combine(_folder, "live.sboard");
+        await new SboardService(library, new AppSettings()).ExportAsync(package, [playlist]);
+        return package;
+    }
+
+    [Theory]
+    [InlineData(SboardFileConflictResolution.Replace, "song.mp3", "one")]
+    [InlineData(SboardFileConflictResolution.Skip, "song.mp3", "two")]
+    [InlineData(SboardFileConflictResolution.KeepBoth, "song (2).mp3", "one")]
+    public async Task ImportBringsPlaylistsAndMediaAndAsksOnlyAboutOtherContentOfATakenName(
+        SboardFileConflictResolution resolution, string expectedName, string expectedContent)
+    {
+        var package = await ExportAsync();
+        var target = new MediaLibraryService(Path.Combine(_folder, "b"));
+        target.AddFile(Source("cover.png", "cover"));
+        var existing = target.AddFile(Source("other/song.mp3", "two"));
+        var asked = new List<SboardFileConflict>();
+
+        var result = await new SboardService(target, new AppSettings()).ImportAsync(package, null, conflict =>
+        {
+            asked.Add(conflict);
+            return new(resolution);
+        });
+
+        Assert.Equal([new SboardFileConflict("song.mp3", existing, 3, 3)], asked);
+        var button = Assert.Single(Assert.Single(result.Playlists).Buttons);
+        Assert.Equal(Path.Combine(target.GetAudioFolder(), expectedName), button.FilePath);
+        Assert.Equal(expectedContent, File.ReadAllText(button.FilePath));
+        Assert.Equal(Path.Combine(target.GetImageFolder(), "cover.png"), button.CoverImagePath);
+        Assert.Equal(Path.Combine(target.GetImageFolder(), "idle.png"), result.Playlists[0].IdleImagePath);
+        Assert.Null(result.DmxLibrary);
+        Assert.Equal(resolution == SboardFileConflictResolution.KeepBoth ? 2 : 1, Directory.GetFiles(target.GetAudioFolder()).Length);
+    }
+
+    [Fact]
+    public async Task CancelledConflictStopsTheImportAndLeavesTheLibraryAsItWas()
+    {
+        var package = await ExportAsync();
+        var target = new MediaLibraryService(Path.Combine(_folder, "b"));
+        target.AddFile(Source("other/song.mp3", "two"));
+
+        await Assert.ThrowsAsync<OperationCanceledException>(() =>
+            new SboardService(target, new AppSettings()).ImportAsync(package, null, _ => new(SboardFileConflictResolution.Cancel)));
+
+        Assert.Equal("two", File.ReadAllText(Assert.Single(Directory.GetFiles(target.GetAudioFolder()))));
+    }
+
+    [Fact]
+    public async Task PackageOfAnotherFormatVersionIsRefused()
+    {
+        var package = Path.Combine(_folder, "next.sboard");
+        using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))
+        using (var writer = new StreamWriter(zip.CreateEntry("manifest.json").Open()))
+            writer.Write("""{"FormatVersion":"2"}""");
+
+        await Assert.ThrowsAsync<InvalidDataException>(() =>
+            new SboardService(new MediaLibraryService(_folder), new AppSettings()).ImportAsync(package));
+    }
+}
 
 public class ButtonTagsTests
 {
@@ -156,5 +236,47 @@ public sealed class DialogsViewModelTests : IDisposable
         _media.Raise("PositionChanged", position);
 
         Assert.Equal(restarts, _media.Calls("PlayAsync").Count());
+    }
+}
+
+public sealed class PlaylistGroupsTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("soundboard-groups-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    [Fact]
+    public void SavedGroupsComeBackAndDecideWhichPlaylistsShow()
+    {
+        var (live, other) = (Guid.NewGuid(), Guid.NewGuid());
+        LocalPlaylistGroups.Configure(_folder, "http://127.0.0.1:5080/", "ann");
+        var settings = LocalPlaylistGroups.Copy();
+        settings.All = false;
+        settings.Groups.Add(new PlaylistGroup { Name = "Live", Selected = true, PlaylistIds = [live] });
+        LocalPlaylistGroups.Save(settings);
+
+        LocalPlaylistGroups.Reload();
+
+        Assert.Equal((true, false), (LocalPlaylistGroups.Current.Includes(live), LocalPlaylistGroups.Current.Includes(other)));
+        LocalPlaylistGroups.Current.Ungrouped = true;
+        Assert.True(LocalPlaylistGroups.Current.Includes(other));
+    }
+
+    [Theory]
+    [InlineData("{\"Groups\":[{\"Id\":\"6f9619ff-8b86-d011-b42d-00cf4fc964ff\",\"Name\":\" \",\"PlaylistIds\":[]}]}")]
+    [InlineData("{\"Groups\":null}")]
+    [InlineData("not json")]
+    public void DamagedGroupsFileShowsEveryPlaylistAndIsNeverOverwritten(string content)
+    {
+        var path = PlaylistGroupStore.ForAccount(_folder, "http://127.0.0.1:5080/", "bob").PathName;
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, content);
+
+        LocalPlaylistGroups.Configure(_folder, "http://127.0.0.1:5080/", "bob");
+
+        Assert.NotNull(LocalPlaylistGroups.LoadError);
+        Assert.True(LocalPlaylistGroups.Current.Includes(Guid.NewGuid()));
+        Assert.Throws<IOException>(() => LocalPlaylistGroups.Save(new PlaylistGroupSettings()));
+        Assert.Equal(content, File.ReadAllText(path));
     }
 }

@@ -1,4 +1,7 @@
+using System.ComponentModel;
+using System.Text.Json;
 using System.Windows;
+using System.Windows.Data;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,12 +16,30 @@ namespace SoundBoard.App.ViewModels;
 
 public partial class MainWindowViewModel
 {
+    private const string SboardPattern = "|*.sboard";
+    private ICollectionView? _visiblePlaylists;
+
+    public ICommand OpenPlaylistGroupsCommand => new RelayCommand(() => new PlaylistGroupsWindow(Playlists) { Owner = Application.Current.MainWindow }.ShowDialog());
+    public ICommand ExportPlaylistsCommand => new AsyncRelayCommand(ExportPlaylistsAsync);
+    public ICommand ImportPlaylistsCommand => new AsyncRelayCommand(ImportPlaylistsAsync);
     public ICommand CropCoverImageCommand => new RelayCommand<MediaButton>(CropCoverImage);
     public ICommand EditOverlayTextCommand => new RelayCommand<MediaButton>(EditOverlayText);
     public ICommand MoveSelectedButtonCommand => new RelayCommand<Playlist>(MoveSelectedButton);
 
     /// <summary>Every tag the buttons use, for the tag filter's suggestions.</summary>
     public IReadOnlyList<string> TagCatalog => ButtonTags.Catalog(Playlists);
+
+    /// <summary>The playlists the local playlist groups let the list show.</summary>
+    public ICollectionView VisiblePlaylists
+    {
+        get
+        {
+            if (_visiblePlaylists != null) return _visiblePlaylists;
+            var view = new ListCollectionView(Playlists) { Filter = item => LocalPlaylistGroups.Current.Includes(((Playlist)item).Id) };
+            LocalPlaylistGroups.Changed += (_, _) => view.Refresh();
+            return _visiblePlaylists = view;
+        }
+    }
 
     public void SavePlaylistOptions() => TriggerPlaylistsAutoSave();
 
@@ -54,6 +75,98 @@ public partial class MainWindowViewModel
     }
 
     private static string ImageFilter() => $"{DesktopText.Get("Dialog_ImageFiles")}|{string.Join(";", ImageExtensions.Select(extension => "*" + extension))}";
+
+    private async Task ExportPlaylistsAsync()
+    {
+        var selection = new PlaylistSelectionDialog(Playlists) { Owner = Application.Current.MainWindow };
+        if (selection.ShowDialog() != true) return;
+        var dialog = new SaveFileDialog { FileName = "playlists.sboard", Filter = DesktopText.Get("Sboard_Files") + SboardPattern };
+        if (dialog.ShowDialog() != true) return;
+        BeginBusyOperation(DesktopText.Get("UI_Backup_playlists_f17b4d9c"), true);
+        try
+        {
+            await new SboardService(_mediaLibraryService, AppSettings).ExportAsync(dialog.FileName, selection.SelectedPlaylists,
+                new Progress<SboardProgress>(progress => BackupRestoreStatus = progress.Message));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            DialogService.Error(ex.Message, DesktopText.Get("UI_Backup_playlists_f17b4d9c"));
+        }
+        finally
+        {
+            EndBackupRestore();
+        }
+    }
+
+    /// <summary>
+    /// Imported playlists replace those with the same id and join the list otherwise, within the
+    /// plan's limits; their timelines join the DMX library under the ids it keeps for them.
+    /// </summary>
+    private async Task ImportPlaylistsAsync()
+    {
+        var dialog = new OpenFileDialog { Filter = DesktopText.Get("Sboard_Files") + SboardPattern };
+        if (dialog.ShowDialog() != true) return;
+        BeginBusyOperation(DesktopText.Get("Sboard_Import"), true);
+        try
+        {
+            var result = await new SboardService(_mediaLibraryService, AppSettings).ImportAsync(dialog.FileName,
+                new Progress<SboardProgress>(progress => BackupRestoreStatus = progress.Message), AskFileConflict);
+            ExcludeReceivedBackupPlaylists(result);
+            var replaced = result.Playlists.Select(playlist => SharedBackupRestore.FindTarget(Playlists, playlist)).ToList();
+            static int MediaButtons(Playlist playlist) => playlist.Buttons.Count(button => !button.IsPlaceholder);
+            if (!AllowImportedPlaylistMerge(result.Playlists)
+                || !CanAddButtons(result.Playlists.Sum(MediaButtons) - replaced.OfType<Playlist>().Sum(MediaButtons))
+                || !WithinLimit("maxPlaylists", 3, replaced.Count(target => target == null))) return;
+            if (result.DmxLibrary is { } library)
+            {
+                var ids = new Dictionary<Guid, Guid>();
+                new DmxLibraryService(_mediaLibraryService.GetLibraryRoot()).Merge(library, DmxTimelineRestoreDialog.Resolve, ids);
+                foreach (var button in result.Playlists.SelectMany(playlist => playlist.Buttons))
+                    if (button.DmxTimelineId is { } id && ids.TryGetValue(id, out var local)) button.DmxTimelineId = local;
+            }
+            ButtonTags.Reconcile(result.Playlists, Playlists);
+            for (var i = 0; i < result.Playlists.Count; i++)
+            {
+                if (replaced[i] is { } target) Playlists[Playlists.IndexOf(target)] = result.Playlists[i];
+                else Playlists.Add(result.Playlists[i]);
+            }
+            foreach (var warning in result.Warnings) ToastService.Show(warning, ToastType.Warning, 5);
+            MarkChanged();
+            ShowPlaylist(result.Playlists.FirstOrDefault());
+            TriggerPlaylistsAutoSave();
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or JsonException)
+        {
+            DialogService.Error(ex.Message, DesktopText.Get("Sboard_Import"));
+        }
+        finally
+        {
+            EndBackupRestore();
+        }
+    }
+
+    /// <summary>Asked from the import's worker thread; "don't ask again" answers the rest of the import the same way.</summary>
+    private static SboardFileConflictDecision AskFileConflict(SboardFileConflict conflict) => Application.Current.Dispatcher.Invoke(() =>
+    {
+        var dialog = new AppDialog(DesktopText.Format("Sboard_FileConflict", conflict.FileName, conflict.ExistingSize, conflict.IncomingSize),
+            DesktopText.Get("Sboard_Import"), MessageBoxButton.OK, MessageBoxImage.Question, MessageBoxResult.Cancel,
+            new AppDialogButton(DesktopText.Get("UI_Cancel_19766ed6"), MessageBoxResult.Cancel, IsCancel: true),
+            new AppDialogButton(DesktopText.Get("UI_Keep_current_1c215e3e"), MessageBoxResult.No),
+            new AppDialogButton(DesktopText.Get("Sboard_KeepBoth"), MessageBoxResult.OK, IsDefault: true),
+            new AppDialogButton(DesktopText.Get("UI_Overwrite_b24963ea"), MessageBoxResult.Yes, IsDanger: true)) { Owner = Application.Current.MainWindow };
+        dialog.ShowSessionOption();
+        dialog.ShowDialog();
+        return new SboardFileConflictDecision(dialog.Result switch
+        {
+            MessageBoxResult.Yes => SboardFileConflictResolution.Replace,
+            MessageBoxResult.No => SboardFileConflictResolution.Skip,
+            MessageBoxResult.OK => SboardFileConflictResolution.KeepBoth,
+            _ => SboardFileConflictResolution.Cancel
+        }, dialog.SessionOptionChecked);
+    });
 
     private void CropCoverImage(MediaButton? button)
     {

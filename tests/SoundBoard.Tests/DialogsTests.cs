@@ -204,6 +204,24 @@ public sealed class DialogsViewModelTests : IDisposable
     }
 
     [Fact]
+    public void TagsGivenToAButtonTakeTheLibrarySpellingAndFilterTheButtons()
+    {
+        var tagged = new MediaButton { Label = "One", FilePath = "a.mp3", Tags = ["Rock"] };
+        var button = new MediaButton { Label = "Two", FilePath = "b.mp3" };
+        var vm = CreateViewModel(new Playlist { Buttons = [tagged, button, new MediaButton { Label = "Three", FilePath = "c.mp3" }] });
+        vm.SelectedButton = button;
+
+        vm.SetButtonTag("rock", true);
+        vm.SetButtonTag(" Live ", true);
+        vm.SetTagFilter("ROCK", true);
+
+        Assert.Equal(["Rock", "Live"], new PlaylistsService(_folder).Load()[0].Buttons[1].Tags);
+        Assert.Equal([tagged, button], vm.FilteredButtons);
+        vm.SetButtonTag("ROCK", false);
+        Assert.Equal([tagged], vm.FilteredButtons);
+    }
+
+    [Fact]
     public void MoveTakesTheSelectedButtonToTheChosenPlaylist()
     {
         var button = new MediaButton { Label = "Song", FilePath = "a.mp3" };

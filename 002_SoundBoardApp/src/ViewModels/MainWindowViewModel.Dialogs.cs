@@ -41,6 +41,18 @@ public partial class MainWindowViewModel
         }
     }
 
+    /// <summary>Adds a tag to the selected button, spelled as the library already spells it, or removes one.</summary>
+    public void SetButtonTag(string tag, bool add)
+    {
+        if (SelectedButton is not { } button || !AllowSelectedButtonEdits([button])) return;
+        button.Tags = add ? ButtonTags.Canonicalize(button.Tags.Append(tag), TagCatalog)
+            : button.Tags.Where(existing => !string.Equals(existing, tag, StringComparison.OrdinalIgnoreCase)).ToList();
+        // The tag filter may now show or hide the button; it stays selected while shown.
+        ApplyFilter();
+        if (FilteredButtons.Contains(button)) SelectedButton = button;
+        TriggerPlaylistsAutoSave();
+    }
+
     public void SavePlaylistOptions() => TriggerPlaylistsAutoSave();
 
     /// <summary>Played marks outlast a restart only in playlists set to keep them on disk.</summary>
@@ -176,6 +188,7 @@ public partial class MainWindowViewModel
         var crop = new ImageCropDialog(source.FileName, _mediaLibraryService.GetImageFolder()) { Owner = Application.Current.MainWindow };
         if (crop.ShowDialog() != true || crop.CroppedImagePath == null) return;
         button.CoverImagePath = crop.CroppedImagePath;
+        ApplyFilter();
         TriggerPlaylistsAutoSave();
     }
 

@@ -76,6 +76,22 @@ public partial class MainWindow
         }
     }
     
+    private void ButtonTagInput_TagChosen(object? sender, TagChosenEventArgs e)
+    {
+        if (DataContext is MainWindowViewModel vm)
+        {
+            vm.SetButtonTag(e.Tag, true);
+        }
+    }
+
+    private void RemoveButtonTag_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainWindowViewModel vm && ((FrameworkElement)sender).DataContext is string tag)
+        {
+            vm.SetButtonTag(tag, false);
+        }
+    }
+
     private void MainWindow_Loaded(object sender, RoutedEventArgs e)
     {
         VideoView.MediaPlayer = null;

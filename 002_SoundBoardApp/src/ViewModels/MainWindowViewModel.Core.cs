@@ -109,7 +109,12 @@ public partial class MainWindowViewModel
     public Playlist? SelectedPlaylist
     {
         get => _selectedPlaylist;
-        set { if (SetProperty(ref _selectedPlaylist, value)) ApplyFilter(); }
+        set
+        {
+            if (!SetProperty(ref _selectedPlaylist, value)) return;
+            ApplyFilter();
+            NextCommand.NotifyCanExecuteChanged();
+        }
     }
 
     public MediaButton? SelectedButton { get => _selectedButton; set => SetProperty(ref _selectedButton, value); }

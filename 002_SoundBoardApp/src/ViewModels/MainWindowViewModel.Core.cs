@@ -87,6 +87,8 @@ public partial class MainWindowViewModel
         AddMediaFilesCommand = new RelayCommand(OnAddMediaFiles);
         CloseSettingsCommand = new RelayCommand(() => IsSettingsOpen = false);
         CloseAccountPanelCommand = new RelayCommand(() => IsAccountPanelOpen = false);
+        OpenVideoOutputCommand = new RelayCommand(_mediaService.EnableSecondaryVideoOutput);
+        CloseVideoOutputCommand = new RelayCommand(_mediaService.DisableSecondaryVideoOutput);
 
         _mediaService.MediaEnded += OnMediaEnded;
         _mediaService.MediaChanged += OnMediaChanged;
@@ -186,6 +188,8 @@ public partial class MainWindowViewModel
     public ICommand AddMediaFilesCommand { get; }
     public ICommand CloseSettingsCommand { get; }
     public ICommand CloseAccountPanelCommand { get; }
+    public ICommand OpenVideoOutputCommand { get; }
+    public ICommand CloseVideoOutputCommand { get; }
 
     // ===== Playlists =====
 

@@ -92,6 +92,21 @@ public sealed class CoreViewModelTests : IDisposable
     }
 
     [Fact]
+    public void MediaFilesBecomeButtonsOfTheirTypeCopiedIntoTheLibraryAndSaved()
+    {
+        var playlist = new Playlist { Name = "Show" };
+        var vm = CreateViewModel(playlist);
+
+        vm.AddMediaFiles(playlist, [NewFile("song.MP3"), NewFile("clip.mp4"), NewFile("logo.png")]);
+
+        Assert.Equal([("song", MediaType.Audio, "Audio"), ("clip", MediaType.Video, "Video"), ("logo", MediaType.Image, "Image")],
+            playlist.Buttons.Select(b => (b.Label, b.MediaType, Path.GetFileName(Path.GetDirectoryName(b.FilePath)))));
+        Assert.All(playlist.Buttons, b => Assert.True(File.Exists(b.FilePath)));
+        Assert.Equal(playlist.Buttons, vm.FilteredButtons);
+        Assert.Equal(playlist.ButtonIds, new PlaylistsService(_folder).Load()[0].ButtonIds);
+    }
+
+    [Fact]
     public void DeletingAButtonKeepsAMediaFileAnotherButtonUsesAndSavesThePlaylists()
     {
         var library = new MediaLibraryService(_folder);

@@ -8,4 +8,6 @@ public class EntitlementDocument
 {
     public string MachineId { get; set; } = string.Empty;
     public DateTime ExpiresAtUtc { get; set; }
+    /// <summary>The plan's limits by name (maxButtons, maxPlaylists, maxDmxButtons, ...); 0 or less is unlimited.</summary>
+    public Dictionary<string, int> Limits { get; set; } = [];
 }

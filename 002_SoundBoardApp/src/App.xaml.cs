@@ -2,9 +2,11 @@ using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using SoundBoard.App.Helpers;
 using SoundBoard.App.Services;
+using SoundBoard.App.Services.Auth;
 using SoundBoard.App.Services.Interfaces;
 using SoundBoard.App.ViewModels;
 using SoundBoard.App.Views;
+using SoundBoard.Auth;
 
 namespace SoundBoard.App;
 
@@ -47,11 +49,17 @@ public partial class App : Application
             services.AddSingleton<IMediaService, MediaService>();
             services.AddSingleton<IToastService, ToastService>();
             services.AddSingleton<IKeyboardShortcutService, KeyboardShortcutService>();
+            var authClient = new AuthApiClient(new AuthClientOptions { ApiBaseUrl = settings.AuthApiBaseUrl });
+            services.AddSingleton<IAuthService>(authClient);
+            services.AddSingleton<IGoogleAuthService>(authClient);
+            services.AddSingleton<IAuthSessionStore, AuthSessionStore>();
+            services.AddSingleton<GoogleDesktopSignIn>();
             Services = services.BuildServiceProvider();
 
             await splash.ReportAsync(DesktopText.Get("UI_Playlists_dcd0a4d2"), 50, true);
             var playlists = await StartupPlaylistLoader.LoadAsync(Services.GetRequiredService<IPlaylistsService>());
             var viewModel = ActivatorUtilities.CreateInstance<MainWindowViewModel>(Services, playlists);
+            await viewModel.StartAccountAsync(Services);
             var mainWindow = ActivatorUtilities.CreateInstance<MainWindow>(Services, viewModel);
             // The splash was the first window, so WPF made it MainWindow; windows and dialogs look
             // up the real one.

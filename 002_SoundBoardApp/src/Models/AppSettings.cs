@@ -7,6 +7,8 @@ public class AppSettings
     public string AuthApiBaseUrl { get; set; } = "http://127.0.0.1:5080/";
     public string? AuthUserId { get; set; }
     public string? AuthUserEmail { get; set; }
+    /// <summary>The plan (upgrade) page; empty while none is known.</summary>
+    public string UpgradeUrl { get; set; } = "";
     /// <summary>"auto" follows the system; else en, it, es or pt-PT.</summary>
     public string Language { get; set; } = "auto";
     public bool? DmxButtonsUseUsb { get; set; }

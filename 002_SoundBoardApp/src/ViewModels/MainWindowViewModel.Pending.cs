@@ -1,7 +1,7 @@
 // TEMPORARY bridge, not part of the finished program: it stands in for what the cloud area
 // (CloudSyncService.ReadPreviouslyReceivedPlaylistIds, PlaylistSharingWindow, CloudBackupCommand,
-// RefreshInvitationsAsync) and the account area (UpgradeCommand) write, so that the view model
-// builds before they land. Each definition clashes with the real one; delete it when that lands.
+// RefreshInvitationsAsync) writes, so that the view model builds before they land. Each
+// definition clashes with the real one; delete it when that lands.
 using System.Windows.Input;
 using SoundBoard.App.Models;
 
@@ -29,7 +29,6 @@ namespace SoundBoard.App.ViewModels
 {
     public partial class MainWindowViewModel
     {
-        public ICommand? UpgradeCommand => null;
         public ICommand? CloudBackupCommand => null;
         private Task RefreshInvitationsAsync() => Task.CompletedTask;
     }

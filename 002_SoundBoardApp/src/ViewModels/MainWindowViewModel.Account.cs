@@ -76,7 +76,10 @@ public partial class MainWindowViewModel
         ? new AuthSessionData { AccessToken = result.AccessToken!, RefreshToken = result.RefreshToken, User = result.User, Entitlements = [.. result.Entitlements], SignedEntitlements = result.SignedEntitlements }
         : null;
 
-    /// <summary>Saves or clears the session, fills the settings' user and takes the plan limits from a grant that verifies.</summary>
+    /// <summary>
+    /// Saves or clears the session, fills the settings' user, takes the plan limits from a grant that
+    /// verifies and starts the cloud work for that user.
+    /// </summary>
     private void SetSession(AuthSessionData? session)
     {
         if (session != null) SessionStore.Save(session);
@@ -88,5 +91,6 @@ public partial class MainWindowViewModel
         _planLimits.Clear();
         if (session != null && EntitlementGrantVerifier.TryVerify(session.SignedEntitlements, SessionStore.MachineId, out var grant))
             foreach (var (name, limit) in grant!.Limits) _planLimits[name] = limit;
+        InitializeCloud();
     }
 }

@@ -278,9 +278,6 @@ public partial class MainWindowViewModel
         }
     }
 
-    /// <summary>Cloud deletions are recorded by the cloud area; nothing to record without it.</summary>
-    private bool RecordCloudDeletions(IReadOnlyCollection<CloudSyncEntityKey> keys) => true;
-
     // ===== Search and tag filter =====
 
     /// <summary>The selected playlist's buttons, or with a search tab selected those of every playlist, that match the query and every chosen tag.</summary>

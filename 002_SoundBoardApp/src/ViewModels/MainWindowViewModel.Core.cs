@@ -97,7 +97,6 @@ public partial class MainWindowViewModel
         _keyboardShortcutService.OnButtonTriggered += OnButtonTriggeredByShortcut;
         RegisterPlaylistShortcuts();
         SelectedPlaylist = Playlists[0];
-        InitializeCloud();
     }
 
     public AppSettings AppSettings { get; }

@@ -11,7 +11,11 @@ public static class RefusingAuthServer
     {
         var app = WebApplication.CreateSlimBuilder().Build();
         app.Urls.Add(url);
-        app.MapMethods("auth/{**route}", ["GET", "POST"], () => Results.Json(new { message = RefusalMessage }, statusCode: StatusCodes.Status401Unauthorized));
+        MapRefusals(app);
         return app;
     }
+
+    /// <summary>The auth/* routes, for a host that also serves the program's other routes on the same base URL.</summary>
+    public static void MapRefusals(WebApplication app) =>
+        app.MapMethods("auth/{**route}", ["GET", "POST"], () => Results.Json(new { message = RefusalMessage }, statusCode: StatusCodes.Status401Unauthorized));
 }

@@ -19,7 +19,7 @@ public sealed class DmxButtonAccess
  readonly Func<IEnumerable<MediaButton>> _buttons;
  readonly Func<int> _maximum;
  readonly AppSettings _settings;
- public List<MediaButton> Linked => _buttons().Where(b => b.ButtonType == MediaButtonType.DmxTimeline && b.DmxTimelineId is not null).Distinct().ToList();
+ public List<MediaButton> Linked => _buttons().Where(b => b.ButtonType == MediaButtonType.MediaButton && b.DmxTimelineId is not null).Distinct().ToList();
  public int Maximum
  {
   get

@@ -174,7 +174,7 @@ public sealed class DmxButtonPlayback
         try
         {
             cancel.Token.ThrowIfCancellationRequested();
-            var targets = Array.Empty<EspPlaybackTarget>();
+            var targets = DmxButtonOutput.Targets(_settings, _library.Root);
             bool wifi = DmxButtonOutput.UsesWifi(_settings, _library.Root);
             // With Wi-Fi on and no device chosen, USB is dropped so output goes to Wi-Fi alone and
             // no missing-device error is raised.

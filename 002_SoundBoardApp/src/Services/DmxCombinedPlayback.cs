@@ -32,7 +32,7 @@ public static class DmxCombinedPlayback
             try
             {
                 string resolved = resolveUsb == null ? port : await resolveUsb(stop.Token);
-                await player.RunAsync(resolved, Ready, stop.Token, startAt, waitForReady: true);
+                await player.RunAsync(resolved, Ready, stop.Token, startAt, preserveClock: true);
             }
             finally { usbCompleted?.Invoke(); }
         }

@@ -118,6 +118,7 @@ namespace SoundBoard.App.Services
                             .ToList();
                         value.ColorPresets=channel.ColorPresets.ToList();
                         value.CanInherit=track.GroupId is not null||track.IsGroup;
+                        value.IsGroupStrobe=track.IsGroup&&value.Function=="Strobe";
                     }
                     DmxAnimation.Validate(cmd);
                     end=cmd.Start+cmd.Duration;

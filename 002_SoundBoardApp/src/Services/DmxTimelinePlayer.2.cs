@@ -44,7 +44,7 @@ namespace SoundBoard.App.Services
         /// 0.2 and current 9.9 give 0.3 rather than -9.7. A re-seek happens on a forced seek, on
         /// drift over 100 ms, on a play-state mismatch, or at the end of a non-looping show.
         /// </summary>
-        public (bool Seek,double Host,double Drift) Synchronize(double positionMs,bool isPlaying,bool forceSeek) { lock(_gate) { double seconds=_document.Loop?(positionMs/1000)%Duration:Math.Min(Duration,positionMs/1000),current=Position,delta=seconds-current; if(_document.Loop&&Math.Abs(delta)>Duration/2) delta+=delta>0?-Duration:Duration; bool seek=forceSeek||Math.Abs(delta)>.1||_clock.IsRunning!=isPlaying||(!_document.Loop&&seconds>=Duration); if(seek) { _startAt=seconds;_clock.Reset();_delaySeconds=0;_clockRevision++; } if(isPlaying) _clock.Start(); else _clock.Stop(); return (seek,Position*1000,delta*1000); } }
+        public (bool Accepted,double Target,double Drift) Synchronize(double positionMs,bool isPlaying,bool forceSeek) { lock(_gate) { double seconds=_document.Loop?(positionMs/1000)%Duration:Math.Min(Duration,positionMs/1000),current=Position,delta=seconds-current; if(_document.Loop&&Math.Abs(delta)>Duration/2) delta+=delta>0?-Duration:Duration; bool seek=forceSeek||Math.Abs(delta)>.1||_clock.IsRunning!=isPlaying||(!_document.Loop&&seconds>=Duration); if(seek) { _startAt=seconds;_clock.Reset();_delaySeconds=0;_clockRevision++; } if(isPlaying) _clock.Start(); else _clock.Stop(); return (seek,Position*1000,delta*1000); } }
         /// <summary>
         /// The upper clamp stays 1 ms short of Duration, so a non-looping show still yields a frame
         /// after seeking to the end.

@@ -76,14 +76,14 @@ public sealed class DmxChannelSelection : ObservableObject, IDisposable
         segments.SelectMany(s => s.Values)
             .GroupBy(v => v.Function + "|" + v.IsGroupStrobe + "|" +
                 (segments.Any(s => s.Values.Count(c => c.Function == v.Function) > 1) ||
-                 !["Red", "Green", "White", "Amber", "Blue", "UV", "Dimmer"].Contains(v.Function) ?
+                 v.Function is not ("Red" or "Green" or "White" or "Amber" or "Blue" or "UV" or "Dimmer") ?
                     v.Name.ToUpperInvariant() : ""))
             .Select(group =>
             {
                 var targets = segments.Select(s => s.Values
                     .Where(v => v.Function + "|" + v.IsGroupStrobe + "|" +
                         (segments.Any(x => x.Values.Count(c => c.Function == v.Function) > 1) ||
-                         !["Red", "Green", "White", "Amber", "Blue", "UV", "Dimmer"].Contains(v.Function) ?
+                         v.Function is not ("Red" or "Green" or "White" or "Amber" or "Blue" or "UV" or "Dimmer") ?
                             v.Name.ToUpperInvariant() : "") == group.Key).ToArray()).ToArray();
                 // Editing is enabled only when every segment has exactly one match; a segment with
                 // none or with several makes the row read-only.

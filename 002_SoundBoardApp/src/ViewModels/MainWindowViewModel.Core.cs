@@ -93,6 +93,7 @@ public partial class MainWindowViewModel
         _mediaService.PositionChanged += OnPositionChanged;
         _keyboardShortcutService.OnButtonTriggered += OnButtonTriggeredByShortcut;
         RegisterPlaylistShortcuts();
+        InitializeDmx();
         SelectedPlaylist = Playlists[0];
         InitializeCloud();
     }
@@ -388,6 +389,7 @@ public partial class MainWindowViewModel
 
     private async Task StartMediaAsync(MediaButton button)
     {
+        if (StartDmxOnly(button)) return;
         if (button.IsPlaceholder) return;
         if (!File.Exists(button.FilePath))
         {
@@ -402,6 +404,7 @@ public partial class MainWindowViewModel
         try
         {
             RegisterActiveMedia(button);
+            _dmxButtonPlayback.Start(button);
             await _mediaService.PlayAsync(button);
             button.HasBeenPlayed = true;
         }
@@ -601,6 +604,7 @@ public partial class MainWindowViewModel
     {
         if (item == null) return;
         var button = item.Button;
+        _dmxButtonPlayback.Seek(button, item.PositionSeconds);
         if (ReferenceEquals(button, _mediaService.CurrentMedia))
         {
             SeekCurrentMediaToRelativePosition(item.PositionSeconds);

@@ -10,7 +10,7 @@ namespace SoundBoard.App.Views;
 
 public partial class DmxFixtureTestWindow : Window
 {
-    private readonly DmxDeviceSettingsViewModel _devices = new(new(), new());
+    private readonly DmxDeviceSettingsViewModel _devices = new(new(), new DmxUsbDiscovery());
     private readonly DmxModeDraft _mode;
     private readonly DmxTestOutput _output = new(null);
     private readonly CancellationTokenSource _lifetime = new();

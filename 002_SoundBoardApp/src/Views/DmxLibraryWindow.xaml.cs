@@ -137,4 +137,20 @@ public partial class DmxLibraryWindow : Window
         }
         catch (Exception ex) { new AppDialog(ex.Message, DesktopText.Get("UI_Cannot_export_timeline_9d086d4d"), icon: MessageBoxImage.Error) { Owner = this }.ShowDialog(); }
     }
+
+    /// <summary>
+    /// Restores the timelines (and the profiles they need) of an exported .sboard; the user picks
+    /// which copy stays when a timeline already exists.
+    /// </summary>
+    private void Import_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new Microsoft.Win32.OpenFileDialog { Filter = DesktopText.Get("UI_Media_Board_backup_sboard_sboard_eed6a28c"), CheckFileExists = true };
+        if (dialog.ShowDialog(this) != true) return;
+        try
+        {
+            _library.Merge(DmxLibraryService.ReadArchive(dialog.FileName), DmxTimelineRestoreDialog.Resolve);
+            Reload();
+        }
+        catch (Exception ex) { new AppDialog(ex.Message, DesktopText.Get("DMX_TimelineImportFailed"), icon: MessageBoxImage.Error) { Owner = this }.ShowDialog(); }
+    }
 }

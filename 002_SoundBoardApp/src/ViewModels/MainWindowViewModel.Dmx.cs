@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using SoundBoard.App.Helpers;
@@ -40,6 +41,23 @@ public partial class MainWindowViewModel
         button.DmxTimelineId = null;
         TriggerPlaylistsAutoSave();
     });
+
+    /// <summary>
+    /// Picks which linked buttons play DMX when there are more than the plan allows; the first
+    /// one picked is the free one.
+    /// </summary>
+    public void ChooseFreeDmxButton()
+    {
+        var list = new ListBox { SelectionMode = SelectionMode.Extended, DisplayMemberPath = nameof(DmxTrialChoice.Label),
+            ItemsSource = Playlists.SelectMany(p => p.Buttons.Where(DmxAccess.Linked.Contains).Select(b => new DmxTrialChoice(b, $"{p.Name} / {b.DisplayName}"))).ToList() };
+        var window = new Window { Title = "DMX", Width = 420, Height = 420, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = Application.Current.MainWindow };
+        var confirm = new Button { Content = DesktopText.Get("Dialog_OK") };
+        confirm.Click += (_, _) => window.DialogResult = true;
+        window.Content = DmxProfileSelectionWindow.Shell(list, confirm);
+        if (window.ShowDialog() != true) return;
+        try { DmxAccess.Choose(list.SelectedItems.Cast<DmxTrialChoice>().Select(c => c.Button)); }
+        catch (InvalidOperationException ex) { DialogService.Warning(ex.Message, "DMX"); }
+    }
 
     /// <summary>Joins a button's DMX timeline to its media: it starts with the media and stops, pauses and follows with it.</summary>
     private void InitializeDmx()

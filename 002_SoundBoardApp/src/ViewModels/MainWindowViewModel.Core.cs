@@ -530,10 +530,14 @@ public partial class MainWindowViewModel
 
     // ===== Now playing =====
 
-    /// <summary>Drops items whose fade-out retain time has passed, and those not fading whose run has ended (replaced or stopped).</summary>
+    /// <summary>
+    /// Drops items whose fade-out retain time has passed, and those not fading whose run has ended:
+    /// replaced, stopped, or (for media that plays over others) no longer playing.
+    /// </summary>
     private void RefreshActiveMediaItems()
     {
-        foreach (var item in ActiveMediaItems.Where(i => i.FadingOutUntilUtc is { } until ? until <= DateTime.UtcNow : i.Button.Execution?.Terminal == true).ToList())
+        foreach (var item in ActiveMediaItems.Where(i => i.FadingOutUntilUtc is { } until ? until <= DateTime.UtcNow : i.Button.Execution is { } run
+                     && (run.Terminal || !i.Button.IsPaused && !i.Button.IsFadingToPause && _mediaService is MediaService media && !media.IsMediaButtonRunning(i.Button, run))).ToList())
         {
             ActiveMediaItems.Remove(item);
             item.Button.IsPlaying = ActiveMediaItems.Any(i => i.Button == item.Button);

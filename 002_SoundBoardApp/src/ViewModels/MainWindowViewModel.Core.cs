@@ -88,14 +88,16 @@ public partial class MainWindowViewModel
         AddMediaFilesCommand = new RelayCommand(OnAddMediaFiles);
         CloseSettingsCommand = new RelayCommand(() => IsSettingsOpen = false);
         CloseAccountPanelCommand = new RelayCommand(() => IsAccountPanelOpen = false);
+        OpenVideoOutputCommand = new RelayCommand(_mediaService.EnableSecondaryVideoOutput);
+        CloseVideoOutputCommand = new RelayCommand(_mediaService.DisableSecondaryVideoOutput);
 
         _mediaService.MediaEnded += OnMediaEnded;
         _mediaService.MediaChanged += OnMediaChanged;
         _mediaService.PositionChanged += OnPositionChanged;
         _keyboardShortcutService.OnButtonTriggered += OnButtonTriggeredByShortcut;
         RegisterPlaylistShortcuts();
+        InitializeDmx();
         SelectedPlaylist = Playlists[0];
-        InitializeCloud();
     }
 
     public AppSettings AppSettings { get; }
@@ -111,7 +113,12 @@ public partial class MainWindowViewModel
     public Playlist? SelectedPlaylist
     {
         get => _selectedPlaylist;
-        set { if (SetProperty(ref _selectedPlaylist, value)) ApplyFilter(); }
+        set
+        {
+            if (!SetProperty(ref _selectedPlaylist, value)) return;
+            ApplyFilter();
+            NextCommand.NotifyCanExecuteChanged();
+        }
     }
 
     public MediaButton? SelectedButton { get => _selectedButton; set => SetProperty(ref _selectedButton, value); }
@@ -183,6 +190,8 @@ public partial class MainWindowViewModel
     public ICommand AddMediaFilesCommand { get; }
     public ICommand CloseSettingsCommand { get; }
     public ICommand CloseAccountPanelCommand { get; }
+    public ICommand OpenVideoOutputCommand { get; }
+    public ICommand CloseVideoOutputCommand { get; }
 
     // ===== Playlists =====
 
@@ -389,6 +398,7 @@ public partial class MainWindowViewModel
 
     private async Task StartMediaAsync(MediaButton button)
     {
+        if (StartDmxOnly(button)) return;
         if (button.IsPlaceholder) return;
         if (!File.Exists(button.FilePath))
         {
@@ -403,6 +413,7 @@ public partial class MainWindowViewModel
         try
         {
             RegisterActiveMedia(button);
+            _dmxButtonPlayback.Start(button);
             await _mediaService.PlayAsync(button);
             button.HasBeenPlayed = true;
         }
@@ -522,10 +533,14 @@ public partial class MainWindowViewModel
 
     // ===== Now playing =====
 
-    /// <summary>Drops items whose fade-out retain time has passed, and those not fading whose run has ended (replaced or stopped).</summary>
+    /// <summary>
+    /// Drops items whose fade-out retain time has passed, and those not fading whose run has ended:
+    /// replaced, stopped, or (for media that plays over others) no longer playing.
+    /// </summary>
     private void RefreshActiveMediaItems()
     {
-        foreach (var item in ActiveMediaItems.Where(i => i.FadingOutUntilUtc is { } until ? until <= DateTime.UtcNow : i.Button.Execution?.Terminal == true).ToList())
+        foreach (var item in ActiveMediaItems.Where(i => i.FadingOutUntilUtc is { } until ? until <= DateTime.UtcNow : i.Button.Execution is { } run
+                     && (run.Terminal || !i.Button.IsPaused && !i.Button.IsFadingToPause && _mediaService is MediaService media && !media.IsMediaButtonRunning(i.Button, run))).ToList())
         {
             ActiveMediaItems.Remove(item);
             item.Button.IsPlaying = ActiveMediaItems.Any(i => i.Button == item.Button);
@@ -602,6 +617,7 @@ public partial class MainWindowViewModel
     {
         if (item == null) return;
         var button = item.Button;
+        _dmxButtonPlayback.Seek(button, item.PositionSeconds);
         if (ReferenceEquals(button, _mediaService.CurrentMedia))
         {
             SeekCurrentMediaToRelativePosition(item.PositionSeconds);

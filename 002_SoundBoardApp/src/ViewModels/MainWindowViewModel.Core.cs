@@ -53,7 +53,7 @@ public partial class MainWindowViewModel
 
     public MainWindowViewModel(List<Playlist> playlists, AppSettings appSettings, IPlaylistsService playlistsService,
         IMediaService mediaService, IAudioService audioService, IMediaLibraryService mediaLibraryService,
-        IKeyboardShortcutService keyboardShortcutService, IToastService toastService, ICloudSyncService? cloudSyncService = null)
+        IKeyboardShortcutService keyboardShortcutService, IToastService toastService, ICloudSyncService? cloudSyncService = null, IVideoService? videoService = null)
     {
         AppSettings = appSettings;
         _playlistsService = playlistsService;
@@ -63,6 +63,7 @@ public partial class MainWindowViewModel
         _keyboardShortcutService = keyboardShortcutService;
         ToastService = toastService;
         _cloudSyncService = cloudSyncService;
+        _videoService = videoService;
         _isNowPlayingDrawerOpen = appSettings.NowPlayingPanelOpen;
 
         Playlists = new ObservableCollection<Playlist>(playlists);
@@ -117,6 +118,7 @@ public partial class MainWindowViewModel
         {
             if (!SetProperty(ref _selectedPlaylist, value)) return;
             ApplyFilter();
+            RefreshIdleImage();
             NextCommand.NotifyCanExecuteChanged();
         }
     }
@@ -481,6 +483,7 @@ public partial class MainWindowViewModel
     {
         _playbackSettingsPlaylist = playlist;
         if (updateMediaService) _mediaService.SetCurrentPlaylist(playlist);
+        RefreshIdleImage();
         if (invalidatePendingTransitions) _playlistSettingsGeneration++;
     }
 

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using SoundBoard.App.Helpers;
 using SoundBoard.App.Models;
@@ -17,6 +16,7 @@ namespace SoundBoard.App.ViewModels;
 public partial class MainWindowViewModel
 {
     private const string SboardPattern = "|*.sboard";
+    private readonly IVideoService? _videoService;
     private ICollectionView? _visiblePlaylists;
 
     public ICommand OpenPlaylistGroupsCommand => new RelayCommand(() => new PlaylistGroupsWindow(Playlists) { Owner = Application.Current.MainWindow }.ShowDialog());
@@ -77,13 +77,16 @@ public partial class MainWindowViewModel
             if (dialog.ShowDialog() != true) return;
             playlist.IdleImagePath = _mediaLibraryService.AddFile(dialog.FileName);
         }
-        App.Services.GetRequiredService<IVideoService>().SetPersistentImage(GetCurrentIdleImagePath() ?? "");
+        RefreshIdleImage();
         TriggerPlaylistsAutoSave();
     }
 
+    /// <summary>The output shows the idle image of the playing playlist, else of the one played last, else of the selected one.</summary>
+    private void RefreshIdleImage() => _videoService?.SetPersistentImage(GetCurrentIdleImagePath() ?? "");
+
     public void ShowPlaylistIdleImage(Playlist playlist)
     {
-        if (playlist.IdleImagePath is { } path && File.Exists(path)) App.Services.GetRequiredService<IVideoService>().ShowImageVisual(path);
+        if (playlist.IdleImagePath is { } path && File.Exists(path)) _videoService?.ShowImageVisual(path);
     }
 
     private static string ImageFilter() => $"{DesktopText.Get("Dialog_ImageFiles")}|{string.Join(";", ImageExtensions.Select(extension => "*" + extension))}";

@@ -47,6 +47,8 @@ public partial class App : Application
             services.AddSingleton<IMediaService, MediaService>();
             services.AddSingleton<IToastService, ToastService>();
             services.AddSingleton<IKeyboardShortcutService, KeyboardShortcutService>();
+            // The editor's own board list, which also measures clocks and reads archives ahead of playback.
+            services.AddSingleton(new EspNetworkMonitor(EspDmxDeviceService.ScanNetworkAsync, preparationService: new EspDmxDeviceService()));
             Services = services.BuildServiceProvider();
 
             await splash.ReportAsync(DesktopText.Get("UI_Playlists_dcd0a4d2"), 50, true);

@@ -17,6 +17,7 @@ public sealed class Node : IDisposable
     private sealed class Refused(string code) : Exception(code);
 
     private readonly UdpClient udp;
+    private readonly string address;
     private readonly CancellationTokenSource stop = new();
     private readonly object gate = new();
     private readonly long started = Environment.TickCount64;
@@ -47,6 +48,7 @@ public sealed class Node : IDisposable
 
     public Node(IPAddress address)
     {
+        this.address = address.ToString();
         udp = new UdpClient(new IPEndPoint(address, Port));
         _ = Task.Run(ReceiveAsync);
     }
@@ -103,7 +105,7 @@ public sealed class Node : IDisposable
         foreach (var (key, value) in new (string, JsonNode?)[]
         {
             ("protocol", "mediaboard-dmx"), ("protocol_version", 1), ("device_id", DeviceId), ("number", Number), ("name", Name),
-            ("ssid", Ssid), ("firmware", Firmware), ("wifi_connected", true), ("wifi_ip", "127.0.0.1"), ("wifi_state", "connected"),
+            ("ssid", Ssid), ("firmware", Firmware), ("wifi_connected", true), ("wifi_ip", address), ("wifi_state", "connected"),
             ("wifi_rssi_dbm", -50), ("boot_reason", "power_on"), ("timeline_archive_supported", true), ("group_selection_supported", true),
             ("battery_log_supported", true), ("led_diagnostic_supported", true), ("led_diagnostic_running", led),
             ("led_diagnostic_position_ms", led ? (int)(Environment.TickCount64 - ledStarted!.Value) : 0), ("led_diagnostic_duration_ms", 12000),

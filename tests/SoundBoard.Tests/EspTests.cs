@@ -8,18 +8,23 @@ using SoundBoard.App.Services;
 
 namespace SoundBoard.Tests;
 
-/// <summary>Against the stand-in board (stubs/EspNode) on 127.0.0.1:6455, the board's fixed port; one board per test.</summary>
+/// <summary>
+/// Against the stand-in board (stubs/EspNode), one per test on the board's fixed port 6455 at a loopback address of
+/// its own (127.x.y.z), so test runs side by side do not meet.
+/// </summary>
 public sealed class EspTests : IDisposable
 {
-    private readonly Node node = new(IPAddress.Loopback) { PageSize = 2, MaxChunkBytes = 16 };
+    private readonly IPAddress address = new([127, (byte)Random.Shared.Next(1, 255), (byte)Random.Shared.Next(256), (byte)Random.Shared.Next(1, 255)]);
+    private readonly Node node;
     private readonly UsbLink usb;
     private readonly EspDmxDeviceService service;
 
     public EspTests()
     {
+        node = new(address) { PageSize = 2, MaxChunkBytes = 16 };
         usb = new(node);
         service = new(new Usb(usb.Path));
-        EspDmxDeviceService.DiscoveryAddress = "127.0.0.1";
+        EspDmxDeviceService.DiscoveryAddress = address.ToString();
     }
 
     public void Dispose()
@@ -56,7 +61,7 @@ public sealed class EspTests : IDisposable
     {
         var board = await Board();
 
-        Assert.Equal(("a1b2c3d4e5f6", "127.0.0.1", $"USB {usb.Path} + Wi-Fi", true), (board.Id, board.Ip, board.Connection, board.BatteryLogSupported));
+        Assert.Equal(("a1b2c3d4e5f6", address.ToString(), $"USB {usb.Path} + Wi-Fi", true), (board.Id, board.Ip, board.Connection, board.BatteryLogSupported));
         await service.SaveAsync(board, new(7, "Stage left", null, null), default);
         Assert.Equal((7, "Stage left"), (node.Number, node.Name));
     }
@@ -142,7 +147,8 @@ public sealed class EspTests : IDisposable
         await ready.Task.WaitAsync(TimeSpan.FromSeconds(15));
         var status = await Run(board, "player_status");
         Assert.Equal(("playing", id.ToString("N"), 12d), (status.GetProperty("player_state").GetString(), status.GetProperty("timeline_id").GetString(), clock!.Duration));
-        Assert.InRange(status.GetProperty("position_ms").GetInt64(), 2000, 4000);
+        // The clock starts at 2 s plus the time taken to reach the board; the board follows it.
+        Assert.InRange(status.GetProperty("position_ms").GetInt64() - clock.Position * 1000, -250, 50);
         stop.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
         Assert.Equal("stopped", (await Run(board, "player_status")).GetProperty("player_state").GetString());

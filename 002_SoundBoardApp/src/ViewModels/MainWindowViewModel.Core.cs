@@ -95,6 +95,7 @@ public partial class MainWindowViewModel
         RegisterPlaylistShortcuts();
         SelectedPlaylist = Playlists[0];
         InitializeCloud();
+        InitializeEsp();
     }
 
     public AppSettings AppSettings { get; }

@@ -262,7 +262,7 @@ namespace SoundBoard.App.Views
         /// Device error codes without a mapping, and exceptions that are not command exceptions,
         /// all fall back to the generic failure text.
         /// </summary>
-        private static string Error(Exception e) => e is EspDmxCommandException command ? T(command.Code switch
+        internal static string Error(Exception e) => e is EspDmxCommandException command ? T(command.Code switch
         {
             "revision_conflict" => "Conflict",
             "archive_full" or "storage_full" => "Full",

@@ -78,13 +78,19 @@ public sealed class EspTests : IDisposable
     }
 
     [Fact]
-    public async Task TimelineUploadsInChunksAndTheArchiveReadsItBack()
+    public async Task CompiledLibraryTimelineUploadsInChunksAndTheArchiveReadsItBack()
     {
         var board = await Board();
-        var payload = await Upload(board);
+        var timeline = JsonSerializer.Deserialize<DmxTimelineDocument>("""
+            {"Name":"Show","Loop":true,"Version":1,"Tracks":[{"Id":"6f1c1d1e-0000-0000-0000-000000000001","Name":"Par","ProfileName":"Par","Address":1,
+             "Mode":{"Name":"3ch","Channels":[{"Offset":1,"Name":"Red","Function":"Red"},{"Offset":2,"Name":"Green","Function":"Green"},{"Offset":3,"Name":"Blue","Function":"Blue"}]},
+             "Segments":[{"Name":"Red","Start":0,"Duration":2,"Values":[{"Offset":1,"Name":"Red","Value":255,"Function":"Red","IsOverride":true},
+              {"Offset":2,"Name":"Green","Value":0,"Function":"Green","IsOverride":true},{"Offset":3,"Name":"Blue","Value":10,"Function":"Blue","IsOverride":true}]}]}]}
+            """)!;
+        var payload = await Upload(board, EspLibraryTimelineCompiler.Compile(new DmxLibraryEntry(Guid.NewGuid(), timeline)));
 
         var row = Assert.Single((await EspTimelineArchive.ReadAsync(service, board, EspDmxTransport.Wifi, default)).GetProperty("timelines").EnumerateArray());
-        Assert.Equal((payload.Id, 1, payload.Bytes.Length, 12000, false, payload.Sha256),
+        Assert.Equal((payload.Id, 1, payload.Bytes.Length, 2000, true, payload.Sha256),
             (row.GetProperty("id").GetString(), row.GetProperty("revision").GetInt32(), row.GetProperty("bytes").GetInt32(),
              row.GetProperty("duration_ms").GetInt32(), row.GetProperty("loop").GetBoolean(), row.GetProperty("sha256").GetString()));
     }

@@ -9,7 +9,7 @@ namespace SoundBoard.App.ViewModels;
 public partial class MainWindowViewModel
 {
     public IRelayCommand OpenDmxDevicesCommand => field ??= new RelayCommand(() =>
-        new DmxDevicesWindow(new EspDmxDeviceService(), new DmxLibraryService(_mediaLibraryService.GetLibraryRoot())) { Owner = Application.Current.MainWindow }.ShowDialog());
+        new DmxDevicesWindow(new EspDmxDeviceService(), new DmxLibraryService(DmxLibraryRoot)) { Owner = Application.Current.MainWindow }.ShowDialog());
 
     /// <summary>The list shown is the one the buttons' Wi-Fi playback reads; opening the window asks for it.</summary>
     public IRelayCommand OpenEspNetworkCommand => field ??= new RelayCommand(() =>
@@ -23,6 +23,6 @@ public partial class MainWindowViewModel
     {
         EspDmxDeviceService.DiscoveryAddress = AppSettings.EspDiscoveryAddress;
         EspFirmwareUpdates.Catalog = AppSettings.EspFirmwareCatalogUrl;
-        EspNetworkMonitor.Shared.SetEnabled(DmxButtonOutput.UsesWifi(AppSettings, _mediaLibraryService.GetLibraryRoot()));
+        EspNetworkMonitor.Shared.SetEnabled(DmxButtonOutput.UsesWifi(AppSettings, DmxLibraryRoot));
     }
 }

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using EspNode;
+using SoundBoard.App.Models;
 using SoundBoard.App.Services;
 
 namespace SoundBoard.Tests;
@@ -158,6 +159,30 @@ public sealed class EspTests : IDisposable
         stop.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
         Assert.Equal("stopped", (await Run(board, "player_status")).GetProperty("player_state").GetString());
+    }
+
+    [Fact]
+    public async Task MediaButtonPlaysItsTimelineOnTheWifiTargetAndPausesAndStopsWithIt()
+    {
+        var board = await Board();
+        var root = Directory.CreateTempSubdirectory().FullName;
+        new EspPlaybackTargets(root).Save([board]);
+        var button = new MediaButton { DmxTimelineId = Guid.NewGuid(), IsPlaying = true };
+        await Upload(board, EspTimelinePayload.Example() with { Id = button.DmxTimelineId.Value.ToString("N") });
+        var playback = new DmxButtonPlayback(new AppSettings { DmxButtonsUseWifi = true }, new DmxLibraryService(root), espService: service);
+        async Task<string?> Reaches(string state)
+        {
+            for (var i = 0; i < 100 && (await Run(board, "player_status")).GetProperty("player_state").GetString() != state; i++) await Task.Delay(100);
+            return (await Run(board, "player_status")).GetProperty("player_state").GetString();
+        }
+
+        playback.Start(button);
+        Assert.Equal("playing", await Reaches("playing"));
+        button.IsPaused = true;
+        Assert.Equal("paused", await Reaches("paused"));
+        await playback.StopAsync(button);
+        Assert.Equal("stopped", await Reaches("stopped"));
+        Directory.Delete(root, true);
     }
 
     [Fact]

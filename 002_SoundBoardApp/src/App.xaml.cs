@@ -55,6 +55,7 @@ public partial class App : Application
             services.AddSingleton<IGoogleAuthService>(authClient);
             services.AddSingleton<IAuthSessionStore, AuthSessionStore>();
             services.AddSingleton<GoogleDesktopSignIn>();
+            services.AddSingleton<ICloudSyncService, CloudSyncService>();
             // The editor's own board list, which also measures clocks and reads archives ahead of playback.
             services.AddSingleton(new EspNetworkMonitor(EspDmxDeviceService.ScanNetworkAsync, preparationService: new EspDmxDeviceService()));
             Services = services.BuildServiceProvider();

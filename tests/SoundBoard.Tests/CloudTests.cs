@@ -152,12 +152,12 @@ public sealed class CloudSyncTests : IAsyncLifetime
     }
 
     /// <summary>One signed-in user's library on one computer, applied the way the program applies a sync.</summary>
-    private sealed class Machine(string url, Guid user) : IAuthSessionStore, ISboardService
+    private sealed class Machine(string url, Guid user) : IAuthSessionStore
     {
         public string Root { get; } = Directory.CreateTempSubdirectory().FullName;
         public List<Playlist> Playlists { get; private set; } = [];
         public List<CloudSyncConflict> Conflicts { get; } = [];
-        public CloudSyncService Service => field ??= new CloudSyncService(new AppSettings { AuthApiBaseUrl = url, AuthUserId = user.ToString() }, this, new MediaLibraryService(Root), this);
+        public CloudSyncService Service => field ??= new CloudSyncService(new AppSettings { AuthApiBaseUrl = url, AuthUserId = user.ToString() }, this, new MediaLibraryService(Root));
         private PlaylistsService PlaylistStore => field ??= new PlaylistsService(Root);
 
         public void Add(string playlist, string label)
@@ -185,9 +185,6 @@ public sealed class CloudSyncTests : IAsyncLifetime
         public AuthSessionData? Load() => new() { AccessToken = user.ToString() };
         public void Save(AuthSessionData session) => throw new NotSupportedException();
         public void Clear() => throw new NotSupportedException();
-        public Task ExportAsync(string outputFilePath, IEnumerable<Playlist> playlists, IProgress<SboardProgress>? progress = null) => throw new NotSupportedException();
-        public Task<SboardImportResult> ImportAsync(string inputFilePath, IProgress<SboardProgress>? progress = null,
-            Func<SboardFileConflict, SboardFileConflictDecision>? fileConflictResolver = null) => throw new NotSupportedException();
     }
 }
 

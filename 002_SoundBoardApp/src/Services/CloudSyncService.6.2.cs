@@ -87,7 +87,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
         Directory.CreateDirectory(backupDirectory);
         // The timestamp plus a fresh Guid keeps two backups made in the same second from
         // overwriting each other.
-        await _sboardService.ExportAsync(
+        await new SboardService(_mediaLibraryService, _appSettings).ExportAsync(
             Path.Combine(backupDirectory,
                 $"before-shared-adoption-{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.sboard"),
             source, progress);

@@ -24,7 +24,6 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
   private readonly AppSettings _appSettings;
   private readonly Auth.IAuthSessionStore _authSessionStore;
   private readonly IMediaLibraryService _mediaLibraryService;
-  private readonly ISboardService _sboardService;
   private readonly HttpClient _httpClient = new();
   /// <summary>
   /// One permit, so only one manual sync can run at a time.
@@ -34,13 +33,11 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
   public CloudSyncService(
     AppSettings appSettings,
     Auth.IAuthSessionStore authSessionStore,
-    IMediaLibraryService mediaLibraryService,
-    ISboardService sboardService)
+    IMediaLibraryService mediaLibraryService)
   {
     _appSettings = appSettings;
     _authSessionStore = authSessionStore;
     _mediaLibraryService = mediaLibraryService;
-    _sboardService = sboardService;
   }
 
 

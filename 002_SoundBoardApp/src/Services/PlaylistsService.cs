@@ -15,10 +15,15 @@ public class PlaylistsService : IPlaylistsService
     /// No file yet gives no playlists. A damaged file throws and is left untouched, so the caller
     /// can refuse to save over it.
     /// </summary>
-    public List<Playlist> Load() => File.Exists(PlaylistsFilePath)
-        ? JsonSerializer.Deserialize<List<Playlist>>(File.ReadAllText(PlaylistsFilePath), JsonConfig.JsonOptions)
-            ?? throw new InvalidDataException(PlaylistsFilePath)
-        : [];
+    public List<Playlist> Load()
+    {
+        // A cloud write interrupted by a crash is rolled back before the playlists are read.
+        CloudSyncLocalCommit.Recover(PlaylistsFilePath);
+        return File.Exists(PlaylistsFilePath)
+            ? JsonSerializer.Deserialize<List<Playlist>>(File.ReadAllText(PlaylistsFilePath), JsonConfig.JsonOptions)
+                ?? throw new InvalidDataException(PlaylistsFilePath)
+            : [];
+    }
 
     public void Save(List<Playlist> playlists)
     {

@@ -55,6 +55,9 @@ public partial class App : Application
             services.AddSingleton<IGoogleAuthService>(authClient);
             services.AddSingleton<IAuthSessionStore, AuthSessionStore>();
             services.AddSingleton<GoogleDesktopSignIn>();
+            services.AddSingleton<ICloudSyncService, CloudSyncService>();
+            // The editor's own board list, which also measures clocks and reads archives ahead of playback.
+            services.AddSingleton(new EspNetworkMonitor(EspDmxDeviceService.ScanNetworkAsync, preparationService: new EspDmxDeviceService()));
             Services = services.BuildServiceProvider();
 
             await splash.ReportAsync(DesktopText.Get("UI_Playlists_dcd0a4d2"), 50, true);

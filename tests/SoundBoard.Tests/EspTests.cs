@@ -4,22 +4,28 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using EspNode;
+using SoundBoard.App.Models;
 using SoundBoard.App.Services;
 
 namespace SoundBoard.Tests;
 
-/// <summary>Against the stand-in board (stubs/EspNode) on 127.0.0.1:6455, the board's fixed port; one board per test.</summary>
+/// <summary>
+/// Against the stand-in board (stubs/EspNode), one per test on the board's fixed port 6455 at a loopback address of
+/// its own (127.x.y.z), so test runs side by side do not meet.
+/// </summary>
 public sealed class EspTests : IDisposable
 {
-    private readonly Node node = new(IPAddress.Loopback) { PageSize = 2, MaxChunkBytes = 16 };
+    private readonly IPAddress address = new([127, (byte)Random.Shared.Next(1, 255), (byte)Random.Shared.Next(256), (byte)Random.Shared.Next(1, 255)]);
+    private readonly Node node;
     private readonly UsbLink usb;
     private readonly EspDmxDeviceService service;
 
     public EspTests()
     {
+        node = new(address) { PageSize = 2, MaxChunkBytes = 16 };
         usb = new(node);
         service = new(new Usb(usb.Path));
-        EspDmxDeviceService.DiscoveryAddress = "127.0.0.1";
+        EspDmxDeviceService.DiscoveryAddress = address.ToString();
     }
 
     public void Dispose()
@@ -56,7 +62,7 @@ public sealed class EspTests : IDisposable
     {
         var board = await Board();
 
-        Assert.Equal(("a1b2c3d4e5f6", "127.0.0.1", $"USB {usb.Path} + Wi-Fi", true), (board.Id, board.Ip, board.Connection, board.BatteryLogSupported));
+        Assert.Equal(("a1b2c3d4e5f6", address.ToString(), $"USB {usb.Path} + Wi-Fi", true), (board.Id, board.Ip, board.Connection, board.BatteryLogSupported));
         await service.SaveAsync(board, new(7, "Stage left", null, null), default);
         Assert.Equal((7, "Stage left"), (node.Number, node.Name));
     }
@@ -73,13 +79,19 @@ public sealed class EspTests : IDisposable
     }
 
     [Fact]
-    public async Task TimelineUploadsInChunksAndTheArchiveReadsItBack()
+    public async Task CompiledLibraryTimelineUploadsInChunksAndTheArchiveReadsItBack()
     {
         var board = await Board();
-        var payload = await Upload(board);
+        var timeline = JsonSerializer.Deserialize<DmxTimelineDocument>("""
+            {"Name":"Show","Loop":true,"Version":1,"Tracks":[{"Id":"6f1c1d1e-0000-0000-0000-000000000001","Name":"Par","ProfileName":"Par","Address":1,
+             "Mode":{"Name":"3ch","Channels":[{"Offset":1,"Name":"Red","Function":"Red"},{"Offset":2,"Name":"Green","Function":"Green"},{"Offset":3,"Name":"Blue","Function":"Blue"}]},
+             "Segments":[{"Name":"Red","Start":0,"Duration":2,"Values":[{"Offset":1,"Name":"Red","Value":255,"Function":"Red","IsOverride":true},
+              {"Offset":2,"Name":"Green","Value":0,"Function":"Green","IsOverride":true},{"Offset":3,"Name":"Blue","Value":10,"Function":"Blue","IsOverride":true}]}]}]}
+            """)!;
+        var payload = await Upload(board, EspLibraryTimelineCompiler.Compile(new DmxLibraryEntry(Guid.NewGuid(), timeline)));
 
         var row = Assert.Single((await EspTimelineArchive.ReadAsync(service, board, EspDmxTransport.Wifi, default)).GetProperty("timelines").EnumerateArray());
-        Assert.Equal((payload.Id, 1, payload.Bytes.Length, 12000, false, payload.Sha256),
+        Assert.Equal((payload.Id, 1, payload.Bytes.Length, 2000, true, payload.Sha256),
             (row.GetProperty("id").GetString(), row.GetProperty("revision").GetInt32(), row.GetProperty("bytes").GetInt32(),
              row.GetProperty("duration_ms").GetInt32(), row.GetProperty("loop").GetBoolean(), row.GetProperty("sha256").GetString()));
     }
@@ -142,10 +154,35 @@ public sealed class EspTests : IDisposable
         await ready.Task.WaitAsync(TimeSpan.FromSeconds(15));
         var status = await Run(board, "player_status");
         Assert.Equal(("playing", id.ToString("N"), 12d), (status.GetProperty("player_state").GetString(), status.GetProperty("timeline_id").GetString(), clock!.Duration));
-        Assert.InRange(status.GetProperty("position_ms").GetInt64(), 2000, 4000);
+        // The clock starts at 2 s plus the time taken to reach the board; the board follows it.
+        Assert.InRange(status.GetProperty("position_ms").GetInt64() - clock.Position * 1000, -250, 50);
         stop.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
         Assert.Equal("stopped", (await Run(board, "player_status")).GetProperty("player_state").GetString());
+    }
+
+    [Fact]
+    public async Task MediaButtonPlaysItsTimelineOnTheWifiTargetAndPausesAndStopsWithIt()
+    {
+        var board = await Board();
+        var root = Directory.CreateTempSubdirectory().FullName;
+        new EspPlaybackTargets(root).Save([board]);
+        var button = new MediaButton { DmxTimelineId = Guid.NewGuid(), IsPlaying = true };
+        await Upload(board, EspTimelinePayload.Example() with { Id = button.DmxTimelineId.Value.ToString("N") });
+        var playback = new DmxButtonPlayback(new AppSettings { DmxButtonsUseWifi = true }, new DmxLibraryService(root), espService: service);
+        async Task<string?> Reaches(string state)
+        {
+            for (var i = 0; i < 100 && (await Run(board, "player_status")).GetProperty("player_state").GetString() != state; i++) await Task.Delay(100);
+            return (await Run(board, "player_status")).GetProperty("player_state").GetString();
+        }
+
+        playback.Start(button);
+        Assert.Equal("playing", await Reaches("playing"));
+        button.IsPaused = true;
+        Assert.Equal("paused", await Reaches("paused"));
+        await playback.StopAsync(button);
+        Assert.Equal("stopped", await Reaches("stopped"));
+        Directory.Delete(root, true);
     }
 
     [Fact]

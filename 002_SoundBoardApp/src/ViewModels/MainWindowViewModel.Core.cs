@@ -99,6 +99,7 @@ public partial class MainWindowViewModel
         RegisterPlaylistShortcuts();
         InitializeDmx();
         SelectedPlaylist = Playlists[0];
+        InitializeEsp();
     }
 
     public AppSettings AppSettings { get; }

@@ -43,7 +43,6 @@ public partial class App : Application
             services.AddSingleton<ISettingsService>(settingsService);
             services.AddSingleton<IPlaylistsService, PlaylistsService>();
             services.AddSingleton<IMediaLibraryService, MediaLibraryService>();
-            services.AddSingleton<ISboardService, SboardService>();
             services.AddSingleton<IAudioService, AudioService>();
             services.AddSingleton<IVideoService, VideoService>();
             services.AddSingleton<ISecondaryWindowService, SecondaryWindowService>();

@@ -43,6 +43,7 @@ public partial class App : Application
             services.AddSingleton<ISettingsService>(settingsService);
             services.AddSingleton<IPlaylistsService, PlaylistsService>();
             services.AddSingleton<IMediaLibraryService, MediaLibraryService>();
+            services.AddSingleton<ISboardService, SboardService>();
             services.AddSingleton<IAudioService, AudioService>();
             services.AddSingleton<IVideoService, VideoService>();
             services.AddSingleton<ISecondaryWindowService, SecondaryWindowService>();
@@ -54,6 +55,8 @@ public partial class App : Application
             services.AddSingleton<IGoogleAuthService>(authClient);
             services.AddSingleton<IAuthSessionStore, AuthSessionStore>();
             services.AddSingleton<GoogleDesktopSignIn>();
+            // The editor's own board list, which also measures clocks and reads archives ahead of playback.
+            services.AddSingleton(new EspNetworkMonitor(EspDmxDeviceService.ScanNetworkAsync, preparationService: new EspDmxDeviceService()));
             Services = services.BuildServiceProvider();
 
             await splash.ReportAsync(DesktopText.Get("UI_Playlists_dcd0a4d2"), 50, true);

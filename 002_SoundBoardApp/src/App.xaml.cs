@@ -44,6 +44,7 @@ public partial class App : Application
             services.AddSingleton<IPlaylistsService, PlaylistsService>();
             services.AddSingleton<IMediaLibraryService, MediaLibraryService>();
             services.AddSingleton<ISboardService, SboardService>();
+            services.AddSingleton(provider => new DmxLibraryService(provider.GetRequiredService<IMediaLibraryService>().GetLibraryRoot()));
             services.AddSingleton<IAudioService, AudioService>();
             services.AddSingleton<IVideoService, VideoService>();
             services.AddSingleton<ISecondaryWindowService, SecondaryWindowService>();

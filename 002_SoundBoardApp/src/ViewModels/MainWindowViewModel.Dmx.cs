@@ -18,8 +18,12 @@ public partial class MainWindowViewModel
     public DmxButtonAccess DmxAccess { get; private set; } = null!;
     public string DmxLibraryRoot => _mediaLibraryService.GetLibraryRoot();
 
+    /// <summary>The timeline opened from the library opens in the editor.</summary>
     public ICommand OpenDmxLibraryCommand => new RelayCommand(() =>
-        new DmxLibraryWindow(new DmxLibraryService(DmxLibraryRoot)) { Owner = Application.Current.MainWindow }.ShowDialog());
+    {
+        var library = new DmxLibraryWindow(new DmxLibraryService(DmxLibraryRoot)) { Owner = Application.Current.MainWindow };
+        if (library.ShowDialog() == true && library.SelectedEntry is { } entry) new DmxEditorWindow(entry).Show();
+    });
 
     public ICommand OpenDmxProfilesCommand => new RelayCommand(() =>
         new DmxProfilesWindow(new ObservableCollection<DmxProfileDraft>(), new DmxLibraryService(DmxLibraryRoot).Profiles) { Owner = Application.Current.MainWindow }.ShowDialog());

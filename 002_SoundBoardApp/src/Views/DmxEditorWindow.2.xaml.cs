@@ -18,7 +18,6 @@ using LibVLCSharp.Shared;
 using Microsoft.Win32;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using SoundBoard.App.Auth;
 using SoundBoard.App.Services;
 using SoundBoard.App.ViewModels;
 using SoundBoard.Auth;
@@ -322,10 +321,10 @@ public partial class DmxEditorWindow
         if (!Preview.IsSingleSelection || Preview.SelectedTrack is not { } track
             || Preview.SelectedSegment is not { } segment || !track.Segments.Contains(segment)) return data;
         var positionSegment = _keyframeLiveState ?? segment;
-        // A group track expands to every track whose GroupChannels match it in the same order.
-        foreach (var fixture in track.IsGroup ? Preview.Tracks.Where(t => t.GroupChannels.SequenceEqual(track.GroupChannels)) : [track])
+        // A group track expands to every fixture that belongs to it.
+        foreach (var fixture in track.IsGroup ? Preview.Tracks.Where(t => t.GroupId == track.Id) : [track])
         {
-            var parent = Preview.Tracks.FirstOrDefault(t => t.FixtureId == fixture.FixtureId);
+            var parent = Preview.Tracks.FirstOrDefault(t => t.IsGroup && t.Id == fixture.GroupId);
             foreach (var value in DmxGroupEvaluation.Evaluate(
                 fixture,
                 parent,

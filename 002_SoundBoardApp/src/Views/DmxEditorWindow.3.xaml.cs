@@ -82,6 +82,4 @@ public partial class DmxEditorWindow : Window
     {
         _keyframeLiveState = state;
     }
-
-    private sealed record FixtureDragPayload(DmxEditorWindow Owner, DmxTimelineTrack[] Tracks);
 }

@@ -13,7 +13,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using Keys = System.Windows.Forms.Keys;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;

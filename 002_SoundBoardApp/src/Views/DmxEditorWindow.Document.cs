@@ -131,6 +131,8 @@ public partial class DmxEditorWindow
             return false;
         }
         Title = Preview.Name = name;
+        // A refused save never gets here, so the timeline saved is one the user may edit.
+        IsSharedReadOnly = false;
         CommitHistory();
         _saved = Snapshot();
         Preview.Status = DesktopText.Get("DMX_Saved");

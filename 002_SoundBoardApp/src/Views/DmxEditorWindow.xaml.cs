@@ -224,6 +224,7 @@ public partial class DmxEditorWindow
                     value.Rules = live.Rules.Select(r => r.Copy()).ToList();
                     value.ColorPresets = live.ColorPresets.ToList();
                     value.CanInherit = track.GroupId != null || track.IsGroup;
+                    value.IsGroupStrobe = track.IsGroup && value.Function == "Strobe";
                 }
         // Selection is kept by position, since the restored tracks are new objects. An index of -1
         // becomes 0, so the first track is selected.

@@ -144,7 +144,7 @@ public partial class DmxLibraryWindow : Window
     /// </summary>
     private void Import_Click(object sender, RoutedEventArgs e)
     {
-        var dialog = new Microsoft.Win32.OpenFileDialog { Filter = DesktopText.Get("UI_Media_Board_backup_sboard_sboard_eed6a28c"), CheckFileExists = true };
+        var dialog = new Microsoft.Win32.OpenFileDialog { Filter = DesktopText.Get("Sboard_Files") + "|*.sboard", CheckFileExists = true };
         if (dialog.ShowDialog(this) != true) return;
         try
         {

@@ -64,6 +64,7 @@ public partial class App : Application
             var playlists = await StartupPlaylistLoader.LoadAsync(Services.GetRequiredService<IPlaylistsService>());
             var viewModel = ActivatorUtilities.CreateInstance<MainWindowViewModel>(Services, playlists);
             await viewModel.StartAccountAsync(Services);
+            await viewModel.StartLocalApiAsync();
             var mainWindow = ActivatorUtilities.CreateInstance<MainWindow>(Services, viewModel);
             // The splash was the first window, so WPF made it MainWindow; windows and dialogs look
             // up the real one.
@@ -89,6 +90,7 @@ public partial class App : Application
     {
         if (Services != null)
         {
+            (MainWindow?.DataContext as MainWindowViewModel)?.StopLocalApiAsync().Wait();
             Services.GetRequiredService<ISettingsService>().Save(Services.GetRequiredService<Models.AppSettings>());
             // Disposing the container stops and releases the players and the other services it made.
             (Services as IDisposable)?.Dispose();

@@ -238,6 +238,20 @@ public sealed class DialogsViewModelTests : IDisposable
         Assert.Empty(vm.FilteredButtons);
     }
 
+    [Fact]
+    public async Task ButtonsPlayAtTheRateChosenInTheSettings()
+    {
+        var path = Path.Combine(_folder, "song.mp3");
+        File.WriteAllText(path, "song");
+        var button = new MediaButton { FilePath = path, MediaType = MediaType.Audio };
+        var vm = CreateViewModel(new Playlist { Buttons = [button] });
+        vm.AppSettings.PlaybackRate = 1.5;
+
+        await vm.PlayCommand.ExecuteAsync(button);
+
+        Assert.Equal(1.5, button.Execution?.PlaybackRate);
+    }
+
     [Theory]
     [InlineData(true, 58.0, 1)]
     [InlineData(true, 50.0, 0)]

@@ -13,6 +13,8 @@ public class AppSettings
     public string? WorkstationName { get; set; }
     /// <summary>"auto" follows the system; else en, it, es or pt-PT.</summary>
     public string Language { get; set; } = "auto";
+    /// <summary>The rate buttons play at, one of PlaybackSpeed.Rates.</summary>
+    public double PlaybackRate { get; set; } = 1;
     public bool? DmxButtonsUseUsb { get; set; }
     public bool? DmxButtonsUseWifi { get; set; }
     public string? DmxUsbDeviceId { get; set; }

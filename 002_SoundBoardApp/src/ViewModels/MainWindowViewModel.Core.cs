@@ -500,7 +500,7 @@ public partial class MainWindowViewModel
             LoopStart = GetSegmentStart(button),
             LoopEnd = button.EndTime,
             LoopCrossfadeSeconds = owner?.IsMixOnTransitionEnabled == true ? owner.CrossfadeDuration : 0,
-            PlaybackRate = button.ActivePlaybackRate
+            PlaybackRate = button.ActivePlaybackRate = AppSettings.PlaybackRate
         };
     }
 

@@ -19,6 +19,7 @@ public partial class MainWindowViewModel
     private readonly IVideoService? _videoService;
     private ICollectionView? _visiblePlaylists;
 
+    public ICommand OpenSettingsCommand => new RelayCommand(() => new MoreSettingsWindow { Owner = Application.Current.MainWindow, DataContext = this }.ShowDialog());
     public ICommand OpenPlaylistGroupsCommand => new RelayCommand(() => new PlaylistGroupsWindow(Playlists) { Owner = Application.Current.MainWindow }.ShowDialog());
     public ICommand ExportPlaylistsCommand => new AsyncRelayCommand(ExportPlaylistsAsync);
     public ICommand ImportPlaylistsCommand => new AsyncRelayCommand(ImportPlaylistsAsync);

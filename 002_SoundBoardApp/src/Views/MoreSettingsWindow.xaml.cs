@@ -1,4 +1,5 @@
 using System.Windows;
+using SoundBoard.App.Services;
 using SoundBoard.App.ViewModels;
 
 namespace SoundBoard.App.Views;
@@ -8,6 +9,17 @@ public partial class MoreSettingsWindow : Window
     public MoreSettingsWindow()
     {
         InitializeComponent();
+        LanguageInput.ItemsSource = new[] { "auto", "en", "it", "es", "pt-PT" };
+        PlaybackRateInput.ItemsSource = PlaybackSpeed.Rates;
+    }
+
+    private void Language_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        // The binding has already stored the choice in the settings, which are saved on exit.
+        if (DataContext is MainWindowViewModel vm)
+        {
+            DesktopLocalization.Instance.ApplyLanguage(vm.AppSettings.Language);
+        }
     }
 
     /// <summary>

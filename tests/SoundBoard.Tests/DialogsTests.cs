@@ -92,7 +92,7 @@ public class ButtonTagsTests
     {
         var rock = new MediaButton { Label = "Intro", FilePath = "a.mp3", Tags = ["Rock", "Live"] };
         var pop = new MediaButton { Label = "Outro", FilePath = "b.mp3", Notes = "encore", Tags = ["Pop"] };
-        Playlist[] playlists = [new() { Buttons = [rock, pop, new MediaButton { Tags = ["Rock"] }] }];
+        Playlist[] playlists = [new() { Buttons = [rock, pop, new MediaButton { Tags = ["Rock"], IsPlaceholder = true }] }];
 
         Assert.Equal([rock], ButtonTags.Search(playlists, "", ["rock"]));
         Assert.Equal([rock], ButtonTags.Search(playlists, "liv", []));

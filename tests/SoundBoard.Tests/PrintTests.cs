@@ -15,7 +15,7 @@ public class PrintTests
     public void BingoCardsAreDistinctAndUseEveryTitleEvenly()
     {
         var playlist = Songs(40);
-        playlist.Buttons.Add(new MediaButton { Label = "Empty slot" });
+        playlist.Buttons.Add(new MediaButton { Label = "Empty slot", IsPlaceholder = true });
         playlist.Buttons.Add(new MediaButton { Label = "Other list", FilePath = "x", ButtonType = MediaButtonType.PlaylistButton });
 
         var batch = MusicBingoService.Generate(playlist, 500);

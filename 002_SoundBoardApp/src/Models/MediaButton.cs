@@ -46,6 +46,8 @@ public class MediaButton : ObservableObject
     public string? OverlayText { get; set; }
     public double TextStartSeconds { get; set; }
     public double TextDurationSeconds { get; set; }
+    /// <summary>An empty slot of a playlist: neither played, printed nor counted toward the plan.</summary>
+    public bool IsPlaceholder { get; set; }
     public bool HasBeenPlayed { get => _hasBeenPlayed; set { if (SetProperty(ref _hasBeenPlayed, value)) OnPropertyChanged(nameof(IsPlayedDimmed)); } }
 
     public string DisplayName => string.IsNullOrWhiteSpace(Label) ? Path.GetFileNameWithoutExtension(FilePath) : Label;
@@ -53,10 +55,8 @@ public class MediaButton : ObservableObject
     public string FileKey => Path.GetFileName(FilePath);
     public bool EffectiveAllowOverlap => AllowOverlap;
     public bool EffectiveLoopEnabled => IsLoopEnabled;
-    /// <summary>A media button with no file of its own.</summary>
-    public bool IsPlaceholder => ButtonType == MediaButtonType.MediaButton && string.IsNullOrWhiteSpace(FilePath);
     /// <summary>A button with no media that only plays its DMX timeline.</summary>
-    public bool IsDmxOnly => IsPlaceholder && DmxTimelineId is not null;
+    public bool IsDmxOnly => ButtonType == MediaButtonType.MediaButton && string.IsNullOrWhiteSpace(FilePath) && DmxTimelineId is not null;
     public bool IsPlayedDimmed => HasBeenPlayed;
 
     [JsonIgnore] public bool IsPlaying { get => _isPlaying; set => SetProperty(ref _isPlaying, value); }

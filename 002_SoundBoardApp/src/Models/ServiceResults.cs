@@ -35,8 +35,11 @@ public sealed record AppUpdateInfo(string Version, string InstallerUrl, string S
 /// <summary>One audio track that plays now.</summary>
 public sealed record ActiveAudioTrackInfo(string FilePath, double PositionSeconds, double DurationSeconds);
 
+/// <summary>The print window names the styles Text and Clean; the service draws Classic (text header) and Graphic.</summary>
 public enum BingoPrintStyle
 {
     Classic,
-    Graphic
+    Graphic,
+    Text = Classic,
+    Clean = Graphic
 }

@@ -100,14 +100,13 @@ public partial class PrintWindow : Window
             }
             if (PlaylistInput.SelectedItem is not Playlist playlist) throw new System.InvalidOperationException(DesktopText.Get("UI_Select_a_playlist_e357d1b9"));
             if (!int.TryParse(CountInput.Text, out var count)) throw new System.InvalidOperationException(DesktopText.Get("UI_Enter_a_whole_number_of_27d682ea"));
-            // The worker gets a copy of the titles, not the live playlist; a file path keeps each
-            // copy from counting as a placeholder.
+            // The worker gets a copy of the titles, not the live playlist.
             var snapshot = new Playlist { Name = playlist.Name };
             foreach (var title in MusicBingoService.Titles(playlist))
-                snapshot.Buttons.Add(new MediaButton { OverlayText = title, FilePath = title });
+                snapshot.Buttons.Add(new MediaButton { OverlayText = title });
             // Index 0 is two cards per page; any other index is one.
             var perPage = LayoutInput.SelectedIndex == 0 ? 2 : 1;
-            var style = StyleInput.SelectedIndex == 1 ? BingoPrintStyle.Graphic : BingoPrintStyle.Classic;
+            var style = StyleInput.SelectedIndex == 1 ? BingoPrintStyle.Clean : BingoPrintStyle.Text;
             SetBusy(true, DesktopText.Get("UI_Generating_balanced_cards_69e2f341"));
             var result = await RunSta(() =>
             {

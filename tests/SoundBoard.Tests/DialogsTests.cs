@@ -161,7 +161,7 @@ public class PlaylistDurationTests
                 new MediaButton { ButtonType = MediaButtonType.PlaylistButton, FileDurationSeconds = 9 },
                 new MediaButton { DmxTimelineId = timeline },
                 new MediaButton { DmxTimelineId = Guid.NewGuid() },
-                new MediaButton()
+                new MediaButton { IsPlaceholder = true, DmxTimelineId = timeline }
             ]
         };
 

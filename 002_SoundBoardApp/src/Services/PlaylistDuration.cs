@@ -11,7 +11,7 @@ public static class PlaylistDuration
         int counted = 0, looped = 0, unknown = 0;
         foreach (var button in playlist?.Buttons ?? [])
         {
-            if (button.IsPlaceholder && !button.IsDmxOnly || button.ButtonType != MediaButtonType.MediaButton) continue;
+            if (button.IsPlaceholder || button.ButtonType != MediaButtonType.MediaButton) continue;
             double width;
             bool loop = button.IsLoopEnabled;
             if (!string.IsNullOrWhiteSpace(button.FilePath) && button.MediaType is MediaType.Audio or MediaType.Video)

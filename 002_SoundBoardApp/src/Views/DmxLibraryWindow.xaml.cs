@@ -88,7 +88,7 @@ public partial class DmxLibraryWindow : Window
     private void Entries_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         OpenButton.IsEnabled = SelectedEntry != null;
-        DeleteButton.IsEnabled = RenameButton.IsEnabled = Entries.SelectedItem is TimelineRow row && row.CanDelete;
+        DeleteButton.IsEnabled = Entries.SelectedItem is TimelineRow row && row.CanDelete;
     }
 
     private void Open_Click(object sender, RoutedEventArgs e)
@@ -96,25 +96,6 @@ public partial class DmxLibraryWindow : Window
         // Also handles double-click, so a click on empty space with nothing selected leaves the
         // dialog open.
         if (SelectedEntry != null) DialogResult = true;
-    }
-
-    /// <summary>Saves the selected timeline again under the same id with the name the user gives.</summary>
-    private void Rename_Click(object sender, RoutedEventArgs e)
-    {
-        if (SelectedEntry is not { } entry) return;
-        if (Application.Current?.MainWindow?.DataContext is MainWindowViewModel main && !main.AllowSharedTimelineEdit(entry.Id)) return;
-        var prompt = new PlaylistGroupNameDialog(entry.Timeline.Name, _ => true) { Owner = this };
-        DesktopText.Set(prompt, nameof(Title), DesktopText.Get("Dmx_RenameTimeline"));
-        if (prompt.ShowDialog() != true) return;
-        try
-        {
-            _library.Save(entry.Id, prompt.GroupName, entry.Timeline.Tracks, entry.Timeline.Loop, entry.Timeline.ReferenceVideoPath);
-            Reload();
-        }
-        catch (Exception ex)
-        {
-            new AppDialog(ex.Message, DesktopText.Get("Dmx_RenameTimeline"), MessageBoxButton.OK, MessageBoxImage.Error) { Owner = this }.ShowDialog();
-        }
     }
 
     private void Delete_Click(object sender, RoutedEventArgs e)

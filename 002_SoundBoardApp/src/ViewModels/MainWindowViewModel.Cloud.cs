@@ -24,7 +24,6 @@ public partial class MainWindowViewModel
     public HashSet<(string Kind, Guid Id)> SharedDmxBadges { get; } = [];
 
     public IAsyncRelayCommand CloudBackupCommand => field ??= new AsyncRelayCommand(SyncWithCloudAsync);
-    public IAsyncRelayCommand CloudSyncCommand => CloudBackupCommand;
     public IAsyncRelayCommand CloudRestoreCommand => field ??= new AsyncRelayCommand(() =>
         DialogService.Show(DesktopText.Get("Cloud_RestoreConfirm"), DesktopText.Get("Cloud_Title"), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes
             ? RestoreFromCloudAsync(null, null) : Task.CompletedTask);

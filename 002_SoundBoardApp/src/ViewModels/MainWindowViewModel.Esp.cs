@@ -5,12 +5,9 @@ using SoundBoard.App.Views;
 
 namespace SoundBoard.App.ViewModels;
 
-/// <summary>The ESP32 DMX board entry points: the devices window and the live list of boards on the network.</summary>
+/// <summary>The ESP32 DMX board entry points: the live list of boards on the network.</summary>
 public partial class MainWindowViewModel
 {
-    public IRelayCommand OpenDmxDevicesCommand => field ??= new RelayCommand(() =>
-        new DmxDevicesWindow(new EspDmxDeviceService(), new DmxLibraryService(DmxLibraryRoot)) { Owner = Application.Current.MainWindow }.ShowDialog());
-
     /// <summary>The list shown is the one the buttons' Wi-Fi playback reads; opening the window asks for it.</summary>
     public IRelayCommand OpenEspNetworkCommand => field ??= new RelayCommand(() =>
     {

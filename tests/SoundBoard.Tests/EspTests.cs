@@ -11,8 +11,10 @@ namespace SoundBoard.Tests;
 
 /// <summary>
 /// Against the stand-in board (stubs/EspNode), one per test on the board's fixed port 6455 at a loopback address of
-/// its own (127.x.y.z), so test runs side by side do not meet.
+/// its own (127.x.y.z), so test runs side by side do not meet. Not beside other tests: a view model's start sets the
+/// discovery address from its settings (empty = broadcast).
 /// </summary>
+[CollectionDefinition(nameof(EspTests), DisableParallelization = true), Collection(nameof(EspTests))]
 public sealed class EspTests : IDisposable
 {
     private readonly IPAddress address = new([127, (byte)Random.Shared.Next(1, 255), (byte)Random.Shared.Next(256), (byte)Random.Shared.Next(1, 255)]);

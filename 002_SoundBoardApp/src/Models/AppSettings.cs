@@ -22,9 +22,9 @@ public class AppSettings
     public List<Guid> EnabledDmxButtonIds { get; set; } = [];
     public Guid? FreeDmxButtonId { get; set; }
     /// <summary>Where ESP32 DMX boards are looked for; empty asks every network's broadcast address.</summary>
-    public string EspDiscoveryAddress { get; set; } = "127.0.0.1";
+    public string EspDiscoveryAddress { get; set; } = "";
     /// <summary>The ESP32 DMX firmware catalogue; its files lie beside it under &lt;hardware&gt;/&lt;version&gt;/.</summary>
-    public string EspFirmwareCatalogUrl { get; set; } = "http://127.0.0.1:8000/firmware/catalog.json";
+    public string EspFirmwareCatalogUrl { get; set; } = Services.EspFirmwareUpdates.CatalogUrl;
     public bool NowPlayingPanelOpen { get; set; } = true;
     public double WindowWidth { get; set; } = 1200;
     public double WindowHeight { get; set; } = 800;

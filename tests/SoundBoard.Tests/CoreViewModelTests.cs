@@ -89,6 +89,15 @@ public sealed class CoreViewModelTests : IDisposable
         Assert.Equal([intro, interlude], vm.FilteredButtons);
         vm.SetTagFilter("Opening", false);
         Assert.Equal([intro, outro, interlude], vm.FilteredButtons);
+
+        vm.NewSearchCommand.Execute(null);
+        vm.SearchQuery = "outro";
+        vm.SelectSearchCommand.Execute(vm.SearchTabs[0]);
+        Assert.Equal([intro, outro, interlude], vm.FilteredButtons);
+        vm.CloseSearchCommand.Execute(vm.SearchTabs[0]);
+        Assert.Equal([outro], vm.FilteredButtons);
+        vm.OpenSearchPlaylistCommand.Execute(interlude);
+        Assert.Equal("Other", vm.SelectedPlaylist?.Name);
     }
 
     [Fact]

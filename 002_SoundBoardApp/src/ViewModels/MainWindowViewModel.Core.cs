@@ -110,6 +110,7 @@ public partial class MainWindowViewModel
     public ObservableCollection<MediaButton> FilteredButtons { get; } = [];
     public ObservableCollection<ActiveMediaItemViewModel> ActiveMediaItems { get; } = [];
     public ObservableCollection<SearchTabViewModel> SearchTabs { get; } = [];
+    public ICommand SelectSearchCommand => new RelayCommand<SearchTabViewModel>(tab => SelectSearch(tab!));
     public ObservableCollection<string> SelectedTagFilters { get; } = [];
 
     public Playlist? SelectedPlaylist

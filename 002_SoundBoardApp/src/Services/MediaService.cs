@@ -47,7 +47,7 @@ public class MediaService : IMediaService
     /// <summary>
     /// A media that does not overlap gives way to the next: faded over the playlist's mix time, or
     /// stopped when the other kind of media replaces it (the same kind is replaced by its service).
-    /// A failure to start is reported and ends the run with playback_error.
+    /// A failure to start is thrown to the caller.
     /// </summary>
     public Task PlayAsync(MediaButton button)
     {
@@ -81,12 +81,6 @@ public class MediaService : IMediaService
                     _video.PlayImage(button.FilePath);
                     break;
             }
-        }
-        catch (Exception ex)
-        {
-            button.Execution?.Finish("playback_error");
-            PlaybackDiagnostics.Report(ex.Message, ex);
-            return Task.CompletedTask;
         }
         finally
         {

@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Windows.Input;
+using NAudio.Wave;
 using SoundBoard.App.Models;
 using SoundBoard.App.Services;
 using SoundBoard.App.Services.Interfaces;
@@ -92,15 +93,18 @@ public sealed class CoreViewModelTests : IDisposable
     }
 
     [Fact]
-    public void MediaFilesBecomeButtonsOfTheirTypeCopiedIntoTheLibraryAndSaved()
+    public void MediaFilesBecomeButtonsOfTheirTypeAndLengthCopiedIntoTheLibraryAndSaved()
     {
         var playlist = new Playlist { Name = "Show" };
         var vm = CreateViewModel(playlist);
 
-        vm.AddMediaFiles(playlist, [NewFile("song.MP3"), NewFile("clip.mp4"), NewFile("logo.png")]);
+        var song = Path.Combine(_folder, "song.WAV");
+        using (var writer = new WaveFileWriter(song, new WaveFormat(8000, 8, 1))) writer.Write(new byte[16000], 0, 16000);
 
-        Assert.Equal([("song", MediaType.Audio, "Audio"), ("clip", MediaType.Video, "Video"), ("logo", MediaType.Image, "Image")],
-            playlist.Buttons.Select(b => (b.Label, b.MediaType, Path.GetFileName(Path.GetDirectoryName(b.FilePath)))));
+        vm.AddMediaFiles(playlist, [song, NewFile("clip.mp4"), NewFile("logo.png")]);
+
+        Assert.Equal([("song", MediaType.Audio, "Audio", 2d), ("clip", MediaType.Video, "Video", 0d), ("logo", MediaType.Image, "Image", 0d)],
+            playlist.Buttons.Select(b => (b.Label, b.MediaType, Path.GetFileName(Path.GetDirectoryName(b.FilePath)), b.FileDurationSeconds)));
         Assert.All(playlist.Buttons, b => Assert.True(File.Exists(b.FilePath)));
         Assert.Equal(playlist.Buttons, vm.FilteredButtons);
         Assert.Equal(playlist.ButtonIds, new PlaylistsService(_folder).Load()[0].ButtonIds);

@@ -246,7 +246,7 @@ public partial class MainWindowViewModel
             var type = ImageExtensions.Contains(extension) ? MediaType.Image : VideoExtensions.Contains(extension) ? MediaType.Video : MediaType.Audio;
             try
             {
-                var button = new MediaButton { Label = Path.GetFileNameWithoutExtension(file), FilePath = _mediaLibraryService.AddFile(file), MediaType = type, MediaTypes = [type], SortOrder = playlist.Buttons.Count };
+                var button = new MediaButton { Label = Path.GetFileNameWithoutExtension(file), FilePath = _mediaLibraryService.AddFile(file), MediaType = type, MediaTypes = [type], SortOrder = playlist.Buttons.Count, FileDurationSeconds = ReadFileDuration(file) };
                 playlist.Buttons.Add(button);
                 playlist.ButtonIds.Add(button.Id);
             }
@@ -258,6 +258,20 @@ public partial class MainWindowViewModel
         ApplyFilter();
         MarkChanged();
         TriggerPlaylistsAutoSave();
+    }
+
+    /// <summary>The file's length in seconds as TagLib reads it; 0 (unknown) when it cannot.</summary>
+    private static double ReadFileDuration(string file)
+    {
+        try
+        {
+            using var tags = TagLib.File.Create(file);
+            return tags.Properties.Duration.TotalSeconds;
+        }
+        catch (Exception)
+        {
+            return 0;
+        }
     }
 
     public void EditSelectedButtonTimings()

@@ -50,7 +50,8 @@ public class AccountTests
     [InlineData(false)]
     public async Task ASavedSessionTheServerRefusesOrCannotConfirmWithoutAValidGrantEndsAsGuest(bool serverUp)
     {
-        await using var server = await StartServerAsync();
+        var queries = new List<string>();
+        await using var server = await StartServerAsync(queries);
         if (!serverUp) await server.StopAsync();
         var folder = Directory.CreateTempSubdirectory().FullName;
         var store = new AuthSessionStore(folder);
@@ -62,7 +63,7 @@ public class AccountTests
             SignedEntitlements = new SignedEntitlements { Payload = EntitlementGrantVerifier.Base64UrlEncode(forged), Signature = EntitlementGrantVerifier.Base64UrlEncode(new byte[256]) }
         });
         var settings = new SettingsService(folder);
-        var buttons = Enumerable.Range(0, MainWindowViewModel.GuestMaxButtons).Select(i => new MediaButton { Label = $"{i}", FilePath = $"{i}.mp3" });
+        var buttons = Enumerable.Range(0, MainWindowViewModel.GuestMaxButtons).Select(i => new MediaButton { Label = $"{i}", FilePath = $"{i}.mp3", DmxTimelineId = i == 0 ? Guid.NewGuid() : null });
         var vm = new MainWindowViewModel([new Playlist { Name = "Show", Buttons = [.. buttons] }], new AppSettings { AuthUserId = "signed-in" }, new PlaylistsService(folder),
             Fake<IMediaService>.Create().Service, Fake<IAudioService>.Create().Service, new MediaLibraryService(folder), new KeyboardShortcutService(), Fake<IToastService>.Create().Service);
 
@@ -76,11 +77,14 @@ public class AccountTests
         var limit = vm.AuthLimits.Single(l => l.Name == "maxButtons");
         Assert.Equal((MainWindowViewModel.GuestMaxButtons, MainWindowViewModel.GuestMaxButtons), (limit.Current, limit.Maximum));
         Assert.True(vm.GetCurrentLimitUsage("maxButtons") + 1 > vm.GetEffectiveLimit("maxButtons", MainWindowViewModel.GuestMaxButtons));
+        Assert.Equal(1, vm.AuthLimits.Single(l => l.Name == DmxButtonAccess.LimitKey).Current);
+        Assert.Equal(serverUp, queries.Any(query => query.Contains("&dmxButtons=1&")));
     }
 
-    private static async Task<WebApplication> StartServerAsync()
+    private static async Task<WebApplication> StartServerAsync(List<string>? queries = null)
     {
         var server = RefusingAuthServer.Create("http://127.0.0.1:0");
+        server.Use((context, next) => { queries?.Add(context.Request.QueryString.Value ?? ""); return next(context); });
         await server.StartAsync();
         return server;
     }

@@ -56,7 +56,7 @@ public partial class MainWindowViewModel
         if (session != null)
         {
             var auth = services.GetRequiredService<IAuthService>();
-            var usage = new AuthUsageSnapshot { MediaButtons = GetCurrentLimitUsage("maxButtons"), Playlists = GetCurrentLimitUsage("maxPlaylists") };
+            var usage = new AuthUsageSnapshot { MediaButtons = GetCurrentLimitUsage("maxButtons"), Playlists = GetCurrentLimitUsage("maxPlaylists"), DmxButtons = GetCurrentLimitUsage(DmxButtonAccess.LimitKey) };
             var profile = await auth.GetProfileAsync(session.AccessToken, SessionStore.MachineId, usage);
             if (profile.IsSuccess)
             {

@@ -369,6 +369,7 @@ public partial class MainWindowViewModel
     {
         "maxButtons" => Playlists.Sum(playlist => playlist.Buttons.Count(button => !button.IsPlaceholder)),
         "maxPlaylists" => Playlists.Count,
+        DmxButtonAccess.LimitKey => DmxAccess.Linked.Count,
         _ => 0
     };
 

@@ -31,10 +31,11 @@ public sealed class CoreViewModelTests : IDisposable
     }
 
     [Fact]
-    public void ShortcutPlaysAButtonWhosePositionAndSeekFollowItsSegmentAndSpaceStops()
+    public void ShortcutPlaysAButtonWhosePositionAndSeekFollowItsSegmentAndSpaceStopsAndADmxOnlyButtonPausesAndResumes()
     {
         var button = new MediaButton { Label = "Song", FilePath = NewFile("song.mp3"), StartTime = 10, KeyboardShortcut = "F1" };
-        var playlist = new Playlist { Name = "Show", Buttons = [button] };
+        var lights = new MediaButton { Label = "Lights", DmxTimelineId = Guid.NewGuid(), KeyboardShortcut = "F2" };
+        var playlist = new Playlist { Name = "Show", Buttons = [button, lights] };
         var vm = CreateViewModel(playlist);
 
         Assert.True(vm.HandleKeyDown(Key.F1, ModifierKeys.None));
@@ -55,6 +56,13 @@ public sealed class CoreViewModelTests : IDisposable
         Assert.Empty(vm.ActiveMediaItems);
         Assert.False(button.IsPlaying);
         Assert.Equal("explicit_stop", button.Execution?.TerminalStatus);
+
+        Assert.True(vm.HandleKeyDown(Key.F2, ModifierKeys.None));
+        var lit = Assert.Single(vm.ActiveMediaItems);
+        vm.PauseActiveMediaCommand.Execute(lit);
+        Assert.True(lights.IsPaused);
+        vm.PauseActiveMediaCommand.Execute(lit);
+        Assert.False(lights.IsPaused);
     }
 
     [Fact]

@@ -617,16 +617,18 @@ public partial class MainWindowViewModel
 
     private void PauseMediaButton(MediaButton button)
     {
-        if (ReferenceEquals(_mediaService.CurrentMedia, button)) _mediaService.Pause();
+        if (button.IsDmxOnly) button.IsPaused = true;
+        else if (ReferenceEquals(_mediaService.CurrentMedia, button)) _mediaService.Pause();
         else (_mediaService as MediaService)?.PauseForReplacement(button, 0);
     }
 
     private void ResumeMediaButtonFromRepeatedClick(MediaButton button) => ResumePausedButton(button, 0);
 
-    /// <summary>The resumed button becomes the current media again.</summary>
+    /// <summary>The resumed button becomes the current media again; a DMX-only one, never the current media, only goes on.</summary>
     private bool ResumePausedButton(MediaButton button, double fadeInSeconds)
     {
         if (!button.IsPaused || button.Execution?.CanResume == false) return false;
+        if (button.IsDmxOnly) { button.IsPaused = false; return true; }
         if (!ReferenceEquals(_mediaService.CurrentMedia, button)) (_mediaService as MediaService)?.UpdateCurrentMedia(button);
         _mediaService.Resume();
         return true;

@@ -131,6 +131,7 @@ public partial class DmxEditorWindow
             Preview.Status = DesktopText.Get("UI_Segment_channels_do_not_match_675f6693");
             return;
         }
+        Preview.SyncSegmentTiming();
         Preview.RefreshSelectedChannels();
         CommitHistory();
     }

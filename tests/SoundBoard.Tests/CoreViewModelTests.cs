@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Windows.Input;
+using NAudio.Wave;
 using SoundBoard.App.Models;
 using SoundBoard.App.Services;
 using SoundBoard.App.Services.Interfaces;
@@ -30,10 +31,11 @@ public sealed class CoreViewModelTests : IDisposable
     }
 
     [Fact]
-    public void ShortcutPlaysAButtonWhosePositionAndSeekFollowItsSegmentAndSpaceStops()
+    public void ShortcutPlaysAButtonWhosePositionAndSeekFollowItsSegmentAndSpaceStopsAndADmxOnlyButtonPausesAndResumes()
     {
         var button = new MediaButton { Label = "Song", FilePath = NewFile("song.mp3"), StartTime = 10, KeyboardShortcut = "F1" };
-        var playlist = new Playlist { Name = "Show", Buttons = [button] };
+        var lights = new MediaButton { Label = "Lights", DmxTimelineId = Guid.NewGuid(), KeyboardShortcut = "F2" };
+        var playlist = new Playlist { Name = "Show", Buttons = [button, lights] };
         var vm = CreateViewModel(playlist);
 
         Assert.True(vm.HandleKeyDown(Key.F1, ModifierKeys.None));
@@ -54,6 +56,13 @@ public sealed class CoreViewModelTests : IDisposable
         Assert.Empty(vm.ActiveMediaItems);
         Assert.False(button.IsPlaying);
         Assert.Equal("explicit_stop", button.Execution?.TerminalStatus);
+
+        Assert.True(vm.HandleKeyDown(Key.F2, ModifierKeys.None));
+        var lit = Assert.Single(vm.ActiveMediaItems);
+        vm.PauseActiveMediaCommand.Execute(lit);
+        Assert.True(lights.IsPaused);
+        vm.PauseActiveMediaCommand.Execute(lit);
+        Assert.False(lights.IsPaused);
     }
 
     [Fact]
@@ -101,15 +110,18 @@ public sealed class CoreViewModelTests : IDisposable
     }
 
     [Fact]
-    public void MediaFilesBecomeButtonsOfTheirTypeCopiedIntoTheLibraryAndSaved()
+    public void MediaFilesBecomeButtonsOfTheirTypeAndLengthCopiedIntoTheLibraryAndSaved()
     {
         var playlist = new Playlist { Name = "Show" };
         var vm = CreateViewModel(playlist);
 
-        vm.AddMediaFiles(playlist, [NewFile("song.MP3"), NewFile("clip.mp4"), NewFile("logo.png")]);
+        var song = Path.Combine(_folder, "song.WAV");
+        using (var writer = new WaveFileWriter(song, new WaveFormat(8000, 8, 1))) writer.Write(new byte[16000], 0, 16000);
 
-        Assert.Equal([("song", MediaType.Audio, "Audio"), ("clip", MediaType.Video, "Video"), ("logo", MediaType.Image, "Image")],
-            playlist.Buttons.Select(b => (b.Label, b.MediaType, Path.GetFileName(Path.GetDirectoryName(b.FilePath)))));
+        vm.AddMediaFiles(playlist, [song, NewFile("clip.mp4"), NewFile("logo.png")]);
+
+        Assert.Equal([("song", MediaType.Audio, "Audio", 2d), ("clip", MediaType.Video, "Video", 0d), ("logo", MediaType.Image, "Image", 0d)],
+            playlist.Buttons.Select(b => (b.Label, b.MediaType, Path.GetFileName(Path.GetDirectoryName(b.FilePath)), b.FileDurationSeconds)));
         Assert.All(playlist.Buttons, b => Assert.True(File.Exists(b.FilePath)));
         Assert.Equal(playlist.Buttons, vm.FilteredButtons);
         Assert.Equal(playlist.ButtonIds, new PlaylistsService(_folder).Load()[0].ButtonIds);

@@ -247,7 +247,7 @@ public partial class MainWindowViewModel
             var type = ImageExtensions.Contains(extension) ? MediaType.Image : VideoExtensions.Contains(extension) ? MediaType.Video : MediaType.Audio;
             try
             {
-                var button = new MediaButton { Label = Path.GetFileNameWithoutExtension(file), FilePath = _mediaLibraryService.AddFile(file), MediaType = type, MediaTypes = [type], SortOrder = playlist.Buttons.Count };
+                var button = new MediaButton { Label = Path.GetFileNameWithoutExtension(file), FilePath = _mediaLibraryService.AddFile(file), MediaType = type, MediaTypes = [type], SortOrder = playlist.Buttons.Count, FileDurationSeconds = ReadFileDuration(file) };
                 playlist.Buttons.Add(button);
                 playlist.ButtonIds.Add(button.Id);
             }
@@ -259,6 +259,20 @@ public partial class MainWindowViewModel
         ApplyFilter();
         MarkChanged();
         TriggerPlaylistsAutoSave();
+    }
+
+    /// <summary>The file's length in seconds as TagLib reads it; 0 (unknown) when it cannot.</summary>
+    private static double ReadFileDuration(string file)
+    {
+        try
+        {
+            using var tags = TagLib.File.Create(file);
+            return tags.Properties.Duration.TotalSeconds;
+        }
+        catch (Exception)
+        {
+            return 0;
+        }
     }
 
     public void EditSelectedButtonTimings()
@@ -356,6 +370,7 @@ public partial class MainWindowViewModel
     {
         "maxButtons" => Playlists.Sum(playlist => playlist.Buttons.Count(button => !button.IsPlaceholder)),
         "maxPlaylists" => Playlists.Count,
+        DmxButtonAccess.LimitKey => DmxAccess.Linked.Count,
         _ => 0
     };
 
@@ -603,16 +618,18 @@ public partial class MainWindowViewModel
 
     private void PauseMediaButton(MediaButton button)
     {
-        if (ReferenceEquals(_mediaService.CurrentMedia, button)) _mediaService.Pause();
+        if (button.IsDmxOnly) button.IsPaused = true;
+        else if (ReferenceEquals(_mediaService.CurrentMedia, button)) _mediaService.Pause();
         else (_mediaService as MediaService)?.PauseForReplacement(button, 0);
     }
 
     private void ResumeMediaButtonFromRepeatedClick(MediaButton button) => ResumePausedButton(button, 0);
 
-    /// <summary>The resumed button becomes the current media again.</summary>
+    /// <summary>The resumed button becomes the current media again; a DMX-only one, never the current media, only goes on.</summary>
     private bool ResumePausedButton(MediaButton button, double fadeInSeconds)
     {
         if (!button.IsPaused || button.Execution?.CanResume == false) return false;
+        if (button.IsDmxOnly) { button.IsPaused = false; return true; }
         if (!ReferenceEquals(_mediaService.CurrentMedia, button)) (_mediaService as MediaService)?.UpdateCurrentMedia(button);
         _mediaService.Resume();
         return true;

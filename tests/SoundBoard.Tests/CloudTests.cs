@@ -39,15 +39,19 @@ public sealed class CloudSyncTests : IAsyncLifetime
         var user = await UserAsync("ann@test");
         var first = new Machine(_url, user);
         first.Add("Live", "Kick");
+        var video = Path.Combine(first.Root, "Show.mp4");
+        File.WriteAllText(video, "Show");
+        first.Timeline("Show", video);
         var backup = await first.Service.UploadLibraryAsync(first.Playlists);
 
         var second = new Machine(_url, user);
         await second.Service.RestoreExactAsync(second.ApplyAsync, () => Task.CompletedTask);
 
-        Assert.Equal((1, 1), (backup.Revision, backup.FileCount));
+        Assert.Equal((1, 2), (backup.Revision, backup.FileCount));
         var button = Assert.Single(Assert.Single(second.Playlists).Buttons);
         Assert.Equal(("Kick", "Kick"), (button.Label, File.ReadAllText(button.FilePath)));
         Assert.StartsWith(Path.Combine(second.Root, "Audio"), button.FilePath);
+        Assert.Equal("Show", File.ReadAllText(Assert.Single(second.Timelines).Timeline.ReferenceVideoPath!));
     }
 
     [Fact]
@@ -167,6 +171,10 @@ public sealed class CloudSyncTests : IAsyncLifetime
             var button = new MediaButton { Label = label, FilePath = file, MediaType = MediaType.Audio };
             Playlists.Add(new Playlist { Name = playlist, Buttons = [button], ButtonIds = [button.Id] });
         }
+
+        public List<DmxLibraryEntry> Timelines => new DmxLibraryService(Root).Capture().Timelines;
+
+        public Guid Timeline(string name, string? video = null) => new DmxLibraryService(Root).Save(null, name, [], referenceVideoPath: video);
 
         public Task<CloudBackupResult> SyncAsync(CloudSyncChoice choice = CloudSyncChoice.Cancel) => Service.SyncAsync(Playlists, conflict =>
         {

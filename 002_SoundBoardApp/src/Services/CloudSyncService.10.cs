@@ -86,6 +86,10 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
                 byKey[item.Key] = item;
             }
             incoming = CloudSyncLibraryProjection.Rebuild(byKey.Values, false) with { SharedDmx = restoredShared };
+            // The projection keeps only cloud:// video paths, so each timeline takes back the local
+            // path the download gave it.
+            incoming = incoming with { Dmx = incoming.Dmx with { Timelines = incoming.Dmx.Timelines.Select(t => t with { Timeline = t.Timeline with
+                { ReferenceVideoPath = cloud.DmxLibrary?.Timelines.FirstOrDefault(old => old.Id == t.Id)?.Timeline.ReferenceVideoPath } }).ToList() } };
             await ensureUnchanged();
             if (scope != GetSyncScope())
                 throw new InvalidOperationException(DesktopText.Get("UI_The_account_or_library_changed_311756b9"));

@@ -124,7 +124,7 @@ public partial class MainWindowViewModel
         {
             ToastService.Show(ex.Message, ToastType.Warning, 5);
         }
-        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or IOException or JsonException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or IOException or InvalidDataException or JsonException or UnauthorizedAccessException or ArgumentException)
         {
             DialogService.Warning(CloudSyncFailure.Describe(ex), DesktopText.Get("Cloud_Title"));
         }

@@ -123,6 +123,7 @@ public sealed class CloudSyncTests : IAsyncLifetime
         var owner = new Machine(_url, await UserAsync("ann@test"));
         var recipient = new Machine(_url, await UserAsync("bob@test"));
         owner.Add("Live", "Kick");
+        owner.Playlists[0].Buttons[0].DmxTimelineId = owner.Timeline("Show");
         await owner.SyncAsync();
 
         Assert.True(await owner.Service.SharingRecipientExistsAsync("bob@test"));
@@ -141,6 +142,7 @@ public sealed class CloudSyncTests : IAsyncLifetime
         Assert.Equal("Kick", File.ReadAllText(shared.Buttons[0].FilePath));
         Assert.Equal("Bob's kick", owner.Playlists[0].Buttons[0].Label);
         Assert.Empty(recipient.Playlists);
+        Assert.Empty(recipient.Timelines);
     }
 
     [Fact]

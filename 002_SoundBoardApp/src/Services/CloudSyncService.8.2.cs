@@ -38,13 +38,14 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
         foreach (var playlist in sharedSource.Where(p => active.All(s => s.Id != p.Sharing!.PlaylistId || s.OwnerId != p.Sharing.OwnerId)))
         {
             playlist.Sharing = playlist.Sharing! with { IsActive = false, CanEditPlaylist = false, CanEditTimelines = false };
-            // The playlist is kept only when the server no longer lists its share at all.
-            if (!shares.Any(s => s.OwnerId == playlist.Sharing.OwnerId && s.Id == playlist.Sharing.PlaylistId && s.OwnerId != userId))
-                result.Playlists.Add(playlist);
+            // The playlist is kept only when the server no longer lists its share at all; only a
+            // kept playlist keeps its timelines.
+            var kept = !shares.Any(s => s.OwnerId == playlist.Sharing.OwnerId && s.Id == playlist.Sharing.PlaylistId && s.OwnerId != userId);
+            if (kept) result.Playlists.Add(playlist);
             foreach (var timeline in staged.Timelines.Where(t => playlist.Sharing.TimelineIds.Contains(t.Id)))
             {
                 timelineOwners[timeline.Id] = playlist.Sharing.OwnerId;
-                if (result.Timelines.All(t => t.Id != timeline.Id)) result.Timelines.Add(timeline);
+                if (kept && result.Timelines.All(t => t.Id != timeline.Id)) result.Timelines.Add(timeline);
             }
         }
         foreach (var share in active)

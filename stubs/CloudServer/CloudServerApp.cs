@@ -388,7 +388,8 @@ public static class CloudServerApp
             };
             if (share is null || !allowed) return Error(403, "This sharing action is not allowed.");
             if (action == "permissions") (share.CanEditPlaylist, share.CanEditTimelines) = (canEdit, canEditTimelines);
-            else share.Status = action switch { "accept" => "accepted", "leave" => "left", _ => "revoked" };
+            // The client reads a share that has ended, whether left or revoked, as "revoked".
+            else share.Status = action == "accept" ? "accepted" : "revoked";
             return Results.Json(Describe(share));
         }
 

@@ -145,6 +145,28 @@ public sealed class CloudSyncTests : IAsyncLifetime
         Assert.Empty(recipient.Timelines);
     }
 
+    [Theory]
+    [InlineData("revoke")]
+    [InlineData("leave")]
+    public async Task AnEndedDmxShareLeavesTheRecipient(string action)
+    {
+        var owner = new Machine(_url, await UserAsync("ann@test"));
+        var recipient = new Machine(_url, await UserAsync("bob@test"));
+        var id = owner.Timeline("Show");
+        await owner.SyncAsync();
+
+        await owner.Service.SaveDmxShareAsync("timeline", id, "bob@test", false);
+        var invite = Assert.Single(await recipient.Service.ListDmxInvitationsAsync());
+        await recipient.Service.ChangeDmxShareAsync(invite, "accept");
+        await recipient.SyncAsync();
+        var received = Assert.Single(recipient.Timelines).Id;
+        await (action == "leave" ? recipient : owner).Service.ChangeDmxShareAsync(invite, action);
+        await recipient.SyncAsync();
+
+        Assert.Equal(id, received);
+        Assert.Empty(recipient.Timelines);
+    }
+
     [Fact]
     public async Task AnUnpaidAccountMayNotSync()
     {

@@ -39,15 +39,19 @@ public sealed class CloudSyncTests : IAsyncLifetime
         var user = await UserAsync("ann@test");
         var first = new Machine(_url, user);
         first.Add("Live", "Kick");
+        var video = Path.Combine(first.Root, "Show.mp4");
+        File.WriteAllText(video, "Show");
+        first.Timeline("Show", video);
         var backup = await first.Service.UploadLibraryAsync(first.Playlists);
 
         var second = new Machine(_url, user);
         await second.Service.RestoreExactAsync(second.ApplyAsync, () => Task.CompletedTask);
 
-        Assert.Equal((1, 1), (backup.Revision, backup.FileCount));
+        Assert.Equal((1, 2), (backup.Revision, backup.FileCount));
         var button = Assert.Single(Assert.Single(second.Playlists).Buttons);
         Assert.Equal(("Kick", "Kick"), (button.Label, File.ReadAllText(button.FilePath)));
         Assert.StartsWith(Path.Combine(second.Root, "Audio"), button.FilePath);
+        Assert.Equal("Show", File.ReadAllText(Assert.Single(second.Timelines).Timeline.ReferenceVideoPath!));
     }
 
     [Fact]
@@ -119,6 +123,7 @@ public sealed class CloudSyncTests : IAsyncLifetime
         var owner = new Machine(_url, await UserAsync("ann@test"));
         var recipient = new Machine(_url, await UserAsync("bob@test"));
         owner.Add("Live", "Kick");
+        owner.Playlists[0].Buttons[0].DmxTimelineId = owner.Timeline("Show");
         await owner.SyncAsync();
 
         Assert.True(await owner.Service.SharingRecipientExistsAsync("bob@test"));
@@ -137,6 +142,29 @@ public sealed class CloudSyncTests : IAsyncLifetime
         Assert.Equal("Kick", File.ReadAllText(shared.Buttons[0].FilePath));
         Assert.Equal("Bob's kick", owner.Playlists[0].Buttons[0].Label);
         Assert.Empty(recipient.Playlists);
+        Assert.Empty(recipient.Timelines);
+    }
+
+    [Theory]
+    [InlineData("revoke")]
+    [InlineData("leave")]
+    public async Task AnEndedDmxShareLeavesTheRecipient(string action)
+    {
+        var owner = new Machine(_url, await UserAsync("ann@test"));
+        var recipient = new Machine(_url, await UserAsync("bob@test"));
+        var id = owner.Timeline("Show");
+        await owner.SyncAsync();
+
+        await owner.Service.SaveDmxShareAsync("timeline", id, "bob@test", false);
+        var invite = Assert.Single(await recipient.Service.ListDmxInvitationsAsync());
+        await recipient.Service.ChangeDmxShareAsync(invite, "accept");
+        await recipient.SyncAsync();
+        var received = Assert.Single(recipient.Timelines).Id;
+        await (action == "leave" ? recipient : owner).Service.ChangeDmxShareAsync(invite, action);
+        await recipient.SyncAsync();
+
+        Assert.Equal(id, received);
+        Assert.Empty(recipient.Timelines);
     }
 
     [Fact]
@@ -167,6 +195,10 @@ public sealed class CloudSyncTests : IAsyncLifetime
             var button = new MediaButton { Label = label, FilePath = file, MediaType = MediaType.Audio };
             Playlists.Add(new Playlist { Name = playlist, Buttons = [button], ButtonIds = [button.Id] });
         }
+
+        public List<DmxLibraryEntry> Timelines => new DmxLibraryService(Root).Capture().Timelines;
+
+        public Guid Timeline(string name, string? video = null) => new DmxLibraryService(Root).Save(null, name, [], referenceVideoPath: video);
 
         public Task<CloudBackupResult> SyncAsync(CloudSyncChoice choice = CloudSyncChoice.Cancel) => Service.SyncAsync(Playlists, conflict =>
         {

@@ -123,7 +123,9 @@ public sealed class CloudSyncTests : IAsyncLifetime
         var owner = new Machine(_url, await UserAsync("ann@test"));
         var recipient = new Machine(_url, await UserAsync("bob@test"));
         owner.Add("Live", "Kick");
-        owner.Playlists[0].Buttons[0].DmxTimelineId = owner.Timeline("Show");
+        var video = Path.Combine(owner.Root, "Show.mp4");
+        File.WriteAllText(video, "Show");
+        owner.Playlists[0].Buttons[0].DmxTimelineId = owner.Timeline("Show", video);
         await owner.SyncAsync();
 
         Assert.True(await owner.Service.SharingRecipientExistsAsync("bob@test"));
@@ -132,6 +134,7 @@ public sealed class CloudSyncTests : IAsyncLifetime
         await recipient.Service.ChangeShareAsync(invite.Id, "accept");
         await recipient.SyncAsync();
         var shared = Assert.Single(recipient.Playlists);
+        Assert.Equal("Show", File.ReadAllText(Assert.Single(recipient.Timelines).Timeline.ReferenceVideoPath!));
         shared.Buttons[0].Label = "Bob's kick";
         await recipient.SyncAsync();
         await owner.SyncAsync();

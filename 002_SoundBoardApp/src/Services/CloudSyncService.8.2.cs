@@ -133,7 +133,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
             playlist.Sharing = new(share.Id, share.OwnerId, share.OwnerEmail, scope, content.Share.Permissions.CanEditPlaylist, false, synced.DmxLibrary.Timelines.Select(t => t.Id).ToList(), true);
             result.Playlists.Add(playlist);
             // A freshly synced timeline replaces any earlier copy that has the same id.
-            foreach (var timeline in synced.DmxLibrary.Timelines) { result.Timelines.RemoveAll(t => t.Id == timeline.Id); result.Timelines.Add(timeline); }
+            foreach (var timeline in RestoreTimelineReferences(synced.DmxLibrary, references).Timelines) { result.Timelines.RemoveAll(t => t.Id == timeline.Id); result.Timelines.Add(timeline); }
             // The baseline receipt is returned instead of being written to disk.
             result.Receipts[receipt] = JsonSerializer.Serialize(new SharedBaseline(scope, content, references));
         }

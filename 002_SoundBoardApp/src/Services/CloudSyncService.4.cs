@@ -49,7 +49,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
     /// <summary>
     /// UploadedBytes reports server-side progress for resuming.
     /// </summary>
-    private sealed record SyncFileUploadSessionResponse(
+    private sealed partial record SyncFileUploadSessionResponse(
         string UploadId,
         string Sha256,
         long UploadedBytes,

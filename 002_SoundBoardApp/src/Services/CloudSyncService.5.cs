@@ -48,7 +48,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
         string Note,
         string? ExpectedSnapshotId = null);
 
-    private sealed record SyncSnapshotFileReferenceRequest(
+    private sealed partial record SyncSnapshotFileReferenceRequest(
         string FileId,
         string LogicalPath,
         string MediaRole);

@@ -1,6 +1,7 @@
 using SoundBoard.App.Services.Interfaces;
 using SoundBoard.App.Views;
 using System.Windows;
+using System.Windows.Media;
 using Screen = System.Windows.Forms.Screen;
 
 namespace SoundBoard.App.Services;
@@ -32,18 +33,18 @@ public class DisplayService : IDisplayService
         {
             _outputWindow = new OutputWindow();
             _outputWindow.MediaEnded += () => MediaEnded?.Invoke();
-            // Uses the second screen when one exists, otherwise the primary screen. Screens beyond
-            // the second are never used.
-            var rect = System.Windows.Forms.Screen.AllScreens.Length > 1
-                ? System.Windows.Forms.Screen.AllScreens[1].Bounds
-                : System.Windows.Forms.Screen.AllScreens[0].Bounds;
+            // Uses the first non-primary screen when one exists, otherwise the primary screen.
+            // Further non-primary screens are never used.
+            var allScreens = System.Windows.Forms.Screen.AllScreens;
+            var rect = (Array.Find(allScreens, s => !s.Primary) ?? allScreens[0]).Bounds;
+            var dpi = VisualTreeHelper.GetDpi(_outputWindow);
             // Positioning must happen before Show so the window opens on the target screen. The
             // Normal state lets these bounds apply before the window is maximised on that screen.
             _outputWindow.WindowStartupLocation = WindowStartupLocation.Manual;
-            _outputWindow.Left = rect.Left;
-            _outputWindow.Top = rect.Top;
-            _outputWindow.Width = rect.Width;
-            _outputWindow.Height = rect.Height;
+            _outputWindow.Left = rect.Left / dpi.DpiScaleX;
+            _outputWindow.Top = rect.Top / dpi.DpiScaleY;
+            _outputWindow.Width = rect.Width / dpi.DpiScaleX;
+            _outputWindow.Height = rect.Height / dpi.DpiScaleY;
             _outputWindow.WindowStyle = WindowStyle.None;
             _outputWindow.WindowState = WindowState.Normal;
             _outputWindow.Topmost = true;

@@ -57,12 +57,16 @@ public sealed class DmxKeyframePlayback(Func<DmxTimelineSegment, DmxTimelineDocu
         if (!string.IsNullOrWhiteSpace(mediaPath))
         {
             if (!File.Exists(mediaPath)) warning(DesktopText.Get("DMX_ReferenceNotPresent"));
-            else if (_audio == null)
+            else
             {
-                Core.Initialize();
-                _vlc = new LibVLC(["--no-video", "--no-video-title-show", "--audio-time-stretch", "--file-caching=100", .. _audioOptions]);
-                _audio = new MediaPlayer(_vlc);
-                _media = new Media(_vlc, mediaPath);
+                if (_audio == null)
+                {
+                    Core.Initialize();
+                    _vlc = new LibVLC(["--no-video", "--no-video-title-show", "--audio-time-stretch", "--file-caching=100", .. _audioOptions]);
+                    _audio = new MediaPlayer(_vlc);
+                }
+                var previous = _media;
+                _media = new Media(_vlc!, mediaPath);
                 _media.AddOption(":no-video");
                 // VLC times are in seconds and need an invariant decimal point; start is absolute,
                 // e.g. segment start 12 plus position 3 gives 15.
@@ -88,6 +92,7 @@ public sealed class DmxKeyframePlayback(Func<DmxTimelineSegment, DmxTimelineDocu
                 {
                     _audio.Playing -= playing;
                     _audio.EncounteredError -= errored;
+                    previous?.Dispose();
                 }
             }
         }

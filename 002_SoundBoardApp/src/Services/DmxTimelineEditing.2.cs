@@ -226,7 +226,11 @@ public static class DmxTimelineEditing
         var index = ordered.IndexOf(moving);
         if (index < 0) return;
         var min = index == 0 ? 0 : ordered[index - 1].Start + ordered[index - 1].Duration;
-        var max = index == ordered.Count - 1 ? double.MaxValue : ordered[index + 1].Start - moving.Duration;
+        var max = index == ordered.Count - 1 ? 3600.0 - moving.Duration : ordered[index + 1].Start - moving.Duration;
+        min = Math.Max(min, track.InheritedSegments.Where(s => s.Start + s.Duration <= moving.Start + 1e-8)
+            .Select(s => s.Start + s.Duration).DefaultIfEmpty(0).Max());
+        max = Math.Min(max, track.InheritedSegments.Where(s => s.Start >= moving.Start + moving.Duration - 1e-8)
+            .Select(s => s.Start - moving.Duration).DefaultIfEmpty(max).Min());
         moving.Start = Math.Clamp(Math.Round(desiredStart, 1, MidpointRounding.AwayFromZero), min, Math.Max(min, max));
     }
 }

@@ -47,7 +47,7 @@ public sealed class DmxTimelinePlayer
     /// Returning null once the end is reached ends output. With Loop set, Position wraps, so this
     /// never happens.
     /// </summary>
-    public Task RunAsync(string port, Action connected, CancellationToken token, double startSeconds = 0, bool preserveClock = false) { if (!double.IsFinite(startSeconds) || startSeconds < 0 || startSeconds >= Duration) throw new ArgumentOutOfRangeException(nameof(startSeconds), DesktopText.Get("UI_Place_the_cursor_before_the_2d42d93f")); return _output.RunAsync(port, () => { if (!preserveClock) { lock (_gate) { _startAt = startSeconds; _delaySeconds=0;_clock.Restart(); } } connected(); }, token, () => { var position = Position; return position >= Duration ? null : FrameAt(position); }); }
+    public Task RunAsync(string port, Action connected, CancellationToken token, double startSeconds = 0, bool preserveClock = false) { if (!double.IsFinite(startSeconds) || startSeconds < 0 || startSeconds >= Duration) throw new ArgumentOutOfRangeException(nameof(startSeconds), DesktopText.Get("UI_Place_the_cursor_before_the_2d42d93f")); return _output.RunAsync(port, () => { if (!preserveClock) { lock (_gate) { _startAt = startSeconds; _delaySeconds=0;_clock.Restart();_clockRevision++; } } connected(); }, token, () => { var position = Position; return position >= Duration ? null : FrameAt(position); }); }
     public byte[] FrameAt(double seconds) {
         // 513 bytes hold the DMX start code slot plus 512 channels. Out-of-range times give an
         // all-zero frame.

@@ -201,7 +201,8 @@ namespace SoundBoard.App.ViewModels
             {
                 var from = band.From * width;
                 var to = band.To * width;
-                var frequency = band.FlashesPerSecond;
+                // Pixels per flash period at this band's rate, given the segment's duration.
+                var frequency = width / (Duration * band.FlashesPerSecond);
                 // Phase carries across bands only when a band starts exactly where the previous
                 // one ended; after any gap, flashing restarts at phase zero.
                 if (band.From != previousFrom) previousEnd = 0;

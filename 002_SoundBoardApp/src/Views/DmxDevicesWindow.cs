@@ -123,6 +123,7 @@ public partial class DmxDevicesWindow : Window
             if (_closed || cancellation.IsCancellationRequested) return;
             var devices = _registry.Update(scan.Devices, DateTimeOffset.UtcNow);
             var selected = (Devices.SelectedItem as EspDmxDevice)?.Id;
+            var selectedIds = Devices.SelectedItems.Cast<EspDmxDevice>().Select(x => x.Id).ToList();
             // Replacing ItemsSource raises SelectionChanged; _refreshing makes that handler return
             // early so the form fields being edited are not reloaded from the device on every
             // timer tick.
@@ -131,6 +132,8 @@ public partial class DmxDevicesWindow : Window
             // Selection is restored by Id because the registry returns new device objects, so
             // reference equality with the old item would never match.
             Devices.SelectedItem = devices.FirstOrDefault(d => d.Id == selected);
+            foreach (var x in devices.Where(x => x.Id != selected && selectedIds.Contains(x.Id)).ToList())
+                Devices.SelectedItems.Add(x);
             _refreshing = false;
             // A refresh may replace the selection. Never expose editing
             // controls for stale or multiple selections because Save is singular.

@@ -89,15 +89,16 @@ public partial class DmxDevicesWindow : Window
                 if (_closed || cancellation.IsCancellationRequested)
                     return;
                 registered = _registry.Update(result.Devices, DateTimeOffset.UtcNow);
-                string? selected = (Devices.SelectedItem as EspDmxDevice)?.Id;
+                var selected = Devices.SelectedItems.Cast<EspDmxDevice>().Select(d => d.Id).ToHashSet();
                 // Replacing ItemsSource and restoring the selection raises SelectionChanged; the
                 // flag stops that handler from reloading the edit fields and wiping the password
                 // being typed.
                 _refreshing = true;
                 Devices.ItemsSource = registered;
                 // The selection is matched by Id because the registry returns new objects; a
-                // device that vanished leaves the selection null.
-                Devices.SelectedItem = registered.FirstOrDefault(d => d.Id == selected);
+                // device that vanished drops out of the selection.
+                foreach (var d in registered.Where(d => selected.Contains(d.Id)))
+                    Devices.SelectedItems.Add(d);
                 _refreshing = false;
                 if (Devices.SelectedItem is null)
                 {

@@ -57,7 +57,7 @@ public partial class DmxFixtureTestWindow : Window
                 enabled = DesktopText.Live(enabled);
                 Grid.SetColumn(enabled, 1); grid.Children.Add(enabled); slider.IsEnabled = false;
                 enabled.Checked += delegate { slider.IsEnabled = true; };
-                enabled.Unchecked += delegate { slider.Value = 0; slider.IsEnabled = false; };
+                enabled.Unchecked += delegate { slider.SetCurrentValue(Slider.ValueProperty, 0d); slider.IsEnabled = false; };
             }
             // Writes go out only while a connection exists, mapping one-based channel offsets onto
             // one-based DMX slots, so channel 3 at address 10 writes to slot 12. Sliders reset to
@@ -102,14 +102,14 @@ public partial class DmxFixtureTestWindow : Window
             // Sliders are zeroed after ChannelControls is disabled and while _connection is still
             // set, so the zero values are still written to the output before the connection is
             // cleared.
-            ChannelControls.IsEnabled = false; foreach (var slider in _sliders) slider.Value = 0;
+            ChannelControls.IsEnabled = false; foreach (var slider in _sliders) slider.SetCurrentValue(Slider.ValueProperty, 0d);
             // Clearing _connection lets OnClosing pass on the next attempt. If a close was
             // confirmed during the run, closing is retried here only after the output has stopped.
             _connection.Dispose(); _connection = null; _running = null; Configuration.IsEnabled = ConnectButton.IsEnabled = true; DisconnectButton.IsEnabled = false; if (_closing) Close();
         }
     }
     private void Disconnect_Click(object sender, RoutedEventArgs e) { _connection?.Cancel(); ChannelControls.IsEnabled = false; }
-    private void Blackout_Click(object sender, RoutedEventArgs e) { foreach (var slider in _sliders) slider.Value = 0; _output.Blackout(); }
+    private void Blackout_Click(object sender, RoutedEventArgs e) { foreach (var slider in _sliders) slider.SetCurrentValue(Slider.ValueProperty, 0d); _output.Blackout(); }
     private void OnClosing(object? sender, CancelEventArgs e)
     {
         if (_connection is null) return;

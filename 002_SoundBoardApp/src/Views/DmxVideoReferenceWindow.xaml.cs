@@ -399,6 +399,7 @@ public partial class DmxVideoReferenceWindow : Window
             if (!_audioOnly && !_running && _pendingSeekSeconds is null)
             {
                 _awaitingClock = false;
+                if (!ApplyPlaybackRate()) return;
                 player.SetPause(true);
                 SetPreparing(false);
                 SeekReady?.Invoke(_openingPosition);

@@ -183,5 +183,9 @@ public partial class OutputWindow : Window
         // MediaEnded after the window has closed.
         _isClosingIntentionally = true;
         StopInternal();
+        _mediaPlayer.EndReached -= OnMediaEnded;
+        VideoView.MediaPlayer = null;
+        _mediaPlayer.Dispose();
+        _libVLC.Dispose();
     }
 }

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Forms;
+using System.Windows.Media;
 using SoundBoard.App.Views;
 using Application = System.Windows.Application;
 
@@ -42,18 +43,18 @@ namespace SoundBoard.App.Services
                 // is recreated.
                 _outputWindow.MediaEnded += () => MediaEnded?.Invoke();
 
-                // Target specific screen
-                // Screen 0 is usually primary
-                // We want to cover the second screen fully
-                var targetScreen = Screen.AllScreens.Length > 1 ? Screen.AllScreens[1] : Screen.AllScreens[0];
+                // Covers the first non-primary screen fully, or the primary screen when it is the
+                // only one.
+                var targetScreen = Array.Find(Screen.AllScreens, s => !s.Primary) ?? Screen.AllScreens[0];
                 var bounds = targetScreen.Bounds;
+                var dpi = VisualTreeHelper.GetDpi(_outputWindow);
 
                 // Manual is needed for the Left and Top values below to be honored.
                 _outputWindow.WindowStartupLocation = System.Windows.WindowStartupLocation.Manual;
-                _outputWindow.Left = bounds.Left;
-                _outputWindow.Top = bounds.Top;
-                _outputWindow.Width = bounds.Width;
-                _outputWindow.Height = bounds.Height;
+                _outputWindow.Left = bounds.Left / dpi.DpiScaleX;
+                _outputWindow.Top = bounds.Top / dpi.DpiScaleY;
+                _outputWindow.Width = bounds.Width / dpi.DpiScaleX;
+                _outputWindow.Height = bounds.Height / dpi.DpiScaleY;
                 _outputWindow.WindowStyle = WindowStyle.None;
                 _outputWindow.WindowState = WindowState.Normal; // Ensure we can see it first
 

@@ -36,9 +36,10 @@ public class SecondaryWindowService : ISecondaryWindowService
         window.Background = Brushes.Black;
         // The window is moved while not maximised, so maximising fills the chosen screen.
         var bounds = Screen.AllScreens[screenIndex].Bounds;
+        var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(window);
         var maximized = window.WindowState == WindowState.Maximized;
         window.WindowState = WindowState.Normal;
-        (window.Left, window.Top, window.Width, window.Height) = (bounds.Left, bounds.Top, bounds.Width, bounds.Height);
+        (window.Left, window.Top, window.Width, window.Height) = (bounds.Left / dpi.DpiScaleX, bounds.Top / dpi.DpiScaleY, bounds.Width / dpi.DpiScaleX, bounds.Height / dpi.DpiScaleY);
         if (maximized) window.WindowState = WindowState.Maximized;
     }
 

@@ -53,7 +53,7 @@ namespace SoundBoard.App.Services
         public Task RunAsync(string port,Action connected,CancellationToken token,double startSeconds=0,bool preserveClock=false)
             => !double.IsFinite(startSeconds) || startSeconds<0 || startSeconds>=Duration
                 ? throw new ArgumentOutOfRangeException(nameof(startSeconds), DesktopText.Get("UI_Place_the_cursor_before_the_2d42d93f"))
-                : _output.RunAsync(port,()=>{ if(!preserveClock) lock(_gate) { _startAt=startSeconds;_delaySeconds=0;_clock.Restart(); } connected(); }, token,()=>
+                : _output.RunAsync(port,()=>{ if(!preserveClock) lock(_gate) { _startAt=startSeconds;_delaySeconds=0;_clock.Restart();_clockRevision++; } connected(); }, token,()=>
                 {
                     var s=Position;
                     // Returning null past the end of a non-looping show lets the output loop know

@@ -165,6 +165,10 @@ public partial class OutputWindow : Window
         // Set before stopping so that end events already queued see the flag.
         _isClosingIntentionally = true;
         StopInternal();
+        if (_mediaPlayer is not null) _mediaPlayer.EndReached -= OnMediaEnded;
+        VideoView.MediaPlayer = null;
+        _mediaPlayer?.Dispose();
+        _libVLC?.Dispose();
     }
 
 }

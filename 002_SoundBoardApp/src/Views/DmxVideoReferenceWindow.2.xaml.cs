@@ -219,6 +219,7 @@ namespace SoundBoard.App.Views
             if (!_running)
             {
                 _awaitingClock = false;
+                if (!ApplyPlaybackRate()) return;
                 player.SetPause(true);
                 SeekReady?.Invoke(_openingPosition);
             }

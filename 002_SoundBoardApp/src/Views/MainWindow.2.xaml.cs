@@ -201,7 +201,7 @@ public partial class MainWindow : Window
         // event stops the slider from also applying its own page step.
         if (TryGetSliderValueFromMouse(slider, e, out var targetValue))
         {
-            slider.Value = targetValue;
+            slider.SetCurrentValue(Slider.ValueProperty, targetValue);
             itemVm.PositionSeconds = targetValue;
             itemVm.IsDraggingSeek = false;
             vm.SeekActiveMediaCommand?.Execute(itemVm);
@@ -229,7 +229,7 @@ public partial class MainWindow : Window
         if (!TryApplyKeyboardSeek(slider, e.Key, out var value))
             return;
 
-        slider.Value = value;
+        slider.SetCurrentValue(Slider.ValueProperty, value);
         itemVm.PositionSeconds = value;
         vm.SeekActiveMediaCommand?.Execute(itemVm);
         e.Handled = true;

@@ -263,7 +263,7 @@ public partial class MainWindow
         // and the handled event stops the slider from moving again.
         if (TryGetSliderValueFromMouse(slider, e, out var newValue))
         {
-            slider.Value = newValue;
+            slider.SetCurrentValue(Slider.ValueProperty, newValue);
             item.PositionSeconds = newValue;
             item.IsDraggingSeek = false;
             vm.SeekActiveMediaCommand?.Execute(item);
@@ -300,7 +300,7 @@ public partial class MainWindow
             return;
         }
 
-        slider.Value = targetValue;
+        slider.SetCurrentValue(Slider.ValueProperty, targetValue);
         item.PositionSeconds = targetValue;
         vm.SeekActiveMediaCommand?.Execute(item);
         e.Handled = true;

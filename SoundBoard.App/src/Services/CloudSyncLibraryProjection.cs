@@ -22,8 +22,8 @@ public static class CloudSyncLibraryProjection
             var playlistData = Persisted(playlist);
             // Buttons travel as their own records, so the playlist record drops its button list
             // and view-only state.
-            foreach (var obsolete in new[] { "Buttons", "ButtonIds", "CurrentIndex", "Sharing" })
-                playlistData.Remove(obsolete);
+            foreach (var excluded in new[] { "Buttons", "ButtonIds", "CurrentIndex", "Sharing" })
+                playlistData.Remove(excluded);
             entities.Add(Entity(CloudSyncEntityKind.Playlist, playlist.Id, playlistData));
             foreach (var button in playlist.Buttons)
             {

@@ -33,7 +33,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
             return null;
 
         Guid owner = entity.Payload.GetProperty("PlaylistId").GetGuid();
-        String playlist = snapshot.Playlists.FirstOrDefault(p => p.Id == owner)?.Name ?? DesktopText.Get("UI_Unknown_playlist_1c2d7bc8");
+        String playlistName = snapshot.Playlists.FirstOrDefault(p => p.Id == owner)?.Name ?? DesktopText.Get("UI_Unknown_playlist_1c2d7bc8");
         MediaButton button = entity.Payload.GetProperty("Button")
             .Deserialize<MediaButton>();
         MediaButton local = isLocal
@@ -59,7 +59,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
             // A local copy is used only if the file still exists on disk, so a stale path falls
             // through to the cloud copy.
             if (cached is not null && File.Exists(cached))
-                return new(playlist, cached);
+                return new(playlistName, cached);
 
             String raw = p.GetValue(button) as String;
             // A value that is not a cloud file reference is skipped rather than treated as a path.
@@ -80,7 +80,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
                     BuildDestinationPath(file),
                     file.SizeBytes,
                     cancellationToken: ct);
-                return new(playlist, path);
+                return new(playlistName, path);
             }
             catch (OperationCanceledException) when (
                 ct.IsCancellationRequested)
@@ -93,6 +93,6 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
             { }
         }
 
-        return new(playlist, null);
+        return new(playlistName, null);
     }
 }

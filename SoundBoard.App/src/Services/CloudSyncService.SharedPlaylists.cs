@@ -19,7 +19,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
     {
         var scope = GetSyncScope();
         var userId = Guid.Parse(_appSettings.AuthUserId);
-        foreach (var state in source) PlaylistSharingState.RestoreOwnerAccess(state, userId);
+        foreach (var playlist in source) PlaylistSharingState.RestoreOwnerAccess(playlist, userId);
         var sharedSource = source.Where(p => p.Sharing is not null).ToList();
         if (sharedSource.Any(p => p.Sharing!.Scope != scope)) throw new InvalidOperationException("Shared playlists belong to another account, server or library. Switch back before synchronizing.");
         var shares = await ListSharesAsync(ct);
@@ -29,8 +29,8 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
         // Timeline ids tied to sharing, whether listed on a shared playlist or recorded in the
         // shared DMX state store, count as shared; every other staged timeline is treated as
         // local-only.
-        var localDmxIds = sharedSource.SelectMany(p => p.Sharing!.TimelineIds).ToHashSet(); localDmxIds.UnionWith(SharedDmxStateStore.Load(_mediaLibraryService.GetLibraryRoot()).Where(s => s.Kind == "timeline").Select(s => s.Id));
-        var localTimelineIds = staged.Timelines.Where(t => !localDmxIds.Contains(t.Id)).Select(t => t.Id).ToHashSet();
+        var sharedTimelineIds = sharedSource.SelectMany(p => p.Sharing!.TimelineIds).ToHashSet(); sharedTimelineIds.UnionWith(SharedDmxStateStore.Load(_mediaLibraryService.GetLibraryRoot()).Where(s => s.Kind == "timeline").Select(s => s.Id));
+        var localTimelineIds = staged.Timelines.Where(t => !sharedTimelineIds.Contains(t.Id)).Select(t => t.Id).ToHashSet();
         var result = new SharedSyncResult(new(), new(), new());
         var timelineOwners = new Dictionary<Guid, Guid>();
         // Shared playlists with no matching active share are kept read-only and inactive rather
@@ -120,11 +120,11 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
             var references = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             // The total byte count is used for progress. For example, two distinct files of 3 MB
             // and 5 MB give 8 MB, and the second download starts reporting from 3 MB.
-            var downloadedBytes = synced.Files.DistinctBy(f => f.FileId).Sum(f => f.SizeBytes);
+            var totalBytes = synced.Files.DistinctBy(f => f.FileId).Sum(f => f.SizeBytes);
             long completedBytes = 0;
             foreach (var file in synced.Files.DistinctBy(f => f.FileId))
             {
-                references[file.FileId] = await DownloadFileAsync(file, file.OriginalFileName, BuildDestinationPath(file), downloadedBytes, completedBytes, progress, ct, share.Id);
+                references[file.FileId] = await DownloadFileAsync(file, file.OriginalFileName, BuildDestinationPath(file), totalBytes, completedBytes, progress, ct, share.Id);
                 completedBytes += file.SizeBytes;
             }
             var playlist = CloudSyncService.ClonePlaylists(synced.Playlists).Single(); RestoreCloudReferences([playlist], references);

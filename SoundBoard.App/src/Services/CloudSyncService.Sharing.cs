@@ -126,7 +126,7 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
     /// blanked first, so two snapshots that differ only in capture time or grouping produce the
     /// same string and compare equal.
     /// </summary>
-    private static string CanonicalLibraryHash(CloudLibrarySnapshot snapshot)
+    private static string CanonicalLibraryJson(CloudLibrarySnapshot snapshot)
         => JsonSerializer.Serialize(snapshot with { PlaylistGroups = null, CreatedAtUtc = default });
     private sealed record CopyAdoptionResult(
         DmxLibrarySnapshot Dmx,

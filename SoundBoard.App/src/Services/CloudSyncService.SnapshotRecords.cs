@@ -51,13 +51,13 @@ namespace SoundBoard.App.Services
             CloudLibrarySnapshot Snapshot);
 
         /// <summary>
-        /// Removed holds (TimelineId, FixtureId) pairs so a fixture dropped from one timeline is
-        /// not dropped from others.
+        /// Removed holds (Kind, Id) pairs, so a timeline and a profile with the same id stay
+        /// distinct.
         /// </summary>
         private sealed partial record SharedDmxResult(
             DmxLibrarySnapshot Library,
             List<SharedDmxState> State,
-            HashSet<(string TimelineId, Guid FixtureId)> Removed);
+            HashSet<(string Kind, Guid Id)> Removed);
 
         /// <summary>
         /// Last shared playlist state this client agreed with, kept per scope so a later merge can

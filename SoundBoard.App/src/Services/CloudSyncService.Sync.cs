@@ -176,8 +176,8 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
 
             // Every playlist that still owns a button must exist in the result. Ones the merge
             // dropped while keeping their buttons are put to the user as a Local or Remote choice.
-            var decisions = entities.Values.Where(e => e.Key.Kind == CloudSyncEntityKind.Button).Select(e => e.Payload.GetProperty("PlaylistId").GetGuid()).Distinct().ToList();
-            foreach (var owner in decisions)
+            var ownerPlaylistIds = entities.Values.Where(e => e.Key.Kind == CloudSyncEntityKind.Button).Select(e => e.Payload.GetProperty("PlaylistId").GetGuid()).Distinct().ToList();
+            foreach (var owner in ownerPlaylistIds)
             {
                 var key = new CloudSyncEntityKey(CloudSyncEntityKind.Playlist, owner);
                 if (entities.ContainsKey(key))
@@ -214,8 +214,8 @@ public sealed partial class CloudSyncService : ICloudSyncService, IDisposable
                 entities[shareEntity.Key] = shareEntity;
             }
 
-            var shareIds = shared.Playlists.Select(p => new CloudSyncEntityKey(CloudSyncEntityKind.Playlist, p.Id)).ToHashSet();
-            await CloudSyncDependencies.ResolveAsync(entities, ancestor, local, remote, resolve, cancellationToken, shareIds);
+            var sharedPlaylistKeys = shared.Playlists.Select(p => new CloudSyncEntityKey(CloudSyncEntityKind.Playlist, p.Id)).ToHashSet();
+            await CloudSyncDependencies.ResolveAsync(entities, ancestor, local, remote, resolve, cancellationToken, sharedPlaylistKeys);
             var rebuilt = CloudSyncLibraryProjection.Rebuild(entities.Values, true);
             // Ancestor refs are included so that a file referenced only by the last-synced
             // snapshot can still be resolved after a merge picks the baseline side.

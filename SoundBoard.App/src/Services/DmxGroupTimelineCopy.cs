@@ -26,8 +26,8 @@ public static class DmxGroupTimelineCopy
 
         // Segments with no overridden mappable channel are dropped; if none remain the result is
         // an empty list rather than an error.
-        var copyed = source.Segments.Where(s => HasCopyableValues(source, s)).ToArray();
-        if (copyed.Length == 0)
+        var copyable = source.Segments.Where(s => HasCopyableValues(source, s)).ToArray();
+        if (copyable.Length == 0)
             return [];
 
         var mode = DmxGroupEvaluation.CreateMode();
@@ -55,7 +55,7 @@ public static class DmxGroupTimelineCopy
 
             // Sólo si todos los canales pueden producir exactamente el mismo valor compartimos una fuente.
             foreach (var other in candidates.Skip(1))
-                foreach (var segment in copyed)
+                foreach (var segment in copyable)
                 {
                     var a = segment.Values.Single(v => v.Offset == first);
                     var b = segment.Values.Single(v => v.Offset == other.Offset);
@@ -75,7 +75,7 @@ public static class DmxGroupTimelineCopy
         int Value(int targetOffset, int sourceOffset, int value) => source.IsGroup || mode.Channels.Single(c => c.Offset == targetOffset).Function != "Strobe"
             ? value
             : (source.Mode.Channels.Single(c => c.Offset == sourceOffset).StrobeCalibration ?? DmxStrobeCalibration.Default).Normalize(value);
-        return copyed.Select(segment => new DmxTimelineSegment
+        return copyable.Select(segment => new DmxTimelineSegment
         {
             Name = segment.Name, Start = segment.Start, Duration = segment.Duration,
             Values = new ObservableCollection<DmxTimelineValue>(mode.Channels.Select(c =>

@@ -24,11 +24,11 @@ public sealed class DmxKeyframePlayback(Func<DmxTimelineSegment, DmxTimelineDocu
     public async Task PlayAsync(DmxTimelineSegment segment, double position, CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        var document0 = document(segment);
+        var timeline = document(segment);
         // A frame player is built only when there is a non-group track and some track has
         // segments; without one, USB output is not started.
-        var player = document0.Tracks.Any(t => !t.IsGroup) && document0.Tracks.Any(t => t.Segments.Count > 0)
-            ? new DmxTimelinePlayer(document0) : null;
+        var player = timeline.Tracks.Any(t => !t.IsGroup) && timeline.Tracks.Any(t => t.Segments.Count > 0)
+            ? new DmxTimelinePlayer(timeline) : null;
         lock (_gate) { _segment = segment.Copy(); _frames = player; }
         Update(position, false);
         // Outputs start once per run; later calls only swap the segment and frames under the lock

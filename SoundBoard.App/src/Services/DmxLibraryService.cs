@@ -275,7 +275,7 @@ public sealed class DmxLibraryService
 
     public static void ExportArchive(string path, DmxLibrarySnapshot snapshot)
     {
-        var librarySnapshot = Serialize(snapshot);
+        var libraryJson = Serialize(snapshot);
         // A unique temp name keeps concurrent exports to the same path from colliding.
         var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
@@ -284,7 +284,7 @@ public sealed class DmxLibraryService
             // A process crash can leave only a temp file, never a partial backup.
             using (var zip = ZipFile.Open(temporary, ZipArchiveMode.Create))
             {
-                using (var entry = new StreamWriter(zip.CreateEntry("dmx/library.json").Open())) entry.Write(librarySnapshot);
+                using (var entry = new StreamWriter(zip.CreateEntry("dmx/library.json").Open())) entry.Write(libraryJson);
                 using (var manifestEntry = new StreamWriter(zip.CreateEntry("manifest.json").Open())) manifestEntry.Write(JsonSerializer.Serialize(new SboardManifest { FormatVersion = "1", CreatedAt = DateTime.Now, LastModifiedAt = DateTime.Now, TimelineCount = snapshot.Timelines.Count, DmxProfileCount = snapshot.Profiles.Count }));
             }
             // File.Replace swaps over an existing backup, and Move handles a new one. The finally

@@ -67,10 +67,10 @@ namespace SoundBoard.App.Services
                 var preview=new DmxProfilesPreview(new[]{draft});
                 if(!preview.Validate())throw new InvalidDataException(preview.Error);
                 var defaultMode=DmxGroupEvaluation.CreateMode();
-                var fullMode=DmxGroupEvaluation.CreateMode();
-                while(fullMode.Channels.Count>track.Mode.Channels.Count)fullMode.Channels.RemoveAt(fullMode.Channels.Count-1);
-                bool currentProfileGroup = track.IsGroup && (track.Mode.Channels.Count is 13 or 14);
-                bool exactLegacyGroup = currentProfileGroup && JsonSerializer.Serialize(track.Mode) == JsonSerializer.Serialize(fullMode);
+                var legacyMode=DmxGroupEvaluation.CreateMode();
+                while(legacyMode.Channels.Count>track.Mode.Channels.Count)legacyMode.Channels.RemoveAt(legacyMode.Channels.Count-1);
+                bool legacySizedGroup = track.IsGroup && (track.Mode.Channels.Count is 13 or 14);
+                bool exactLegacyGroup = legacySizedGroup && JsonSerializer.Serialize(track.Mode) == JsonSerializer.Serialize(legacyMode);
                 // A group mode must either be the current default or that exact older prefix. Any
                 // other layout is rejected.
                 if(track.IsGroup && !exactLegacyGroup && JsonSerializer.Serialize(track.Mode) != JsonSerializer.Serialize(defaultMode)) throw new InvalidDataException(DesktopText.Get("Dmx_InvalidGroups"));
@@ -80,20 +80,20 @@ namespace SoundBoard.App.Services
                     throw new InvalidDataException(DesktopText.Get("UI_The_fixture_must_fit_within_6c348d8c"));
                 double end=0;
                 if(track.Segments.Any(s=>s is null)) throw new InvalidDataException(DesktopText.Get("UI_Invalid_segment_7a0b4f72"));
-                foreach(var cmd in track.Segments.OrderBy(s=>s.Start))
+                foreach(var segment in track.Segments.OrderBy(s=>s.Start))
                 {
-                    if(string.IsNullOrWhiteSpace(cmd.Name)) throw new InvalidDataException(DesktopText.Get("UI_Invalid_or_overlapping_segment_ec7fb0d2"));
+                    if(string.IsNullOrWhiteSpace(segment.Name)) throw new InvalidDataException(DesktopText.Get("UI_Invalid_or_overlapping_segment_ec7fb0d2"));
 
                     // Segments are checked in start order. Each one may start no earlier than the
                     // previous end, with a 1e-8 allowance for rounding, must last at least 0.1 s
                     // and must end by 3600 s.
-                    if(!double.IsFinite(cmd.Start) || !double.IsFinite(cmd.Duration) || cmd.Start<0 || cmd.Start<end-0.00000001 || cmd.Duration<0.1 || cmd.Start+cmd.Duration>3600
-                       || cmd.Values is null || cmd.Values.Count!=track.Mode.Channels.Count)
+                    if(!double.IsFinite(segment.Start) || !double.IsFinite(segment.Duration) || segment.Start<0 || segment.Start<end-0.00000001 || segment.Duration<0.1 || segment.Start+segment.Duration>3600
+                       || segment.Values is null || segment.Values.Count!=track.Mode.Channels.Count)
                         throw new InvalidDataException(DesktopText.Get("UI_Invalid_or_overlapping_segment_ec7fb0d2"));
 
-                    for(int i=0;i<cmd.Values.Count;i++)
+                    for(int i=0;i<segment.Values.Count;i++)
                     {
-                        var value=cmd.Values[i];
+                        var value=segment.Values[i];
                         var channel=track.Mode.Channels[i];
                         if(value is null || value.Offset!=channel.Offset || value.Name!=channel.Name || value.Function!=channel.Function || value.Value is < 0 or >255)
                             throw new InvalidDataException(DesktopText.Get("UI_Segment_channels_do_not_match_675f6693"));
@@ -120,14 +120,14 @@ namespace SoundBoard.App.Services
                         value.CanInherit=track.GroupId is not null||track.IsGroup;
                         value.IsGroupStrobe=track.IsGroup&&value.Function=="Strobe";
                     }
-                    DmxAnimation.Validate(cmd);
-                    end=cmd.Start+cmd.Duration;
+                    DmxAnimation.Validate(segment);
+                    end=segment.Start+segment.Duration;
                 }
                 // When the fixture profile is upgraded, each segment value takes the new function
                 // of the channel at the same offset.
                 if(!track.IsGroup&&DmxEffectProfileUpgrade.Upgrade(track.Mode))
-                    foreach(var command in track.Segments)
-                        foreach(var value in command.Values)
+                    foreach(var segment in track.Segments)
+                        foreach(var value in segment.Values)
                             value.Function=track.Mode.Channels.Single(c=>c.Offset==value.Offset).Function;
                 // Older group layouts are padded out to the full default mode. Each added channel
                 // gets a zero value in every segment and keyframe, so the channel counts match
@@ -136,13 +136,13 @@ namespace SoundBoard.App.Services
                     foreach(var extra in defaultMode.Channels.Skip(track.Mode.Channels.Count))
                     {
                         track.Mode.Channels.Add(extra);
-                        foreach(var command in track.Segments)
+                        foreach(var segment in track.Segments)
                         {
-                            command.Values.Add(new()
+                            segment.Values.Add(new()
                             {
                                 Offset=extra.Offset,Name=extra.Name,Function=extra.Function,Value=0,IsOverride=false,CanInherit=true
                             });
-                            foreach(var keyframe in command.Keyframes)
+                            foreach(var keyframe in segment.Keyframes)
                                 keyframe.Values.Add(extra.Offset,0);
                         }
                     }

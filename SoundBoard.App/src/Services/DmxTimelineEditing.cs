@@ -70,16 +70,16 @@ public static class DmxTimelineEditing
         if (!track.Segments.Contains(segment) || !double.IsFinite(time)) return null;
         var end = segment.Start + segment.Duration;
         // The cut snaps to 0.1 and both halves must keep at least 0.1. For example, start 2,
-        // duration 4 and time 3.04 give a cut at 3.0, with hold 0.25.
+        // duration 4 and time 3.04 give a cut at 3.0, at position 0.25.
         time = Math.Round(time, 1, MidpointRounding.AwayFromZero);
         if (time - segment.Start < .1 - 1e-8 || end - time < .1 - 1e-8) return null;
         var piece = segment.Copy();
-        // v0 keeps the unsliced animation, because the first Slice rewrites segment before piece
-        // is taken from it.
-        var v0 = segment.Copy();
-        var hold = (time - segment.Start) / segment.Duration;
-        DmxAnimation.Slice(v0, segment, 0, hold);
-        DmxAnimation.Slice(v0, piece, hold, 1);
+        // unsliced keeps the original animation, because the first Slice rewrites segment before
+        // piece is taken from it.
+        var unsliced = segment.Copy();
+        var cutPosition = (time - segment.Start) / segment.Duration;
+        DmxAnimation.Slice(unsliced, segment, 0, cutPosition);
+        DmxAnimation.Slice(unsliced, piece, cutPosition, 1);
         piece.Start = time; piece.Duration = Math.Round(end - time, 6);
         segment.Duration = Math.Round(time - segment.Start, 6);
         // The new piece goes straight after the original in the collection.

@@ -43,14 +43,14 @@ public static class EspTimelineTransfer
             // Set before the first command is sent, so a begin that fails partway still triggers
             // the abort in finally.
             begun = true;
-            var begin = await X("timeline_begin", new Dictionary<string, object?> { ["timeline_id"] = payload.Id, ["transfer_id"] = transfer, ["sha256"] = payload.Sha256, ["bytes"] = payload.Bytes.Length, ["base_revision"] = baseRevision });
+            var begin = await Command("timeline_begin", new Dictionary<string, object?> { ["timeline_id"] = payload.Id, ["transfer_id"] = transfer, ["sha256"] = payload.Sha256, ["bytes"] = payload.Bytes.Length, ["base_revision"] = baseRevision });
             // The device may propose a chunk size, clamped to 1..2048 bytes over USB or 1..384 on
             // other links; without the field it is 256.
             int chunk = begin.TryGetProperty("max_chunk_bytes", out var c) ? Math.Clamp(c.GetInt32(), 1, route == EspDmxTransport.Usb ? 2048 : 384) : 256;
             for (int offset = 0; offset < payload.Bytes.Length; offset += chunk)
             {
                 int count = Math.Min(chunk, payload.Bytes.Length - offset);
-                var ack = await X("timeline_chunk", new() { ["transfer_id"] = transfer, ["offset"] = offset, ["data"] = Convert.ToHexString(payload.Bytes.AsSpan(offset, count)).ToLowerInvariant() });
+                var ack = await Command("timeline_chunk", new() { ["transfer_id"] = transfer, ["offset"] = offset, ["data"] = Convert.ToHexString(payload.Bytes.AsSpan(offset, count)).ToLowerInvariant() });
                 // A chunk counts as delivered only when the device reports at least offset + count
                 // bytes received, so a short acknowledgement stops the upload.
                 if (ack.GetProperty("received_bytes").GetInt32() < offset + count) throw new IOException("Chunk not acknowledged.");
@@ -59,14 +59,14 @@ public static class EspTimelineTransfer
                 // overflowing.
                 progress?.Report((int)(((long)offset + count) * 95 / payload.Bytes.Length));
             }
-            var commit = await X("timeline_commit", new() { ["transfer_id"] = transfer });
+            var commit = await Command("timeline_commit", new() { ["transfer_id"] = transfer });
             // A commit must advance the revision by exactly one from the base the caller supplied.
             if (commit.GetProperty("committed_revision").GetInt32() != baseRevision + 1) throw new IOException("Revision mismatch.");
             // Cleared only after a confirmed commit, so every earlier exit, including
             // cancellation, aborts the transfer.
             begun = false;
             progress?.Report(100);
-            Task<JsonElement> X(string cmd, Dictionary<string, object?> fields) => service.TimelineCommandAsync(device, cmd, fields, token, route);
+            Task<JsonElement> Command(string cmd, Dictionary<string, object?> fields) => service.TimelineCommandAsync(device, cmd, fields, token, route);
         }
         finally
         {

@@ -415,8 +415,7 @@ public sealed class EspDmxDeviceService : IEspDmxDeviceService
             if (!(await _usb.ScanAsync(token)).Any(p => IsEspPort(p) && p.Port == device.UsbPort)) throw new IOException("USB device unavailable.");
             await Task.Run(() =>
             {
-                var r = Exchange(device.UsbPort, new { cmd = "status" }, "status", token);
-                var current = Parse(r, device.UsbPort);
+                var current = Parse(Exchange(device.UsbPort, new { cmd = "status" }, "status", token), device.UsbPort);
                 if (current?.Id != device.Id || !current.Configurable) throw new IOException("Device identity changed.");
                 var request = new Dictionary<string, object?> { ["cmd"] = "configure", ["device_id"] = device.Id, ["number"] = configuration.Number, ["name"] = configuration.Name };
                 // The password is sent only together with an SSID, matching the pairs IsValid

@@ -69,8 +69,8 @@ public static class EspLibraryTimelineCompiler
                     // Strobe segments get extra boundaries every 0.25 s between keyframes so
                     // flashes are not averaged away.
                     for (var segmentIndex = 0; segmentIndex + 1 < local.Length; segmentIndex++)
-                        for (var k = 1; local[segmentIndex] * segment.Duration + k * .25 < local[segmentIndex + 1] * segment.Duration; k++)
-                            Boundary(segment.Start + local[segmentIndex] * segment.Duration + k * .25);
+                        for (var k = 1; local[segmentIndex] * segment.Duration + k * DmxAnimation.StrobeStepSeconds < local[segmentIndex + 1] * segment.Duration; k++)
+                            Boundary(segment.Start + local[segmentIndex] * segment.Duration + k * DmxAnimation.StrobeStepSeconds);
                 }
             }
         var points = boundaries.Select(Sample).ToList();

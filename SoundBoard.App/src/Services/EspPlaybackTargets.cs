@@ -14,5 +14,5 @@ public sealed class EspPlaybackTargets{
  /// <summary>
  /// Duplicate device ids keep only the first occurrence; the directory is created before writing.
  /// </summary>
- public void Save(IEnumerable<EspDmxDevice> devices){var item=devices.DistinctBy(d=>d.Id).Select(d=>new EspPlaybackTarget(d.Id,d.Name,d.Ip)).ToArray();Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);DmxTimelineStore.Save(FilePath,JsonSerializer.Serialize(item));}
+ public void Save(IEnumerable<EspDmxDevice> devices){var targets=devices.DistinctBy(d=>d.Id).Select(d=>new EspPlaybackTarget(d.Id,d.Name,d.Ip)).ToArray();Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);DmxTimelineStore.Save(FilePath,JsonSerializer.Serialize(targets));}
 }

@@ -20,9 +20,8 @@ namespace SoundBoard.App.Services
 
         public void Initialize(bool enableSecondScreen)
         {
-            Screen[] screens = Screen.AllScreens;
             // Set only here, so monitors connected later are not reflected.
-            IsSecondScreenAvailable = screens.Length > 1;
+            IsSecondScreenAvailable = Screen.AllScreens.Length > 1;
 
             // The output opens even with one monitor, falling back to the first screen.
             if (enableSecondScreen)

@@ -83,7 +83,7 @@ public sealed class ExecutionLoopSampleProvider : ISampleProvider
             if (!double.IsFinite(loopStart) || !double.IsFinite(end) || loopStart < 0 || end - loopStart < 1.0 / rate)
                 throw new InvalidOperationException(DesktopText.Get("UI_Loop_requires_a_non_empty_17b79e60"));
             int filled = 0;
-            int endlessReads = 0;
+            int emptyReads = 0;
             while (filled < count)
             {
                 if (!execution.DecoderLoopActive) return filled + source.Read(buffer, offset + filled, count - filled);
@@ -101,35 +101,35 @@ public sealed class ExecutionLoopSampleProvider : ISampleProvider
                 }
                 // The count is capped at the samples left before the loop end and kept within int
                 // range.
-                int frames = (int)Math.Min(count - filled, Math.Min((long)(int.MaxValue / channels), remaining) * channels);
+                int samples = (int)Math.Min(count - filled, Math.Min((long)(int.MaxValue / channels), remaining) * channels);
                 double sourceStart = reader.CurrentTime.TotalSeconds;
-                int read = source.Read(buffer, offset + filled, frames);
+                int read = source.Read(buffer, offset + filled, samples);
                 if (read == 0)
                 {
                     // One empty read is treated as end of stream and wraps; a second one in a row
                     // means the decoder is stuck.
-                    if (++endlessReads > 1) throw new InvalidOperationException(DesktopText.Get("UI_Decoder_returned_no_samples_after_16e6536c"));
+                    if (++emptyReads > 1) throw new InvalidOperationException(DesktopText.Get("UI_Decoder_returned_no_samples_after_16e6536c"));
                     reader.CurrentTime = TimeSpan.FromSeconds(loopStart + _crossfadeSeconds);
                     execution.DidLoop();
                     continue;
                 }
-                endlessReads = 0;
+                emptyReads = 0;
                 if (_head.Length > 0)
                 {
-                    // pass is the frame index relative to the crossfade start; only frames 0 to
-                    // headFrames-1 are blended.
-                    long pass = (long)Math.Round((sourceStart - (end - _crossfadeSeconds)) * rate);
+                    // crossfadeFrame is the frame index relative to the crossfade start; only frames
+                    // 0 to headFrames-1 are blended.
+                    long crossfadeFrame = (long)Math.Round((sourceStart - (end - _crossfadeSeconds)) * rate);
                     int headFrames = _head.Length / channels;
                     for (int index = 0; index < read; index++)
                     {
-                        long loopFrame = pass + index / channels;
+                        long loopFrame = crossfadeFrame + index / channels;
                         if (loopFrame >= 0 && loopFrame < headFrames)
                         {
                             // The head weight rises linearly from 1/headFrames to 1, so the last
                             // blended frame is entirely head audio.
-                            float head = (loopFrame + 1) / (float)headFrames;
-                            float head2 = _head[loopFrame * channels + (index % channels)];
-                            buffer[offset + filled + index] = buffer[offset + filled + index] * (1 - head) + head2 * head;
+                            float headWeight = (loopFrame + 1) / (float)headFrames;
+                            float headSample = _head[loopFrame * channels + (index % channels)];
+                            buffer[offset + filled + index] = buffer[offset + filled + index] * (1 - headWeight) + headSample * headWeight;
                         }
                     }
                 }

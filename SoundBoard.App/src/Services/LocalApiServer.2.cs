@@ -77,10 +77,10 @@ public sealed class LocalApiServer
             // Host and port must match the exact bound endpoint, and any Origin must be loopback
             // or the bound address. Requests with no Origin, such as local tools, pass on the Host
             // check alone.
-            var localAuthor = context.Request.Host.Host == address.ToString()
+            var localClient = context.Request.Host.Host == address.ToString()
                 && context.Request.Host.Port == port
                 && (origin.Length == 0 || IsLocalOrigin(origin, address));
-            if (!localAuthor)
+            if (!localClient)
             {
                 await Reply(context, new(403, new { error = "local_clients_only" }));
                 return;

@@ -285,7 +285,7 @@ public static class MusicBingoService
         {
             var page = new FixedPage { Width = size.Width, Height = size.Height, Background = Brushes.White };
             page.Children.Add(new System.Windows.Controls.Image { Source = image, Width = size.Width, Height = size.Height });
-            var content = new PageContent { Child = page }; document.Pages.Add(content);
+            document.Pages.Add(new PageContent { Child = page });
         }
         return document;
     }

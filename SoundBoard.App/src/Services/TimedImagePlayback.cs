@@ -13,7 +13,7 @@ public sealed class TimedImagePlayback
     private readonly double _start;
     private readonly double _duration;
     private readonly double _audioStart;
-    private readonly string? _imagePath;
+    private readonly string? _content;
     private double _elapsed;
     private double? _endedAt;
     private bool _cancelled;
@@ -25,7 +25,7 @@ public sealed class TimedImagePlayback
         Owner = owner;
         _rate = owner.Execution?.PlaybackRate ?? owner.ActivePlaybackRate;
         _audioStart = owner.StartTime;
-        _imagePath = content;
+        _content = content;
         // NaN, infinity and negatives all clamp to 0, so a bad setting shows the image from the
         // beginning.
         _start = double.IsFinite(start) ? Math.Max(0, start) : 0;
@@ -47,7 +47,7 @@ public sealed class TimedImagePlayback
         if (absolutePosition is { } time)
         {
             _elapsed = Math.Max(0, time - _audioStart);
-            VisiblePath = _elapsed >= _start && (_duration == 0 || _elapsed < _start + _duration) ? _imagePath : null;
+            VisiblePath = _elapsed >= _start && (_duration == 0 || _elapsed < _start + _duration) ? _content : null;
             return;
         }
         // A null position marks the end; the first such clock value is the reference for

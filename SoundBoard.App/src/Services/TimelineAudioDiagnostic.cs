@@ -138,7 +138,7 @@ internal sealed class TimelineAudioDiagnostic
 
     private void Capture(string id, int index, TaskCompletionSource<bool> ready)
     {
-        long bytes = 0, packets = 0, discontinuities = 0, silent = 0; var signal = false; string? error = null;
+        long totalFrames = 0, packets = 0, discontinuities = 0, silent = 0; var signal = false; string? error = null;
         try
         {
             // Any failure querying a default role counts as not default, keeping the device info
@@ -158,12 +158,11 @@ internal sealed class TimelineAudioDiagnostic
             // once it passes 512 MB.
             try { while (!_stop.IsCancellationRequested) { while (capture.GetNextPacketSize() > 0 && !_stop.IsCancellationRequested) { var data = capture.GetBuffer(out var frames, out var flags, out var position, out var qpc); byte[] pcm; try { pcm = new byte[frames * format.BlockAlign]; if ((flags & AudioClientBufferFlags.Silent) == 0) Marshal.Copy(data, pcm, 0, pcm.Length); } finally { capture.ReleaseBuffer(frames); } if (Interlocked.Add(ref _bytes, pcm.Length) > 512L * 1024 * 1024) { _stop.Cancel(); break; } if ((flags & AudioClientBufferFlags.DataDiscontinuity) != 0) discontinuities++; if ((flags & AudioClientBufferFlags.Silent) != 0) silent++;
                                     signal |= pcm.Any(b => b != 0);
-                                    // startFrame is the running frame count, since bytes counts
-                                    // frames here despite its name.
-                                    packetLog.WriteLine(JsonSerializer.Serialize(new { startFrame = bytes, frames, rawQpc = qpc, devicePosition = position, qpc_100ns = Qpc100ns, flags = flags.ToString(), validQpc = (flags & AudioClientBufferFlags.TimestampError) == 0 })); wav.Write(pcm, 0, pcm.Length); bytes += frames; packets++; } _stop.Token.WaitHandle.WaitOne(10); } } finally { client.Stop(); }
+                                    // startFrame is the running frame count.
+                                    packetLog.WriteLine(JsonSerializer.Serialize(new { startFrame = totalFrames, frames, rawQpc = qpc, devicePosition = position, qpc_100ns = Qpc100ns, flags = flags.ToString(), validQpc = (flags & AudioClientBufferFlags.TimestampError) == 0 })); wav.Write(pcm, 0, pcm.Length); totalFrames += frames; packets++; } _stop.Token.WaitHandle.WaitOne(10); } } finally { client.Stop(); }
         }
         catch (Exception ex) { error = ex.Message; ready.TrySetResult(false); }
-        finally { ready.TrySetResult(false); if (signal) Interlocked.Increment(ref _signalEndpoints); lock (_resultsGate) _results.Add(new { index, bytes, packets, discontinuities, silentPackets = silent, hadNonSilentPcm = signal, error }); }
+        finally { ready.TrySetResult(false); if (signal) Interlocked.Increment(ref _signalEndpoints); lock (_resultsGate) _results.Add(new { index, bytes = totalFrames, packets, discontinuities, silentPackets = silent, hadNonSilentPcm = signal, error }); }
     }
 }
 

@@ -56,7 +56,7 @@ public sealed class DmxProfilesPreview : ObservableObject {
     /// references shift down by one and offsets renumber from 1. E.g. deleting offset 3 of 5 turns
     /// a rule on channel 5 into 4.
     /// </summary>
-    public void DeleteChannel(DmxChannelDraft? channel) { if (SelectedMode is null || channel is null) return; if (SelectedMode.Channels.Any(c=>c!=channel&&c.Rules.Any(r=>r.ConditionChannel==channel.Offset))) { Error=DesktopText.Get("UI_Remove_rules_referencing_this_channel_64107d4f"); return; } foreach(var c in SelectedMode.Channels.SelectMany(c=>c.Rules)) if(c.ConditionChannel>channel.Offset)c.ConditionChannel--; SelectedMode.Channels.Remove(channel); for(int i=0;i<SelectedMode.Channels.Count;i++)SelectedMode.Channels[i].Offset=i+1; }
+    public void DeleteChannel(DmxChannelDraft? channel) { if (SelectedMode is null || channel is null) return; if (SelectedMode.Channels.Any(c=>c!=channel&&c.Rules.Any(r=>r.ConditionChannel==channel.Offset))) { Error=DesktopText.Get("UI_Remove_rules_referencing_this_channel_64107d4f"); return; } foreach(var rule in SelectedMode.Channels.SelectMany(c=>c.Rules)) if(rule.ConditionChannel>channel.Offset)rule.ConditionChannel--; SelectedMode.Channels.Remove(channel); for(int i=0;i<SelectedMode.Channels.Count;i++)SelectedMode.Channels[i].Offset=i+1; }
   /// <summary>
   /// Stops at the first problem, putting its message in Error, and returns false; an empty profile
   /// list is valid.

@@ -185,11 +185,11 @@ namespace SoundBoard.App.ViewModels
                         // 255, so the flash rate falls from 48 to 6 per second as intensity rises.
                         // For example, 255 gives 0.1667 s, which is 6 flashes per second.
                         var duration = .020833333333333332 + (Math.Clamp(intensity, 0, 255) / 255d * .14583333333333331);
-                        var next = 1d / duration;
+                        var flashesPerSecond = 1d / duration;
                         // Adjacent slices with the same rate are merged into one band, so a long
                         // steady strobe draws as one run instead of hundreds of tiny pieces.
-                        if (bands.Count > 0 && bands[^1].To == positions[i] && bands[^1].FlashesPerSecond == next) bands[^1] = (bands[^1].From, positions[i + 1], next);
-                        else bands.Add((positions[i], positions[i + 1], next));
+                        if (bands.Count > 0 && bands[^1].To == positions[i] && bands[^1].FlashesPerSecond == flashesPerSecond) bands[^1] = (bands[^1].From, positions[i + 1], flashesPerSecond);
+                        else bands.Add((positions[i], positions[i + 1], flashesPerSecond));
                     }
                 }
                 _strobeBands = bands;
@@ -202,19 +202,19 @@ namespace SoundBoard.App.ViewModels
                 var from = band.From * width;
                 var to = band.To * width;
                 // Pixels per flash period at this band's rate, given the segment's duration.
-                var frequency = width / (Duration * band.FlashesPerSecond);
+                var periodWidth = width / (Duration * band.FlashesPerSecond);
                 // Phase carries across bands only when a band starts exactly where the previous
                 // one ended; after any gap, flashing restarts at phase zero.
                 if (band.From != previousFrom) previousEnd = 0;
                 // Here end is the band length in flash periods, added to the fractional phase left
                 // over from the previous band.
-                var end = previousEnd + ((to - from) / frequency);
+                var end = previousEnd + ((to - from) / periodWidth);
                 // Each period draws a black bar over its second half only. The loop runs once per
                 // flash, so the number of drawing children grows with rate times width.
-                for (var second = Math.Floor(previousEnd); second + .5 < end; second++)
+                for (var period = Math.Floor(previousEnd); period + .5 < end; period++)
                 {
-                    var itemFrom = from + (Math.Max(0d, second + .5 - previousEnd) * frequency);
-                    var itemTo = from + (Math.Min(end, second + 1) - previousEnd) * frequency;
+                    var itemFrom = from + (Math.Max(0d, period + .5 - previousEnd) * periodWidth);
+                    var itemTo = from + (Math.Min(end, period + 1) - previousEnd) * periodWidth;
                     if (itemTo <= itemFrom) continue;
                     group.Children.Add(new GeometryDrawing(Brushes.Black, null, new RectangleGeometry(new Rect(itemFrom, 0, itemTo - itemFrom, 1))));
                 }

@@ -84,10 +84,10 @@ namespace SoundBoard.App.ViewModels
             // A direct lighting share takes precedence over playlist shares: its result is
             // returned without looking at playlists. Deletion through it is always refused.
             if (lightingShare != null) { if (delete || !lightingShare.Active || !lightingShare.CanEdit) { DialogService.Warning(DesktopText.Get("Sharing_ResourceReadOnly"), DesktopText.Get("Sharing_Title")); return false; } return true; }
-            var owner = Playlists.Where(p => p.Sharing?.TimelineIds.Contains(id) == true).Select(p => p.Sharing).ToList();
+            var playlistShares = Playlists.Where(p => p.Sharing?.TimelineIds.Contains(id) == true).Select(p => p.Sharing).ToList();
             // Editing needs at least one active share that grants both playlist and timeline edit
             // rights. Deleting is refused whenever any playlist share lists this timeline.
-            if (owner.Count > 0 && (delete || !owner.Any(g => g.IsActive && g.CanEditPlaylist && g.CanEditTimelines))) { DialogService.Warning(DesktopText.Get(delete ? "Sharing_TimelineOwnerDelete" : "Sharing_TimelineReadOnly"), DesktopText.Get("Sharing_Title")); return false; }
+            if (playlistShares.Count > 0 && (delete || !playlistShares.Any(g => g.IsActive && g.CanEditPlaylist && g.CanEditTimelines))) { DialogService.Warning(DesktopText.Get(delete ? "Sharing_TimelineOwnerDelete" : "Sharing_TimelineReadOnly"), DesktopText.Get("Sharing_Title")); return false; }
             return true;
         }
         public void RestoreOwnedDmxAccess()

@@ -140,13 +140,13 @@ public sealed class DmxColorPresetsDialog : Window
         static DataGridColumn textColumn(string header, string path, bool wide)
         {
             var col = new DataGridTextColumn { Header = header };
-            var tcStyle = new Style(typeof(TextBlock));
-            tcStyle.Setters.Add(new Setter(TextBlock.VerticalAlignmentProperty, VerticalAlignment.Center));
-            tcStyle.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(8, 0, 8, 0)));
-            var teStyle = new Style(typeof(TextBox));
-            teStyle.Setters.Add(new Setter(Control.VerticalContentAlignmentProperty, VerticalAlignment.Center));
-            col.ElementStyle = tcStyle;
-            col.EditingElementStyle = teStyle;
+            var elementStyle = new Style(typeof(TextBlock));
+            elementStyle.Setters.Add(new Setter(TextBlock.VerticalAlignmentProperty, VerticalAlignment.Center));
+            elementStyle.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(8, 0, 8, 0)));
+            var editingStyle = new Style(typeof(TextBox));
+            editingStyle.Setters.Add(new Setter(Control.VerticalContentAlignmentProperty, VerticalAlignment.Center));
+            col.ElementStyle = elementStyle;
+            col.EditingElementStyle = editingStyle;
             col.MinWidth = wide ? 140 : 95;
             col.Width = wide ? new DataGridLength(1, DataGridLengthUnitType.Star) : new DataGridLength(95);
             // Value binds to an int, so non-numeric text fails conversion and keeps the edit from

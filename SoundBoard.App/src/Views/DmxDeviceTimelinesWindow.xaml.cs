@@ -194,10 +194,10 @@ namespace SoundBoard.App.Views
                 pollCancellation = cancellation;
                 // The route is captured once so the whole poll uses the transport that was
                 // selected when it started.
-                var automatic = Route;
+                var route = Route;
                 try
                 {
-                    var r = await Call("player_status", token: cancellation.Token, route: automatic);
+                    var r = await Call("player_status", token: cancellation.Token, route: route);
                     // A reply that arrives after the window closed or after a command took over is
                     // dropped, so stale status never overwrites what the command showed.
                     if (closed || cancellation.IsCancellationRequested) return;

@@ -284,8 +284,8 @@ public partial class DmxEditorWindow : Window
 
     private void ClearFixtureDropHighlight()
     {
-        foreach (var group in Preview.Tracks)
-            group.IsGroupDropTarget = false;
+        foreach (var track in Preview.Tracks)
+            track.IsGroupDropTarget = false;
     }
 
     private void Fixture_DragOver(object sender, DragEventArgs e)

@@ -121,8 +121,8 @@ public partial class DmxEditorWindow
                     {
                         // Same pixel delta as in DragDelta, including the scroll change. The final
                         // call passes true to commit the move.
-                        var currentScroll = Mouse.GetPosition(this).X - _dragOrigin.X + TimelineScroll.HorizontalOffset - _originalScroll;
-                        DmxTimelineEditing.MoveDraggedSegment(_dragTrack, _dragSegment, _originalStart, _originalDuration, laneMouse.X / (40.0 * Preview.Scale), _originalStart + currentScroll / (40.0 * Preview.Scale), true);
+                        var deltaX = Mouse.GetPosition(this).X - _dragOrigin.X + TimelineScroll.HorizontalOffset - _originalScroll;
+                        DmxTimelineEditing.MoveDraggedSegment(_dragTrack, _dragSegment, _originalStart, _originalDuration, laneMouse.X / (40.0 * Preview.Scale), _originalStart + deltaX / (40.0 * Preview.Scale), true);
                     }
                     else
                     {
@@ -189,8 +189,8 @@ public partial class DmxEditorWindow
             if (current is TextBoxBase or PasswordBox) return false;
             // An item of the preview-rate list counts as that selector, so Space works there only
             // while it is closed and not editable. Any other combo blocks the shortcut.
-            if (current is ComboBoxItem selectedItem)
-                return ItemsControl.ItemsControlFromItemContainer(selectedItem) == PreviewRateSelector
+            if (current is ComboBoxItem comboItem)
+                return ItemsControl.ItemsControlFromItemContainer(comboItem) == PreviewRateSelector
                     && !PreviewRateSelector.IsDropDownOpen && !PreviewRateSelector.IsEditable;
             if (current is ComboBox combo)
                 return combo == PreviewRateSelector && !combo.IsDropDownOpen && !combo.IsEditable;

@@ -36,12 +36,11 @@ public partial class DmxLibraryWindow : Window
         var main = Application.Current?.MainWindow?.DataContext as MainWindowViewModel;
         _rows = _library.List().Select(entry =>
         {
-            var item = new TimelineRow(entry)
+            return new TimelineRow(entry)
             {
                 IsShared = grants.Any(g => g.Id == entry.Id) || main?.SharedDmxBadges.Contains(("timeline", entry.Id)) == true,
                 CanDelete = !grants.Any(g => g.Id == entry.Id)
             };
-            return item;
         }).ToList();
         FilterEntries();
     }

@@ -53,8 +53,7 @@ public partial class DmxProfilesWindow : Window
     public void RefreshSharing()
     {
         var states = _store?.SharedProfiles ?? [];
-        var window = System.Windows.Application.Current?.MainWindow;
-        var model = window?.DataContext as MainWindowViewModel;
+        var model = System.Windows.Application.Current?.MainWindow?.DataContext as MainWindowViewModel;
         foreach (var profile in Preview.Profiles)
         {
             var state = states.FirstOrDefault(state => state.Id == profile.Id);

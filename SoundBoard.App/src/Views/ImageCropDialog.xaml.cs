@@ -233,8 +233,7 @@ namespace SoundBoard.App.Views
                 return;
             }
 
-            var selectedItem = AspectRatioCombo.SelectedItem as ComboBoxItem;
-            var tag = selectedItem?.Tag?.ToString();
+            var tag = (AspectRatioCombo.SelectedItem as ComboBoxItem)?.Tag?.ToString();
             var ratio = tag switch
             {
                 "16:9" => 16.0 / 9.0,

@@ -135,8 +135,7 @@ public partial class MainWindow
         {
             // Pushes the typed text to the view model on leaving the box, so a search is kept even
             // if the binding updates on another trigger.
-            var binding = textBox.GetBindingExpression(TextBox.TextProperty);
-            binding?.UpdateSource();
+            textBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
         }
         
         if (DataContext is MainWindowViewModel vm)
@@ -312,16 +311,16 @@ public partial class MainWindow
     /// </summary>
     private static bool TryApplyKeyboardSeek(Slider slider, Key key, out double newValue)
     {
-        var largeStep = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? 30d : 5d;
+        var step = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? 30d : 5d;
         newValue = slider.Value;
 
         switch (key)
         {
             case Key.Left:
-                newValue -= largeStep;
+                newValue -= step;
                 break;
             case Key.Right:
-                newValue += largeStep;
+                newValue += step;
                 break;
             case Key.Home:
                 newValue = slider.Minimum;

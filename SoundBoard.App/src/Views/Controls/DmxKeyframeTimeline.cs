@@ -65,10 +65,10 @@ namespace SoundBoard.App.Views.Controls
             drawing.DrawRectangle(Brushes.Transparent, null, new Rect(RenderSize));
             var segment = Segment;
             if (segment == null || segment.Duration <= 0 || ActualWidth <= 28) return;
-            var palette = TryFindResource("BrushTextPrimary") as Brush ?? Brushes.DimGray;
+            var labelBrush = TryFindResource("BrushTextPrimary") as Brush ?? Brushes.DimGray;
 
-            var waveformHeight = Waveform == null ? 45.0 : 103.0;
-            var stripe = new Rect(PaddingX, waveformHeight, PlotWidth, 42);
+            var stripeTop = Waveform == null ? 45.0 : 103.0;
+            var stripe = new Rect(PaddingX, stripeTop, PlotWidth, 42);
             // Aims for one tick per about 75 px, at least 2 ticks, then rounds up to a 1, 2, 5 or
             // 10 multiple of a power of ten: 30 s over 300 px gives raw 7.5, power 1, step 10.
             var rawStep = segment.Duration / Math.Max(2, Math.Floor(PlotWidth / 75));
@@ -80,10 +80,10 @@ namespace SoundBoard.App.Views.Controls
                 // Labels near the right end are dropped so they do not overlap the duration label
                 // drawn at X(1).
                 if (time == 0 || X(1) - x > 55)
-                    Text(drawing, $"{time.ToString("0.###", CultureInfo.CurrentCulture)} s", x, 0, palette);
+                    Text(drawing, $"{time.ToString("0.###", CultureInfo.CurrentCulture)} s", x, 0, labelBrush);
                 drawing.DrawLine(new Pen(Brushes.LightSlateGray, .5), new Point(x, 21), new Point(x, stripe.Bottom));
             }
-            Text(drawing, $"{segment.Duration.ToString("0.###", CultureInfo.CurrentCulture)} s", X(1), 0, palette);
+            Text(drawing, $"{segment.Duration.ToString("0.###", CultureInfo.CurrentCulture)} s", X(1), 0, labelBrush);
 
             var waveform = Waveform;
             if (waveform != null && waveform.Peaks?.Length > 0 && waveform.SecondsPerPeak > 0)
@@ -108,7 +108,7 @@ namespace SoundBoard.App.Views.Controls
             }
             drawing.DrawRectangle(segment.PreviewBrush, new Pen(Brushes.SlateGray, 1), stripe);
             drawing.DrawRectangle(segment.CreateStrobeBrush(PlotWidth), null, stripe);
-            Text(drawing, segment.Name, PaddingX + 5, waveformHeight + 4, segment.TextBrush);
+            Text(drawing, segment.Name, PaddingX + 5, stripeTop + 4, segment.TextBrush);
 
             foreach (var keyframe in segment.Keyframes)
             {
@@ -126,7 +126,7 @@ namespace SoundBoard.App.Views.Controls
                 drawing.DrawGeometry(markerBrush, new Pen(Brushes.White, .5), flag);
                 if (isSelected)
                     Text(drawing, (keyframe.Position * segment.Duration).ToString("0.###", CultureInfo.CurrentCulture) + " s",
-                        x, stripe.Bottom + 5, palette);
+                        x, stripe.Bottom + 5, labelBrush);
             }
             var previewX = X(PreviewPosition);
             drawing.DrawLine(new Pen(Brushes.Crimson, 1), new Point(previewX, 35), new Point(previewX, stripe.Bottom));

@@ -60,8 +60,7 @@ public partial class DmxSmartControls : UserControl
         var times = segment.Keyframes.Select(k => k.Position).Append(0).Append(1).Distinct().OrderBy(t => t).ToArray();
         // About 1024 samples are spread over all spans, then clamped to 2..40 per span, e.g. 3
         // spans give 341, clamped to 40.
-        var coarseSampling = 1024 / Math.Max(1, times.Length - 1);
-        int samples = Math.Clamp(coarseSampling, 2, 40);
+        int samples = Math.Clamp(1024 / Math.Max(1, times.Length - 1), 2, 40);
         void Join(Point a, Point b)
         {
             // Dashed joins under half a pixel long are skipped so that continuous motion draws no

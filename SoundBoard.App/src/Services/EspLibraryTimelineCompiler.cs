@@ -68,9 +68,9 @@ public static class EspLibraryTimelineCompiler
                     var local = segment.Keyframes.Select(k => k.Position).Append(0).Append(1).Distinct().Order().ToArray();
                     // Strobe segments get extra boundaries every 0.25 s between keyframes so
                     // flashes are not averaged away.
-                    for (var segmentIndex = 0; segmentIndex + 1 < local.Length; segmentIndex++)
-                        for (var k = 1; local[segmentIndex] * segment.Duration + k * DmxAnimation.StrobeStepSeconds < local[segmentIndex + 1] * segment.Duration; k++)
-                            Boundary(segment.Start + local[segmentIndex] * segment.Duration + k * DmxAnimation.StrobeStepSeconds);
+                    for (var span = 0; span + 1 < local.Length; span++)
+                        for (var k = 1; local[span] * segment.Duration + k * DmxAnimation.StrobeStepSeconds < local[span + 1] * segment.Duration; k++)
+                            Boundary(segment.Start + local[span] * segment.Duration + k * DmxAnimation.StrobeStepSeconds);
                 }
             }
         var points = boundaries.Select(Sample).ToList();
